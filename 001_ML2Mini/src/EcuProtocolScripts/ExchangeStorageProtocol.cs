@@ -1,0 +1,374 @@
+using System.Collections.Generic;
+using CarExchangeStorageLib;
+using EcuCommunication;
+using ExchangeModel;
+using ExchangeScripting;
+using FileIndexModel;
+
+namespace EcuProtocolScripts
+{
+    internal class ExchangeStorageProtocol : ML2Mini.ECUHelper
+    {
+        private object importer;
+        private object registry;
+
+        public override ML2Mini.ECUHelper.ECUFunctions[] ecuFunctions
+        {
+            get
+            {
+                ML2Mini.ECUHelper.ECUFunctions[] functions = new ML2Mini.ECUHelper.ECUFunctions[2];
+                functions[0] = ML2Mini.ECUHelper.ECUFunctions.Write;
+                return functions;
+            }
+        }
+
+        public override string GetProtocolData()
+        {
+            return (string)GetProtocolResource();
+        }
+
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> storages, object context)
+        {
+            // A null list is rejected before any command reaches the registry.
+            if (storages == null)
+            {
+                return false;
+            }
+
+            SendCommand(registry, MessageStrings.StringTable.qdoEGWd1ti(64), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
+            SendCommand(registry, MessageStrings.StringTable.qdoEGWd1ti(116), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
+            SendCommand(registry, MessageStrings.StringTable.qdoEGWd1ti(4662), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
+            if (HasFeature(registry, MessageStrings.StringTable.qdoEGWd1ti(4730)))
+            {
+                SendCommand(registry, MessageStrings.StringTable.qdoEGWd1ti(4748), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
+            }
+            // These settings are applied after the commands above and before CollectNames, so the
+            // names offered to the user reflect them.
+            SetDeviceMode(registry, true, true);
+            SetOption(registry, MessageStrings.StringTable.qdoEGWd1ti(4662), true, false);
+
+            bool hasDetails = false;
+            uint[] values = null;
+            string[] names = ((ResourceRegistry)registry).CollectNames(ref hasDetails, ref values);
+
+            uint[] singleWidth = new uint[1];
+            singleWidth[0] = 100u;
+            uint[] widths = singleWidth;
+            // With details present, the check list gets two columns of widths 70 and 30 instead of
+            // one column of 100, so the total stays 100.
+            if (hasDetails)
+            {
+                uint[] doubleWidth = new uint[2];
+                doubleWidth[0] = 70u;
+                doubleWidth[1] = 30u;
+                widths = doubleWidth;
+            }
+
+            ScriptAPILib.CoScriptUtilities utilities = new ScriptAPILib.CoScriptUtilitiesClass();
+            string selection = (string)ShowSelectionDialog(utilities, MessageStrings.StringTable.qdoEGWd1ti(222), MessageStrings.StringTable.qdoEGWd1ti(268), widths, names, values, true, MessageStrings.StringTable.qdoEGWd1ti(348));
+            // A null or empty result, such as when nothing was chosen, ends the sequence as a
+            // success with no storages added.
+            if (IsEmptyString(selection))
+            {
+                return true;
+            }
+
+            // Only the names the user ticked stay in the registry. This must run before
+            // AddReadSequence, because GetFields reads from the registry as it stands after this
+            // call.
+            AddLines(registry, SplitString(selection, new char[] { '|' }));
+
+            // Both areas write into the same list, each with its own block size (4096, then 256).
+            // If the first area fails, the second one is never read.
+            if (!AddReadSequence(ref storages, (ResourceRegistry)registry, (string)context, MessageStrings.StringTable.qdoEGWd1ti(64), 4096u))
+            {
+                return false;
+            }
+            return AddReadSequence(ref storages, (ResourceRegistry)registry, (string)context, MessageStrings.StringTable.qdoEGWd1ti(4730), 256u);
+        }
+
+        /// <summary>
+        /// Builds one storage for the named area. It registers an opening line, then one line per
+        /// block of every segment, then one line per entry, then a closing line. It returns false
+        /// as soon as the importer rejects a line.
+        /// </summary>
+        private bool AddReadSequence(ref List<IExchangeStorage> storages, ResourceRegistry source, string context, string name, uint blockSize)
+        {
+            SegmentTable table = null;
+            List<ScriptRegistry.EntryRecord> entries = null;
+            source.GetFields(name, context, out table, out entries);
+
+            // When the named area has neither segments nor entries, no storage is created and this
+            // counts as success, so one area can be empty without stopping the other.
+            if (GetSectionCount(table.Segments) <= 0 && GetBlockCount(entries) <= 0)
+            {
+                return true;
+            }
+
+            IExchangeStorage storage = new CoExchangeStorageClass();
+            // The storage is added to the list before any line is registered, so when a later
+            // ValidateEntry fails, the caller's list still holds this partly filled storage.
+            storages.Add(storage);
+            if (!ValidateEntry(importer, storage, MessageStrings.StringTable.qdoEGWd1ti(354)))
+            {
+                return false;
+            }
+
+            if (GetSectionCount(table.Segments) > 0)
+            {
+                if (!ValidateEntry(importer, storage, ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(414), name, MessageStrings.StringTable.qdoEGWd1ti(450))))
+                {
+                    return false;
+                }
+
+                // Each segment is cut into blocks of at most blockSize bytes, each starting where
+                // the previous one ended. For example, a segment of length 10000 with blockSize
+                // 4096 gives blocks of 4096, 4096 and 1808 bytes at Start, Start+4096 and
+                // Start+8192. A segment of length zero produces no lines.
+                foreach (SegmentTable.Segment segment in table.Segments)
+                {
+                    uint offset = 0u;
+                    while (offset < segment.Length)
+                    {
+                        uint address = segment.Start + offset;
+                        uint length;
+                        // The check is written as Length - offset rather than offset + blockSize.
+                        // The loop guarantees offset < Length, so this subtraction never wraps
+                        // below zero.
+                        if (segment.Length - offset >= blockSize)
+                        {
+                            length = blockSize;
+                        }
+                        else
+                        {
+                            length = segment.Length - offset;
+                        }
+
+                        if (!ValidateEntry(importer, storage, FormatString(ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(476), name, MessageStrings.StringTable.qdoEGWd1ti(508)), address, length)))
+                        {
+                            return false;
+                        }
+                        // offset grows by at least one byte on every pass, because length is never
+                        // zero while offset < Length, so the loop always ends.
+                        offset += length;
+                    }
+                }
+            }
+
+            if (GetBlockCount(entries) > 0)
+            {
+                foreach (ScriptRegistry.EntryRecord entry in entries)
+                {
+                    // index numbers the settings of each entry from 0 in the order
+                    // entry.Settings.Values enumerates them. It restarts for every entry.
+                    string settings = MessageStrings.StringTable.qdoEGWd1ti(598);
+                    int index = 0;
+                    foreach (ScriptRegistry.SettingRecord setting in entry.Settings.Values)
+                    {
+                        settings = (string)ConcatPair(settings, FormatArgs(MessageStrings.StringTable.qdoEGWd1ti(4806), new object[] { index, setting.Offset, setting.Size, setting.Position }));
+                        index++;
+                    }
+
+                    if (!ValidateEntry(importer, storage, ConcatFour(settings, FormatArgs(ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(414), name, MessageStrings.StringTable.qdoEGWd1ti(1182)), new object[0]), ReplaceText(entry.ResolvedPath, MessageStrings.StringTable.qdoEGWd1ti(1512), MessageStrings.StringTable.qdoEGWd1ti(1518)), MessageStrings.StringTable.qdoEGWd1ti(1526))))
+                    {
+                        return false;
+                    }
+                }
+            }
+
+            // The closing line is registered only after every segment block and entry has been
+            // registered. Any earlier failure returns before this line.
+            return ValidateEntry(importer, storage, MessageStrings.StringTable.qdoEGWd1ti(1580));
+        }
+
+        internal static void RaiseError(object helper, object args)
+        {
+            ((ML2Mini.ECUHelper)helper).FireOnError((ML2Mini.ErrorEventArgs)args);
+        }
+
+        internal static object GetProtocolResource()
+        {
+            return ML2Mini.Properties.Resources.sZa5tR2pu();
+        }
+
+        internal static object GetProtocol(object manager)
+        {
+            return ((CarAPILib.IProtocolManager)manager).Protocol;
+        }
+
+        internal static object GetProtocolScript(object protocol)
+        {
+            return ((ECUConfiguratorLib.IProtocol)protocol).Script;
+        }
+
+        internal static object GetScriptHost(object script)
+        {
+            return ((ECUConfiguratorLib.IScript)script).ScriptHost;
+        }
+
+        internal static object EvaluateExpression(object host, object expression, double value)
+        {
+            return ((ScriptAPILib.IScriptHost)host).Evaluate((string)expression, value);
+        }
+
+        internal static object ParseXml(object text)
+        {
+            return System.Xml.Linq.XDocument.Parse((string)text);
+        }
+
+        internal static object GetXmlRoot(object document)
+        {
+            return ((System.Xml.Linq.XDocument)document).Root;
+        }
+
+        internal static object ToXName(object name)
+        {
+            return (System.Xml.Linq.XName)(string)name;
+        }
+
+        internal static object GetXmlAttribute(object element, object name)
+        {
+            return ((System.Xml.Linq.XElement)element).Attribute((System.Xml.Linq.XName)name);
+        }
+
+        internal static object GetAttributeValue(object attribute)
+        {
+            return ((System.Xml.Linq.XAttribute)attribute).Value;
+        }
+
+        /// <summary>
+        /// Convert.ToUInt32 accepts only bases 2, 8, 10 and 16. It throws FormatException for text
+        /// that is not valid in that base, and OverflowException when the value does not fit in 32
+        /// bits.
+        /// </summary>
+        internal static uint ParseUIntWithBase(object text, int numberBase)
+        {
+            return System.Convert.ToUInt32((string)text, numberBase);
+        }
+
+        internal static void SetTargetName(object target, object name)
+        {
+            ((ResourceRegistry)target).CreateEntry((string)name);
+        }
+
+        internal static void ConfigureSession(object target, object first, object second, object third, bool firstFlag, bool secondFlag, object fourth)
+        {
+            ((ResourceRegistry)target).ConfigureEntry((string)first, (string)second, (string)third, firstFlag, secondFlag, (string)fourth);
+        }
+
+        internal static void WriteBlock(object target, object first, object second, object third, uint start, uint end, uint size)
+        {
+            ((ResourceRegistry)target).ReserveExclusiveRange((string)first, (string)second, (string)third, start, end, size);
+        }
+
+        internal static void SendCommand(object target, object name, object range, uint value)
+        {
+            ((ResourceRegistry)target).SetRangeValue((string)name, (string)range, value);
+        }
+
+        internal static bool HasFeature(object target, object name)
+        {
+            return ((ResourceRegistry)target).HasEntry((string)name);
+        }
+
+        internal static void SetDeviceMode(object target, bool first, bool second)
+        {
+            ((ResourceRegistry)target).SetFieldFlags(first, second);
+        }
+
+        internal static void SetOption(object target, object name, bool first, bool second)
+        {
+            ((ResourceRegistry)target).SetFlagForName((string)name, first, second);
+        }
+
+        internal static object ShowSelectionDialog(object utilities, object title, object caption, object widths, object names, object values, bool multiSelect, object columns)
+        {
+            return ((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList((string)title, (string)caption, widths, names, values, multiSelect, (string)columns);
+        }
+
+        /// <summary>
+        /// Null and "" are both treated as empty.
+        /// </summary>
+        internal static bool IsEmptyString(object text)
+        {
+            return string.IsNullOrEmpty((string)text);
+        }
+
+        /// <summary>
+        /// Split keeps empty entries, so adjacent or trailing separators yield "" items.
+        /// </summary>
+        internal static object SplitString(object text, object separators)
+        {
+            return ((string)text).Split((char[])separators);
+        }
+
+        internal static void AddLines(object target, object lines)
+        {
+            ((ResourceRegistry)target).RemoveUnlisted((string[])lines);
+        }
+
+        internal static int GetSectionCount(object segments)
+        {
+            return ((List<SegmentTable.Segment>)segments).Count;
+        }
+
+        internal static int GetBlockCount(object entries)
+        {
+            return ((List<ScriptRegistry.EntryRecord>)entries).Count;
+        }
+
+        /// <summary>
+        /// The importer decides acceptance. A false result makes every caller in this class stop
+        /// and return false.
+        /// </summary>
+        internal static bool ValidateEntry(object target, object storage, object line)
+        {
+            return ((ExchangeImporter)target).TryRegisterExchange((IExchangeStorage)storage, (string)line);
+        }
+
+        internal static object ConcatStrings(object first, object second, object third)
+        {
+            return string.Concat((string)first, (string)second, (string)third);
+        }
+
+        internal static object FormatString(object format, object first, object second)
+        {
+            return string.Format((string)format, first, second);
+        }
+
+        internal static object FormatArgs(object format, object args)
+        {
+            // The format string must not refer to more placeholders than args holds, or
+            // string.Format throws FormatException.
+            return string.Format((string)format, (object[])args);
+        }
+
+        internal static object ConcatPair(object first, object second)
+        {
+            return string.Concat((string)first, (string)second);
+        }
+
+        /// <summary>
+        /// Every occurrence of oldValue is replaced, not only the first.
+        /// </summary>
+        internal static object ReplaceText(object text, object oldValue, object newValue)
+        {
+            return ((string)text).Replace((string)oldValue, (string)newValue);
+        }
+
+        internal static object ConcatFour(object first, object second, object third, object fourth)
+        {
+            return string.Concat((string)first, (string)second, (string)third, (string)fourth);
+        }
+
+        internal static long GetFileLength(object file)
+        {
+            return ((System.IO.FileInfo)file).Length;
+        }
+
+        internal static System.Windows.Forms.DialogResult ShowMessage(object text)
+        {
+            return System.Windows.Forms.MessageBox.Show((string)text);
+        }
+    }
+}
