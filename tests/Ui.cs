@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Acts as the user while a path under test runs its message loop or a modal dialog: every
+    /// 50 ms it answers the open message boxes in order, recording their texts, and hands every
+    /// other open form to the test's step.
+    /// </summary>
+    sealed class User : IDisposable
+    {
+        public readonly List<string> Messages = new List<string>();
+        private readonly Queue<DialogResult> answers;
+        private readonly Timer timer = new Timer { Interval = 50 };
+
+        public User(Func<Form, bool> step, params DialogResult[] answers)
+        {
+            this.answers = new Queue<DialogResult>(answers);
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!form.Visible)
+                        continue;
+                    if (form.GetType().Name == "MessageBoxForm")
+                    {
+                        Messages.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form));
+                        form.DialogResult = this.answers.Count > 0 ? this.answers.Dequeue() : DialogResult.OK;
+                    }
+                    else if (step != null && step(form))
+                    {
+                        step = null;
+                    }
+                }
+            };
+            timer.Start();
+        }
+
+        public User(params DialogResult[] answers) : this(null, answers)
+        {
+        }
+
+        public void Dispose()
+        {
+            timer.Dispose();
+        }
+    }
+}
