@@ -9,7 +9,11 @@ namespace EcuProgramming
 {
     class EcuWriteHandler : ML2Mini.ECUHelper
     {
-        private object transport;
+        private object transport = new TransportHost.ExchangeSession();
+
+        public EcuWriteHandler(ECUType type) : base(type)
+        {
+        }
 
         public override ECUFunctions[] ecuFunctions
         {
@@ -303,7 +307,7 @@ namespace EcuProgramming
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static bool SendCommand(object transport, object storage, byte command, object request, object expectedResponse, bool slowResponse)
         {
-            return ((EcuComms.EcuTransport)transport).SendRequest((IExchangeStorage)storage, command, (byte[])request, (byte[])expectedResponse, slowResponse);
+            return ((TransportHost.ExchangeSession)transport).ProtocolIniWrite((IExchangeStorage)storage, command, (byte[])request, (byte[])expectedResponse, slowResponse);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

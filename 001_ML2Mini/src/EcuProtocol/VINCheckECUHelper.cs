@@ -15,7 +15,11 @@ namespace EcuProtocol
     /// </summary>
     internal class VINCheckECUHelper : ECUHelper
     {
-        private TransportHost.ExchangeSession exchangeSession;
+        private TransportHost.ExchangeSession exchangeSession = new TransportHost.ExchangeSession();
+
+        public VINCheckECUHelper(ECUType type) : base(type)
+        {
+        }
 
         public override ECUFunctions[] ecuFunctions
         {

@@ -9,8 +9,12 @@ namespace EcuProtocolScripts
 {
     internal class ExchangeStorageProtocol : ML2Mini.ECUHelper
     {
-        private object importer;
-        private object registry;
+        private object importer = new ExchangeImporter();
+        private object registry = new ResourceRegistry();
+
+        public ExchangeStorageProtocol(ML2Mini.ECUHelper.ECUType type) : base(type)
+        {
+        }
 
         public override ML2Mini.ECUHelper.ECUFunctions[] ecuFunctions
         {

@@ -16,9 +16,9 @@ namespace EcuProtocolSequences
 {
     internal class EcuSequenceProtocol : ECUHelper
     {
-        private ExchangeImporter exchangeImporter;
+        private ExchangeImporter exchangeImporter = new ExchangeImporter();
 
-        private ResourceRegistry registry;
+        private ResourceRegistry registry = new ResourceRegistry();
         private object scriptContext;
         private uint fullImageSize;
         private uint calibrationStart;
@@ -29,6 +29,14 @@ namespace EcuProtocolSequences
         private uint trailerSize;
         private uint calibrationEnd;
         private uint calibrationSize;
+
+        /// <summary>
+        /// The registry layout and the image sizes live in the protocol data, so the registry
+        /// starts empty.
+        /// </summary>
+        public EcuSequenceProtocol(ECUType type) : base(type)
+        {
+        }
 
         /// <summary>
         /// Only index 1 is set explicitly. Index 0 keeps the enum's default value.

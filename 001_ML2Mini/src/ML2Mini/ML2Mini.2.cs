@@ -35,9 +35,9 @@ namespace ML2Mini
 			{
 				// The service data is read before the device's service data is disposed, because
 				// the protection scan below needs it.
-				serviceData = (byte[])GetServiceData(device);
+				serviceData = (byte[])GetDeviceGuid(device);
 
-				DisposeDeviceServiceData(device);
+				UninitDevice(device);
 
 				senseLockUtility = new CoSenselockUtilityClass();
 
@@ -56,7 +56,7 @@ namespace ML2Mini
 					return false;
 				}
 
-				SenseLockClose(senseLockUtility);
+				CloseLicenseService(senseLockUtility);
 			}
 
 			// The handler is stored in the field before the configuration device is checked, so it
@@ -78,12 +78,12 @@ namespace ML2Mini
 				if (!IsCarModuleConnected(ecuHelper, carApi))
 				{
 					MessageBox.Show(LocalizationStrings.Error_CarModuleConnection);
-					CloseConnection(carApi);
+					CloseDeviceConnection(carApi);
 					return false;
 				}
 
-				connectionControl = (CarAPILib.IConnectionControl)GetConnectionControl(GetProtocol(carApi.protocolManager));
-				sequenceExecutor = (CarAPILib.CoSequenceExecutor)CreateSequenceExecutor(GetSequenceContext(connectionControl));
+				connectionControl = (CarAPILib.IConnectionControl)GetConnectionControl(GetPrioritySender(carApi.protocolManager));
+				sequenceExecutor = (CarAPILib.CoSequenceExecutor)GetSequenceExecutor(GetExchange(connectionControl));
 
 				InitAPIConnection();
 				StartAPIConnection();
@@ -98,7 +98,7 @@ namespace ML2Mini
 			catch (Exception)
 			{
 				MessageBox.Show(LocalizationStrings.Error_APIConnection);
-				CloseConnection(carApi);
+				CloseDeviceConnection(carApi);
 
 				return false;
 			}
@@ -115,7 +115,7 @@ namespace ML2Mini
 				case ECUHelper.ECUType.ME17_9_7_UAZ_M_ME_E4:
 					return new Ecu.WriteSequences.EcuWriteHelper(e);
 				case ECUHelper.ECUType.M7_9_7:
-					return new EcuProtocol.ECUHelperWM79(e);
+					return new EcuProtocol.VINCheckECUHelper(e);
 				case ECUHelper.ECUType.EMS3132:
 					return new Ecu.Protocol.EcuSequenceBuilder(e);
 				case ECUHelper.ECUType.M7_9_8:
@@ -152,7 +152,7 @@ namespace ML2Mini
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		bool Disconnect()
 		{
-			CloseConnectionControl(GetConnectionControl(GetProtocol(carApi.protocolManager)));
+			DisconnectDevice(GetConnectionControl(GetPrioritySender(carApi.protocolManager)));
 
 			// Polls every 10 ms with no timeout, so the calling thread blocks until the state
 			// reports disconnected.
@@ -166,7 +166,7 @@ namespace ML2Mini
 			// the old control or handler.
 			connectionControl = null;
 			ecuHelper = null;
-			CloseConnection(carApi);
+			CloseDeviceConnection(carApi);
 
 			return true;
 		}
@@ -182,7 +182,7 @@ namespace ML2Mini
 			foreach (var index in indexArray)
 			{
 				o = ecuTypesByCode[index];
-				ClearResponseValue(o.Response, LocalizationStrings.ResponseValueName);
+				RemoveResponseListener(o.Response, LocalizationStrings.ResponseValueName);
 				o.Tag = null;
 
 				// Written back so the change holds if DataEntry is a value type; changing the
@@ -209,14 +209,14 @@ namespace ML2Mini
 				if (item.Tag == null)
 					continue;
 
-				if (HasResponseValue(item.Response))
-					RemoveResponseValue(item.Response, LocalizationStrings.ResponseValueName);
+				if (IsResponseListened(item.Response))
+					RemoveResponseListener(item.Response, LocalizationStrings.ResponseValueName);
 
 				value = item.Tag.ToString();
 				if (value.IndexOf(LocalizationStrings.HexPrefix) == 0)
 					value = Convert.ToInt32(value.Substring(2), 16) + LocalizationStrings.ValueOpen + value + LocalizationStrings.ValueClose;
 
-				error += LocalizationStrings.EntryStart + GetResponseText(item.Response) + LocalizationStrings.EntrySeparator + value + LocalizationStrings.EntryEnd;
+				error += LocalizationStrings.EntryStart + GetAbbreviation(item.Response) + LocalizationStrings.EntrySeparator + value + LocalizationStrings.EntryEnd;
 			}
 			error += LocalizationStrings.Error_End1;
 
@@ -238,7 +238,7 @@ namespace ML2Mini
 			ecuTypesByCode[indexOfButton] = value;
 
 			// The refresh is marshalled to the UI thread, and this call waits until it finishes.
-			Invoke(new MethodInvoker(RefreshEntries));
+			Invoke(new MethodInvoker(ExportEntries));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -75,7 +75,7 @@ namespace ML2Mini
 					brush = SystemBrushes.ControlText;
 					font2 = new Font(font, FontStyle.Regular);
 				}
-				else if (item.IsGroup)
+				else if (item.GroupItem)
 				{
 					brush = SystemBrushes.ControlText;
 					font2 = new Font(font, FontStyle.Bold);
@@ -213,7 +213,7 @@ namespace ML2Mini
 			{
 				return;
 			}
-			string url = string.Format(MessageStrings.StringTable.GetString(14000), Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), MessageStrings.StringTable.GetString(14032))), item.Name);
+			string url = string.Format(MessageStrings.StringTable.GetString(14000), Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), MessageStrings.StringTable.GetString(14032))), item.HelpPath);
 			// Skips navigation when the page for this item is already shown, which avoids a reload
 			// and the wait loop.
 			if (this.previewBrowser.Url == null || this.previewBrowser.Url.ToString() != url)

@@ -27,6 +27,16 @@ namespace ML2Mini
 				}
 			}
 
+			/// <summary>
+			/// Only an available entry that is no group header can be chosen.
+			/// </summary>
+			public bool IsSelectable
+			{
+				get { return Available && !GroupItem; }
+			}
+
+			public bool IsHidden { get; set; }
+
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			public ComboBoxItem(string text, object value, ushort licenseIndex, bool available, string helpPath, ComboBoxItem parent)
 			{

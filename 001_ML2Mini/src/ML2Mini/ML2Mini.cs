@@ -19,7 +19,7 @@ namespace ML2Mini
         private ServiceAPILib.CoLogHelper logHelper = new ServiceAPILib.CoLogHelperClass();
         private Stopwatch stopwatch = new Stopwatch();
         private ECUHelper ecuHelper;
-        static CarAPIUtilities.CarAPIUtilities carApi;
+        static CarAPIUtilities.CarAPIUtilities carApi = new CarAPIUtilities.CarAPIUtilities();
         static IConnectionControl connectionControl;
         static CoSequenceExecutor sequenceExecutor;
         private Dictionary<int, DataEntry> ecuTypesByCode = new Dictionary<int, DataEntry>();
@@ -99,7 +99,7 @@ namespace ML2Mini
             // The value 65535 marks a header rather than a licensable module, and ReadOnly on the
             // next line flags it as such.
             group = new ComboBoxItem(MessageStrings.StringTable.GetString(10268), ECUHelper.ECUType.GROUP_M_opE_17_9_7_op1, 65535, false, MessageStrings.StringTable.GetString(10298), null);
-            group.ReadOnly = true;
+            group.GroupItem = true;
             this.itemComboBox.Items.Add(group);
             this.itemComboBox.Items.Add(new ComboBoxItem(MessageStrings.StringTable.GetString(10346), ECUHelper.ECUType.ME17_9_7_VAZ, 0, false, MessageStrings.StringTable.GetString(10374), group));
             this.itemComboBox.Items.Add(new ComboBoxItem(MessageStrings.StringTable.GetString(10456), ECUHelper.ECUType.ME17_9_7_UAZ_M_E3, 0, false, MessageStrings.StringTable.GetString(10374), group));
@@ -118,7 +118,7 @@ namespace ML2Mini
             #region M74
 
             group = new ComboBoxItem(MessageStrings.StringTable.GetString(10898), ECUHelper.ECUType.GROUP_M74_op5_opCAN, 65535, false, MessageStrings.StringTable.GetString(10298), null);
-            group.ReadOnly = true;
+            group.GroupItem = true;
             this.itemComboBox.Items.Add(group);
             this.itemComboBox.Items.Add(new ComboBoxItem(MessageStrings.StringTable.GetString(10942), ECUHelper.ECUType.M74_orCAN, 5, false, MessageStrings.StringTable.GetString(10962), group));
             this.itemComboBox.Items.Add(new ComboBoxItem(MessageStrings.StringTable.GetString(11018), ECUHelper.ECUType.M74_5, 5, false, MessageStrings.StringTable.GetString(11032), group));
@@ -129,7 +129,7 @@ namespace ML2Mini
             #region M75
 
             group = new ComboBoxItem(MessageStrings.StringTable.GetString(9254), ECUHelper.ECUType.GROUP_M75, 65535, false, MessageStrings.StringTable.GetString(10298), null);
-            group.ReadOnly = true;
+            group.GroupItem = true;
             this.itemComboBox.Items.Add(group);
             // The header and the plain M75 entry use the same display string but carry different
             // ECU types.
@@ -140,7 +140,7 @@ namespace ML2Mini
             #region Mikas 12
 
             group = new ComboBoxItem(MessageStrings.StringTable.GetString(11396), ECUHelper.ECUType.GROUP_Mikas12, 65535, false, MessageStrings.StringTable.GetString(10298), null);
-            group.ReadOnly = true;
+            group.GroupItem = true;
             this.itemComboBox.Items.Add(group);
             this.itemComboBox.Items.Add(new ComboBoxItem(MessageStrings.StringTable.GetString(11396), ECUHelper.ECUType.Mikas12, 6, false, MessageStrings.StringTable.GetString(11416), group));
             this.itemComboBox.Items.Add(new ComboBoxItem(MessageStrings.StringTable.GetString(11468), ECUHelper.ECUType.Mikas12_Repair, 6, false, MessageStrings.StringTable.GetString(11522), group));
@@ -149,7 +149,7 @@ namespace ML2Mini
             #region M86
 
             group = new ComboBoxItem(MessageStrings.StringTable.GetString(9282), ECUHelper.ECUType.GROUP_M86, 65535, false, MessageStrings.StringTable.GetString(10298), null);
-            group.ReadOnly = true;
+            group.GroupItem = true;
             this.itemComboBox.Items.Add(group);
             this.itemComboBox.Items.Add(new ComboBoxItem(MessageStrings.StringTable.GetString(11588), ECUHelper.ECUType.M86_NoProtect, 6, false, MessageStrings.StringTable.GetString(11620), group));
             this.itemComboBox.Items.Add(new ComboBoxItem(MessageStrings.StringTable.GetString(11664), ECUHelper.ECUType.M86_Protect, 6, false, MessageStrings.StringTable.GetString(11620), group));
@@ -159,7 +159,7 @@ namespace ML2Mini
             #region Delphi MR140 and Delphi HV240
 
             ComboBoxItem ecudelphi = new ComboBoxItem(MessageStrings.StringTable.GetString(11798), ECUHelper.ECUType.GROUP_Delphi, 65535, false, MessageStrings.StringTable.GetString(10298), null);
-            ecudelphi.ReadOnly = true;
+            ecudelphi.GroupItem = true;
             this.itemComboBox.Items.Add(ecudelphi);
             this.itemComboBox.Items.Add(new ComboBoxItem(MessageStrings.StringTable.GetString(11814), ECUHelper.ECUType.Delphi_MR140, 7, false, MessageStrings.StringTable.GetString(11828), ecudelphi));
             this.itemComboBox.Items.Add(new ComboBoxItem(MessageStrings.StringTable.GetString(11876), ECUHelper.ECUType.Delphi_HV240, 7, false, MessageStrings.StringTable.GetString(11890), ecudelphi));
@@ -178,7 +178,7 @@ namespace ML2Mini
             for (int i = 0; i < this.itemComboBox.Items.Count; i++)
             {
                 ComboBoxItem p = (ComboBoxItem)(this.itemComboBox.Items[i]);
-                p.Enabled = false;
+                p.Available = false;
             }
 
             DiscoAPILib.IDevice dongle = new DiscoAPILib.CoDiscoAPIClass();
@@ -222,9 +222,9 @@ namespace ML2Mini
                 ComboBoxItem p2 = (ComboBoxItem)(this.itemComboBox.Items[j]);
                 // Group headers are built with module id 65535 and ReadOnly set. They are enabled
                 // without a licence lookup, so a header is never checked against the dongle.
-                if (p2.ReadOnly)
+                if (p2.GroupItem)
                 {
-                    p2.Enabled = true;
+                    p2.Available = true;
                     continue;
                 }
                 // Hidden entries skip the lookup and keep the Enabled = false set in the first
@@ -236,7 +236,7 @@ namespace ML2Mini
                 // The module id is shared across variants, so one licence module unlocks several
                 // entries. For example, module 5 enables all four M74 entries, and module 6 covers
                 // M75, Mikas 12 and M86 together.
-                p2.Enabled = sslUtil.IsModuleEnabled((object)p2.ModuleId);
+                p2.Available = sslUtil.IsModuleEnabled((object)p2.LicenseIndex);
             }
 
             sslUtil.Release();

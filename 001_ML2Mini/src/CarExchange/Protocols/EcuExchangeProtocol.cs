@@ -17,12 +17,20 @@ namespace CarExchange.Protocols
     {
         #region Members
 
-        object importer = null, registry = null;
+        object importer = new ExchangeImporter(), registry = new ResourceRegistry();
         uint fullImageSize, calibrationStart, configValueA, configValueB;
         uint configValueC, calibrationEnd;
         uint calibrationImageSize;
 
         #endregion
+
+        /// <summary>
+        /// The registry layout and the image sizes live in the protocol data, so the registry
+        /// starts empty.
+        /// </summary>
+        public EcuExchangeProtocol(ECUType type) : base(type)
+        {
+        }
 
         #region Properties
 

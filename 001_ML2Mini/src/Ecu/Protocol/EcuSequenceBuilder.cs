@@ -18,7 +18,11 @@ namespace Ecu.Protocol
             Eeprom = 131
         }
 
-        private TransportHost.ExchangeSession session;
+        private TransportHost.ExchangeSession session = new TransportHost.ExchangeSession();
+
+        public EcuSequenceBuilder(ECUType type) : base(type)
+        {
+        }
         
         /// <summary>
         /// Only read and write are offered for this unit.
@@ -37,7 +41,7 @@ namespace Ecu.Protocol
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override string GetProtocolData()
         {
-            return (string)ML2Mini.Properties.Resources.z8565Q6De();
+            return (string)global::ML2Mini.Properties.Resources.z8565Q6De();
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -76,7 +80,7 @@ namespace Ecu.Protocol
                     MessageStrings.StringTable.qdoEGWd1ti(18238)});
             storage = new CoExchangeStorageClass();
             e.Add(storage);
-            if (!this.session.RhLjgFQ7UM(storage, 62, new byte[0], new byte[0], true))
+            if (!this.session.ProtocolIniWrite(storage, 62, new byte[0], new byte[0], true))
             {
                 return false;
             }
@@ -135,14 +139,14 @@ namespace Ecu.Protocol
                 {
                     if (index < request.Length)
                     {
-                        expected[index] = 255;
+                        mask[index] = 255;
                     }
                     else
                     {
-                        expected[index] = 0;
+                        mask[index] = 0;
                     }
                 }
-                if (!this.session.H6BjdqXH3E(storage, 53, request, expected, mask, true))
+                if (!this.session.ProtocolIniWrite(storage, 53, request, expected, mask, true))
                 {
                     return false;
                 }
@@ -155,7 +159,7 @@ namespace Ecu.Protocol
                         MessageStrings.StringTable.qdoEGWd1ti(18408)}));
                 address += blockSize;
             }
-            if (!this.session.RhLjgFQ7UM(storage, 62, new byte[0], new byte[0], true))
+            if (!this.session.ProtocolIniWrite(storage, 62, new byte[0], new byte[0], true))
             {
                 return false;
             }
@@ -334,7 +338,7 @@ namespace Ecu.Protocol
                     frame[frame.Length - 1] = GetByte(crc, 1);
                     // Each frame expects a one-byte reply of 2. waitForResponse is false for
                     // program and calibration chunks and true for the EEPROM block.
-                    if (!this.session.RhLjgFQ7UM(storage, 52, frame, new byte[] {
+                    if (!this.session.ProtocolIniWrite(storage, 52, frame, new byte[] {
                                 2}, waitForResponse))
                     {
                         return false;
@@ -351,13 +355,13 @@ namespace Ecu.Protocol
             IScriptableExchangeData data;
             // The first command sends 130,0 and expects 130,1. The second repeats 130,1 and waits
             // for the reply, after which the progress event is attached to it.
-            if (!this.session.RhLjgFQ7UM(storage, 49, new byte[] {
+            if (!this.session.ProtocolIniWrite(storage, 49, new byte[] {
                         130, 0}, new byte[] {
                         130, 1}, false))
             {
                 return false;
             }
-            if (!this.session.RhLjgFQ7UM(storage, 49, new byte[] {
+            if (!this.session.ProtocolIniWrite(storage, 49, new byte[] {
                         130, 1}, new byte[0], true))
             {
                 return false;
@@ -388,6 +392,25 @@ namespace Ecu.Protocol
             return true;
         }
         
+        /// <summary>
+        /// Erases a block before its chunks are written: command 49 with the block id, then the
+        /// timeout script event on it.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool Uj0ZMkXxsf(IExchangeStorage storage, EcuBlockId block, double timeout)
+        {
+            IScriptableExchangeData data;
+            if (!this.session.ProtocolIniWrite(storage, 49, new byte[] {
+                        (byte)block}, new byte[] {
+                        (byte)block}, true))
+            {
+                return false;
+            }
+            data = ((IScriptableExchangeData) (storage.get_Items(storage.count - 1)));
+            data.SetScriptEventByName(MessageStrings.StringTable.qdoEGWd1ti(4270), MessageStrings.StringTable.qdoEGWd1ti(4298) + timeout + MessageStrings.StringTable.qdoEGWd1ti(4392));
+            return true;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsKnownRange(EcuBlockId block, uint startAddress, uint endAddress)
         {

@@ -10,6 +10,10 @@ namespace Ecu.WriteSequences
 {
     partial class EcuWriteHelper : ECUHelper
     {
+        public EcuWriteHelper(ECUType type) : base(type)
+        {
+        }
+
         /// <summary>
         /// Only the write function is offered for this unit family.
         /// </summary>

@@ -1,0 +1,8 @@
+using System;
+
+namespace ML2Mini
+{
+    public class ErrorEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,35 @@
+using System.Linq;
+using System.Windows.Forms;
+using ML2Mini;
+using Xunit;
+using Window = ML2Mini.ML2Mini;
+
+namespace Tests
+{
+    public class FlasherStartTests
+    {
+        [Fact]
+        public void TheListIsGroupedAndLockedByTheLicenceTheChoiceIsKeptAndConnectStopsAtTheProtectionScan()
+        {
+            using (User user = new User())
+            {
+                using (Window window = Flasher.Open())
+                {
+                    var items = window.Items();
+                    Assert.Equal(29, items.Length);
+                    Assert.Equal(6, items.Count(i => i.GroupItem));
+                    Assert.All(items, i => Assert.Equal(i.GroupItem, i.Available));
+                    Assert.All(items, i => Assert.False(i.IsSelectable));
+
+                    window.Select(ECUHelper.ECUType.EMS3132);
+                    window.Call("OnComboKeyPress", window.Control<ComboBox>("itemComboBox"), new KeyPressEventArgs('\r'));
+                    Assert.Equal(new[] { "No protection device found." }, user.Messages);
+                }
+
+                typeof(Window).Assembly.GetType("ML2Mini.Properties.Settings").GetProperty("Default").GetValue(null).Call("Reload");
+                using (Window window = Flasher.Open())
+                    Assert.Equal(ECUHelper.ECUType.EMS3132, ((Window.ComboBoxItem)window.Control<ComboBox>("itemComboBox").SelectedItem).Value);
+            }
+        }
+    }
+}
