@@ -1,0 +1,45 @@
+using System.IO;
+using System.Windows.Forms;
+using CarAPILib;
+using ML2Mini;
+using Xunit;
+using Window = ML2Mini.ML2Mini;
+
+namespace Tests
+{
+    public class ExchangeLoopTests
+    {
+        [Fact]
+        public void AWriteStartedBehindTheScanRunsEveryStorageToTheFinalMessage()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, new byte[1048576]);
+            using (Window window = Flasher.Open())
+            {
+                try
+                {
+                    window.Choose(ECUHelper.ECUType.ME17_9_7_UAZ_M_ME_E4);
+                    window.ConnectBehindTheScan(ECUHelper.ECUType.ME17_9_7_UAZ_M_ME_E4);
+                    int completed = 0;
+                    CoSequenceExecutorClass executor = (CoSequenceExecutorClass)window.Field("sequenceExecutor");
+                    executor.OnSequenceComplete += succeeded => completed++;
+                    using (User user = new User(Flasher.ChooseFile(window.Field("openFileDialog"), file)))
+                    {
+                        window.Control<Button>("browseButton").PerformClick();
+                        Flasher.Pump(() => user.Messages.Count > 0);
+                        Assert.Equal(new[] { LocalizationStrings.Sequence_Completed }, user.Messages);
+                    }
+                    Assert.Equal(4, completed);
+                    Assert.Equal(100, window.Control<ProgressBar>("progressBar").Value);
+                    Assert.NotEmpty(window.Control<Label>("elapsedLabel").Text);
+                    Assert.Null(window.Field("exchangeStorages"));
+                }
+                finally
+                {
+                    window.Call("Disconnect");
+                    File.Delete(file);
+                }
+            }
+        }
+    }
+}
