@@ -41,5 +41,47 @@ namespace Tests
                 }
             }
         }
+
+        [Fact]
+        public void AReadExportedBehindTheScanRunsAfterItsPromptIsAnswered()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "read-" + System.Guid.NewGuid() + ".bin");
+            using (Window window = Flasher.Open())
+            {
+                try
+                {
+                    window.Choose(ECUHelper.ECUType.EMS3132);
+                    window.ConnectBehindTheScan(ECUHelper.ECUType.EMS3132);
+                    using (User user = new User(Flasher.ChooseFile(window.Field("saveFileDialog"), file), DialogResult.Yes))
+                    {
+                        window.Control<Button>("exportButton").PerformClick();
+                        Flasher.Pump(() => user.Messages.Count > 1);
+                        Assert.Equal(new[] { "#18022", LocalizationStrings.Sequence_Completed }, user.Messages);
+                    }
+                    CarExchangeStorageLib.IExchangeStorage run = (CarExchangeStorageLib.IExchangeStorage)((IExchange)Window.GetExchange(window.Field("connectionControl"))).exchangeStorage;
+                    Assert.Equal(685u, run.count);
+                }
+                finally
+                {
+                    window.Call("Disconnect");
+                }
+            }
+        }
+
+        [Fact]
+        public void AHelperThatThrowsShowsTheErrorAndLeavesNothingPending()
+        {
+            string file = Path.GetTempFileName();
+            using (Window window = Flasher.Open())
+            using (User user = new User(Flasher.ChooseFile(window.Field("openFileDialog"), file)))
+            {
+                window.Choose(ECUHelper.ECUType.M75);
+                window.Control<Button>("browseButton").PerformClick();
+                Assert.Equal(new[] { new System.Exception().Message }, user.Messages);
+                Assert.Null(window.Field("exchangeStorages"));
+                Assert.Equal(LocalizationStrings.ConnectionState_Disconnected, window.Control<Label>("statusLabel").Text);
+            }
+            File.Delete(file);
+        }
     }
 }

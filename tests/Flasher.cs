@@ -82,7 +82,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// A step for User: types the path into the open file dialog and presses its button.
+        /// A step for User: types the path into the file dialog and presses its button, again on
+        /// each tick while the dialog is open.
         /// </summary>
         public static Func<Form, bool> ChooseFile(object dialog, string path) => form =>
         {
@@ -90,7 +91,7 @@ namespace Tests
                 return false;
             ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).Text = path;
             ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).PerformClick();
-            return true;
+            return false;
         };
     }
 }

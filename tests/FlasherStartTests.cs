@@ -31,5 +31,35 @@ namespace Tests
                     Assert.Equal(ECUHelper.ECUType.EMS3132, ((Window.ComboBoxItem)window.Control<ComboBox>("itemComboBox").SelectedItem).Value);
             }
         }
+
+        [Fact]
+        public void BrowseAndExportFollowWhatTheChosenUnitOffers()
+        {
+            using (Window window = Flasher.Open())
+            {
+                string Buttons(ECUHelper.ECUType type)
+                {
+                    window.Choose(type);
+                    return string.Concat(new[] { "connectButton", "browseButton", "exportButton" }.Select(b => window.Control<Button>(b).Enabled ? "1" : "0"));
+                }
+                Assert.Equal("110", Buttons(ECUHelper.ECUType.ME17_9_7_VAZ));
+                Assert.Equal("111", Buttons(ECUHelper.ECUType.EMS3132));
+                Assert.Equal("111", Buttons(ECUHelper.ECUType.M74_orCAN));
+                Assert.Equal("100", Buttons(ECUHelper.ECUType.Delphi_HV240));
+                Assert.Equal("000", Buttons(ECUHelper.ECUType.GROUP_M75));
+            }
+        }
+
+        [Fact]
+        public void TheCheckBoxKeepsTheWindowOnTop()
+        {
+            using (Window window = Flasher.Open())
+            {
+                window.Control<CheckBox>("autoDetectCheckBox").Checked = true;
+                Assert.True(window.TopMost);
+                window.Control<CheckBox>("autoDetectCheckBox").Checked = false;
+                Assert.False(window.TopMost);
+            }
+        }
     }
 }

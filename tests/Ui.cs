@@ -10,13 +10,15 @@ namespace Tests
 {
     /// <summary>
     /// Acts as the user while a path under test runs its message loop or a modal dialog: every
-    /// 50 ms it answers the open message boxes in order, recording their texts, and hands every
-    /// other open form to the test's step.
+    /// 50 ms it answers each open message box with the next answer (OK when none is left),
+    /// recording its text, and hands every other open form to the test's step until the step
+    /// says it is done.
     /// </summary>
     sealed class User : IDisposable
     {
         public readonly List<string> Messages = new List<string>();
         private readonly Queue<DialogResult> answers;
+        private readonly Dictionary<Form, DialogResult> answered = new Dictionary<Form, DialogResult>();
         private readonly Timer timer = new Timer { Interval = 50 };
 
         public User(Func<Form, bool> step, params DialogResult[] answers)
@@ -30,8 +32,12 @@ namespace Tests
                         continue;
                     if (form.GetType().Name == "MessageBoxForm")
                     {
-                        Messages.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form));
-                        form.DialogResult = this.answers.Count > 0 ? this.answers.Dequeue() : DialogResult.OK;
+                        if (!answered.ContainsKey(form))
+                        {
+                            Messages.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form));
+                            answered[form] = this.answers.Count > 0 ? this.answers.Dequeue() : DialogResult.OK;
+                        }
+                        form.DialogResult = answered[form];
                     }
                     else if (step != null && step(form))
                     {
