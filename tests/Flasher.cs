@@ -82,16 +82,16 @@ namespace Tests
         }
 
         /// <summary>
-        /// A step for User: types the path into the file dialog and presses its button, again on
-        /// each tick while the dialog is open.
+        /// A step for User: types the path into the file dialog and presses its button once the
+        /// tick is over.
         /// </summary>
         public static Func<Form, bool> ChooseFile(object dialog, string path) => form =>
         {
             if (form != typeof(CommonDialog).GetField("form", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog))
                 return false;
             ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).Text = path;
-            ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).PerformClick();
-            return false;
+            form.BeginInvoke(new Action(((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).PerformClick));
+            return true;
         };
     }
 }

@@ -39,9 +39,13 @@ namespace Tests
                         }
                         form.DialogResult = answered[form];
                     }
-                    else if (step != null && step(form))
+                    else if (step != null)
                     {
+                        // Cleared while it runs, so a modal dialog it opens does not call it again.
+                        Func<Form, bool> current = step;
                         step = null;
+                        if (!current(form))
+                            step = current;
                     }
                 }
             };

@@ -131,7 +131,9 @@ namespace ML2Mini
 			SetTimerEnabled(refreshTimer, false);
 			OnElapsedTick(this, EventArgs.Empty);
 			exchangeStorages = null;
-			ShowMessage(succeeded ? LocalizationStrings.Sequence_Completed : LocalizationStrings.Sequence_Failed);
+			string message = succeeded ? LocalizationStrings.Sequence_Completed : LocalizationStrings.Sequence_Failed;
+			PostLogString(logHelper, succeeded ? ServiceAPILib.LogStringType.gGUI_STR_LOG_INFO : ServiceAPILib.LogStringType.gGUI_STR_LOG_ERROR, message);
+			ShowMessage(message);
 		}
 
 		private void OnBrowseClick(object sender, EventArgs e)
