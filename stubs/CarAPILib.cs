@@ -2,7 +2,6 @@
 // attach and open, the protocol manager keeps the protocol it is given, the connection connects at
 // once, and a sequence reports each of its items as a step before it completes. Nothing is sent
 // to a unit. Only the members the flasher calls.
-using System.Collections.Generic;
 
 namespace CarAPILib
 {

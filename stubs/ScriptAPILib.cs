@@ -1,6 +1,5 @@
 // Stand-in for the script library: the check-list dialog and the script host. Only the members
 // the flasher calls.
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 

@@ -96,7 +96,7 @@ namespace ML2Mini
             // parent. Entries with a null parent, such as M7.9.7, EMS3132 and M7.9.8, stand alone
             // without a header.
             ComboBoxItem group = null;
-            // The value 65535 marks a header rather than a licensable module, and ReadOnly on the
+            // The value 65535 marks a header rather than a licensable module, and GroupItem on the
             // next line flags it as such.
             group = new ComboBoxItem(MessageStrings.StringTable.GetString(10268), ECUHelper.ECUType.GROUP_M_opE_17_9_7_op1, 65535, false, MessageStrings.StringTable.GetString(10298), null);
             group.GroupItem = true;
@@ -220,14 +220,14 @@ namespace ML2Mini
             for (int j = 0; j < this.itemComboBox.Items.Count; j++)
             {
                 ComboBoxItem p2 = (ComboBoxItem)(this.itemComboBox.Items[j]);
-                // Group headers are built with module id 65535 and ReadOnly set. They are enabled
+                // Group headers are built with module id 65535 and GroupItem set. They are enabled
                 // without a licence lookup, so a header is never checked against the dongle.
                 if (p2.GroupItem)
                 {
                     p2.Available = true;
                     continue;
                 }
-                // Hidden entries skip the lookup and keep the Enabled = false set in the first
+                // Hidden entries skip the lookup and keep the Available = false set in the first
                 // loop.
                 if (p2.IsHidden)
                 {
