@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Xunit;
@@ -78,6 +79,27 @@ namespace Tests
             Assert.False(File.Exists(New));
             string backup = Directory.GetFiles(dir, "list.xml_*.xml").Single();
             Assert.Equal("UserDefined=850", Sets(Entry(backup, @"E\Idle")).Split(',')[1]);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Connect(XMLMerge.MainForm form, XMLMerge.LogicPerformance logic) => new XMLMerge.Connector(form, logic);
+
+        [Fact]
+        public void AConnectorThatNoOneHoldsStillJoinsTheWindowToTheMerge()
+        {
+            Write(Current, (@"E\Idle", "rpm", "Default=800,UserDefined=850"));
+            Write(New, (@"E\Idle", "1/min", "Default=780"));
+            using (XMLMerge.MainForm form = new XMLMerge.MainForm())
+            {
+                XMLMerge.LogicPerformance logic = new XMLMerge.LogicPerformance(Current, New);
+                Connect(form, logic);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                form.Show();
+                logic.Run();
+                ((Button)form.Controls["mergeButton"]).PerformClick();
+            }
+            Assert.Equal("UserDefined=850", Sets(Entry(Current, @"E\Idle")));
         }
 
         [Fact]

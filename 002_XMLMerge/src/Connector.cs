@@ -22,6 +22,9 @@ namespace XMLMerge
             logic.onCloseProgram += form.CloseAndExit;
 
             form.onMergeButtonClick += logic.MergeAndSave;
+
+            // The form holds its connector, so the connector lives as long as the form does.
+            form.Tag = this;
         }
 
         /// <summary>

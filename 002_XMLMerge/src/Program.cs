@@ -15,7 +15,7 @@ namespace XMLMerge
 
             MainForm form = new MainForm();
             LogicPerformance logic = new LogicPerformance(args[0], args[1]);
-            Connector connector = new Connector(form, logic);
+            new Connector(form, logic);
             form.Shown += (s, e) =>
             {
                 // A load error, or a save error when nothing differs, reaches the user here; the
@@ -30,8 +30,6 @@ namespace XMLMerge
                 }
             };
             Application.Run(form);
-            // Connector's finalizer detaches the handlers, so it is kept alive with the window.
-            GC.KeepAlive(connector);
         }
     }
 }
