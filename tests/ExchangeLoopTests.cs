@@ -20,6 +20,8 @@ namespace Tests
                 {
                     window.Choose(ECUHelper.ECUType.ME17_9_7_UAZ_M_ME_E4);
                     window.ConnectBehindTheScan(ECUHelper.ECUType.ME17_9_7_UAZ_M_ME_E4);
+                    // The SM adapter has no power manager: no reading, and no exception.
+                    Assert.Equal("", ((CarAPIUtilities.CarAPIUtilities)window.Field("carApi")).CheckPowerSupply());
                     int completed = 0;
                     CoSequenceExecutorClass executor = (CoSequenceExecutorClass)window.Field("sequenceExecutor");
                     executor.OnSequenceComplete += succeeded => completed++;

@@ -47,6 +47,11 @@ namespace Tests
                 Assert.Equal("111", Buttons(ECUHelper.ECUType.M74_orCAN));
                 Assert.Equal("100", Buttons(ECUHelper.ECUType.Delphi_HV240));
                 Assert.Equal("000", Buttons(ECUHelper.ECUType.GROUP_M75));
+
+                // A cleared selection turns the buttons off.
+                window.Choose(ECUHelper.ECUType.EMS3132);
+                window.Control<ComboBox>("itemComboBox").SelectedIndex = -1;
+                Assert.False(window.Control<Button>("connectButton").Enabled);
             }
         }
 

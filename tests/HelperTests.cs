@@ -79,6 +79,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AWriteQueuesIntoTheStoragesItAddsAndLeavesTheListedOnesAlone()
+        {
+            foreach (var unit in new[] { (ECUType.M7_9_7, 0xD0000), (ECUType.ME17_9_7_VAZ, 1048576), (ECUType.ME17_9_7_UAZ_M_ME_E4, 1048576), (ECUType.M7_9_8, 851968) })
+            {
+                IExchangeStorage listed = new CoExchangeStorageClass();
+                List<IExchangeStorage> storages = new List<IExchangeStorage> { listed };
+                using (Window window = new Window())
+                using (new User(DialogResult.No))
+                    Assert.True(window.Helper(unit.Item1).GenerateWriteSequence(ref storages, new byte[unit.Item2], "image.bin"));
+                Assert.Equal(0u, listed.count);
+                Assert.All(storages.Skip(1), s => Assert.NotEqual(0u, s.count));
+            }
+        }
+
+        [Fact]
         public void KnownVectorsOfBothCrcs()
         {
             byte[] vector = Encoding.ASCII.GetBytes("123456789");
@@ -165,9 +180,10 @@ namespace Tests
             using (User user = new User())
             {
                 Assert.False(Build(ECUType.EMS3132, new byte[40000], out List<IExchangeStorage> ems));
+                Assert.False(Build(ECUType.EMS3132, new byte[32751], out List<IExchangeStorage> calibration));
                 Assert.False(Build(ECUType.M7_9_8, new byte[851967], out List<IExchangeStorage> m798));
-                Assert.Empty(ems.Concat(m798));
-                Assert.Equal(new[] { "#18484", "#4044" }, user.Messages);
+                Assert.Empty(ems.Concat(calibration).Concat(m798));
+                Assert.Equal(new[] { "#18484", "#18484", "#4044" }, user.Messages);
             }
         }
 

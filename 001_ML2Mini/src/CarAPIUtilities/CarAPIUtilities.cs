@@ -247,12 +247,11 @@ namespace CarAPIUtilities
 		}
 		public string CheckPowerSupply()
 		{
-			if (!DeviceOpened())
+			// Only SetScanMasterFlashDevice assigns powerManager; the other adapters give no reading.
+			if (!DeviceOpened() || powerManager == null)
 			{
 				return "";
 			}
-			// Only SetScanMasterFlashDevice assigns powerManager, so this call relies on the
-			// ScanMaster adapter having been attached.
 			object voltValue = powerManager.GetADCValue("ADC_MUX_VALUE_VOLT");
 			if (voltValue == null)
 			{

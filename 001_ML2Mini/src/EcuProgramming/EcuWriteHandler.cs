@@ -86,10 +86,9 @@ namespace EcuProgramming
                     fullWrite = true;
                 }
             }
-            // A new storage is appended but storages[0] is used, so if the caller passes a
-            // non-empty list, commands go into the first existing storage.
+            // The commands go into the storage appended here.
             storages.Add((IExchangeStorage)new CoExchangeStorageClass());
-            IExchangeStorage storage = storages[0];
+            IExchangeStorage storage = storages[storages.Count - 1];
             if (fullWrite)
             {
                 if (!EraseBlock(storage, 98304u, 655359u, 10000d))

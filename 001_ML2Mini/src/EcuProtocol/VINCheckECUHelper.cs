@@ -50,9 +50,8 @@ namespace EcuProtocol
             {
                 ExchangeStorages.Add(new CarExchangeStorageLib.CoExchangeStorageClass());
 
-                // Index 0 is used, so when the list already held storages the new one is not the
-                // target; all exchanges queue into the first entry.
-                tmpStorage = ExchangeStorages[0];
+                // All exchanges queue into the storage just added.
+                tmpStorage = ExchangeStorages[ExchangeStorages.Count - 1];
 
                 // The whole range 0x000000-0x0CFFFF is erased once, including the
                 // 0x008000-0x017FFF gap that is never written back below.

@@ -202,9 +202,9 @@ namespace Ecu.Protocol
                 }
             }
             calibrationOnly = false;
-            // An image of 32751 to 32768 bytes is treated as calibration alone, with its data
-            // starting at index 0 instead of 32768.
-            if ((o.Length >= 32751) && (o.Length <= 32768))
+            // An image of 32752 to 32768 bytes (the whole calibration span) is treated as
+            // calibration alone, with its data starting at index 0 instead of 32768.
+            if ((o.Length >= 32752) && (o.Length <= 32768))
             {
                 calibrationOnly = true;
             }

@@ -70,8 +70,7 @@ namespace Ecu.WriteSequences
         private bool GenerateWriteSequence_ME1797_VAZ(ref List<IExchangeStorage> exchangeStorages, byte[] flashData)
         {
             exchangeStorages.Add(new CoExchangeStorageClass());
-            // Index 0 is the storage just added only if the list was empty on entry.
-            IExchangeStorage exchangeStorage = exchangeStorages[0];
+            IExchangeStorage exchangeStorage = exchangeStorages[exchangeStorages.Count - 1];
             if (WriteCommandWithRetry(exchangeStorage, flashData, 2684354560u, 2684387327u, 2684387327u, flashData, 0u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 15000.0) && WriteCommandWithRetry(exchangeStorage, flashData, 2684616704u, 2685403135u, 2685403135u, flashData, 262144u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 15000.0) && WriteCommandWithRetry(exchangeStorage, flashData, 2684485632u, 2684616703u, 2684616703u, flashData, 131072u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 15000.0))
             {
                 return true;
@@ -82,7 +81,7 @@ namespace Ecu.WriteSequences
         private bool GenerateWriteSequence_ME1797_UAZ_M_E3(ref List<IExchangeStorage> exchangeStorages, byte[] flashData)
         {
             exchangeStorages.Add(new CoExchangeStorageClass());
-            IExchangeStorage exchangeStorage = exchangeStorages[0];
+            IExchangeStorage exchangeStorage = exchangeStorages[exchangeStorages.Count - 1];
             if (WriteCommandWithRetry(exchangeStorage, flashData, 2684354560u, 2684387327u, 2684387327u, flashData, 0u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 15000.0) && WriteCommandWithRetry(exchangeStorage, flashData, 2684616704u, 2685403135u, 2685403135u, flashData, 262144u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 15000.0) && WriteCommandWithRetry(exchangeStorage, flashData, 2684485632u, 2684616703u, 2684616703u, flashData, 131072u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 15000.0))
             {
                 return true;
@@ -93,7 +92,7 @@ namespace Ecu.WriteSequences
         private bool GenerateWriteSequence_ME1797_UAZ_ME_E3(ref List<IExchangeStorage> exchangeStorages, byte[] flashData)
         {
             exchangeStorages.Add(new CoExchangeStorageClass());
-            IExchangeStorage exchangeStorage = exchangeStorages[0];
+            IExchangeStorage exchangeStorage = exchangeStorages[exchangeStorages.Count - 1];
             // In the first region the erase runs to 2684436479 but the write stops at 2684432383.
             // That writes 45056 bytes of the 49152 erased, starting at data offset 32768.
             if (WriteCommandWithRetry(exchangeStorage, flashData, 2684387328u, 2684436479u, 2684432383u, flashData, 32768u, 240u, normalSession: true, opcodeWriteMask: true, 15000.0, 15000.0) && WriteCommandWithRetry(exchangeStorage, flashData, 2684616704u, 2685403135u, 2685403135u, flashData, 262144u, 240u, normalSession: true, opcodeWriteMask: true, 15000.0, 15000.0) && WriteCommandWithRetry(exchangeStorage, flashData, 2684354560u, 2684387327u, 2684387327u, flashData, 0u, 240u, normalSession: true, opcodeWriteMask: true, 15000.0, 15000.0) && WriteCommandWithRetry(exchangeStorage, flashData, 2684485632u, 2684616703u, 2684616703u, flashData, 131072u, 240u, normalSession: true, opcodeWriteMask: true, 15000.0, 15000.0))
@@ -105,28 +104,27 @@ namespace Ecu.WriteSequences
 
         /// <summary>
         /// Unlike the other variants, each region gets its own storage and a 3000 ms end-of-session
-        /// timeout. The storage indexes 0 to 3 match the order of the Add calls only if the list
-        /// started empty.
+        /// timeout; each region goes into the storage added just before it.
         /// </summary>
         private bool GenerateWriteSequence_ME1797_UAZ_M_ME_E4(ref List<IExchangeStorage> exchangeStorages, byte[] flashData)
         {
             exchangeStorages.Add(new CoExchangeStorageClass());
-            if (!WriteCommandWithRetry(exchangeStorages[0], flashData, 2684387328u, 2684436479u, 2684436479u, flashData, 32768u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 3000.0))
+            if (!WriteCommandWithRetry(exchangeStorages[exchangeStorages.Count - 1], flashData, 2684387328u, 2684436479u, 2684436479u, flashData, 32768u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 3000.0))
             {
                 return false;
             }
             exchangeStorages.Add(new CoExchangeStorageClass());
-            if (!WriteCommandWithRetry(exchangeStorages[1], flashData, 2684354560u, 2684387327u, 2684387327u, flashData, 0u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 3000.0))
+            if (!WriteCommandWithRetry(exchangeStorages[exchangeStorages.Count - 1], flashData, 2684354560u, 2684387327u, 2684387327u, flashData, 0u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 3000.0))
             {
                 return false;
             }
             exchangeStorages.Add(new CoExchangeStorageClass());
-            if (!WriteCommandWithRetry(exchangeStorages[2], flashData, 2684616704u, 2685403135u, 2685403135u, flashData, 262144u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 3000.0))
+            if (!WriteCommandWithRetry(exchangeStorages[exchangeStorages.Count - 1], flashData, 2684616704u, 2685403135u, 2685403135u, flashData, 262144u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 3000.0))
             {
                 return false;
             }
             exchangeStorages.Add(new CoExchangeStorageClass());
-            if (!WriteCommandWithRetry(exchangeStorages[3], flashData, 2684485632u, 2684616703u, 2684616703u, flashData, 131072u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 3000.0))
+            if (!WriteCommandWithRetry(exchangeStorages[exchangeStorages.Count - 1], flashData, 2684485632u, 2684616703u, 2684616703u, flashData, 131072u, 240u, normalSession: true, opcodeWriteMask: false, 15000.0, 3000.0))
             {
                 return false;
             }
