@@ -93,6 +93,9 @@ namespace ML2Mini
 					return true;
 				}
 
+				StopAPIConnection();
+				ReleaseAPIConnection();
+				CloseDeviceConnection(carApi);
 				return false;
 			}
 			catch (Exception)

@@ -96,6 +96,7 @@ namespace ML2Mini
 					parent = (ComboBoxItem)parent.Parent;
 				}
 				e.Graphics.DrawString(item.ToString(), font2, brush, new RectangleF(e.Bounds.X + num, (float)e.Bounds.Y, (float)e.Bounds.Width - num, (float)e.Bounds.Height));
+				font2.Dispose();
 				e.DrawFocusRectangle();
 			}
 		}
@@ -136,10 +137,13 @@ namespace ML2Mini
 				this.browseButton.Enabled = false;
 				this.exportButton.Enabled = false;
 			}
-			// Runs for non-selectable items and null too, so a null selection reaches
-			// ApplySelectedItem, which casts it without a check.
-			this.ShowItemPage(cbItem);
-			this.ApplySelectedItem(cbItem);
+			// Runs for non-selectable items too; a cleared selection keeps the page and the saved
+			// choice.
+			if (cbItem != null)
+			{
+				this.ShowItemPage(cbItem);
+				this.ApplySelectedItem(cbItem);
+			}
 		}
 
 		private void OnLoadAsync(object sender, EventArgs e)

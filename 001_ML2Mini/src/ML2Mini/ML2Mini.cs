@@ -274,8 +274,9 @@ namespace ML2Mini
                     this.ConnectDevice((ECUHelper.ECUType)((ComboBoxItem)this.itemComboBox.SelectedItem).Value);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
         #endregion
