@@ -40,7 +40,7 @@ namespace EcuCommunication
         }
 
         /// <summary>
-        /// Throws if the registry is unknown or if IX1jkusFM4 reports failure.
+        /// Throws if the registry is unknown or if AddSetting reports failure.
         /// </summary>
         public void ReserveRange(string registryName, string key, string settingName, uint position, uint offset, uint size, bool isRequired)
         {
@@ -48,7 +48,7 @@ namespace EcuCommunication
             {
                 throw new Exception();
             }
-            if (!registries[registryName].IX1jkusFM4(key, settingName, position, offset, size, isRequired))
+            if (!registries[registryName].AddSetting(key, settingName, position, offset, size, isRequired))
             {
                 throw new Exception();
             }
@@ -63,7 +63,7 @@ namespace EcuCommunication
             {
                 throw new Exception();
             }
-            if (!registries[registryName].IX1jkusFM4(key, settingName, position, offset, size, true))
+            if (!registries[registryName].AddSetting(key, settingName, position, offset, size, true))
             {
                 throw new Exception();
             }
@@ -132,7 +132,7 @@ namespace EcuCommunication
         /// </summary>
         public string[] CollectNames(ref bool hasLabels, ref uint[] enabledIndices)
         {
-            // hasLabels is true if any entry in any registry has a non-empty ld2jmHnsiC, including
+            // hasLabels is true if any entry in any registry has a non-empty Label, including
             // entries this method does not list.
             bool labelFound = false;
 
@@ -144,7 +144,7 @@ namespace EcuCommunication
                 {
                     ExchangeModel.ScriptRegistry.EntryRecord entry = entries[index];
 
-                    if (!string.IsNullOrEmpty(entry.ld2jmHnsiC))
+                    if (!string.IsNullOrEmpty(entry.Label))
                     {
                         labelFound = true;
                         break;
@@ -176,13 +176,13 @@ namespace EcuCommunication
                     {
                         names.Add(entry.Key);
 
-                        if (string.IsNullOrEmpty(entry.ld2jmHnsiC))
+                        if (string.IsNullOrEmpty(entry.Label))
                         {
                             names.Add("");
                         }
                         else
                         {
-                            names.Add(entry.ld2jmHnsiC);
+                            names.Add(entry.Label);
                         }
 
                         if (entry.IsEnabled)

@@ -21,7 +21,7 @@ namespace ExchangeModel
             public string Key;
             public string Path;
             public string ResolvedPath;
-            public string ld2jmHnsiC;
+            public string Label;
             public bool IsHidden;
             public bool IsEnabled;
             public Dictionary<string, SettingRecord> Settings;
@@ -31,13 +31,13 @@ namespace ExchangeModel
 
         public void AddEntry(string key, string path, bool isHidden, bool isEnabled, string label)
         {
-            entries[key] = new EntryRecord { Key = key, Path = path, ld2jmHnsiC = label, IsHidden = isHidden, IsEnabled = isEnabled, Settings = new Dictionary<string, SettingRecord>() };
+            entries[key] = new EntryRecord { Key = key, Path = path, Label = label, IsHidden = isHidden, IsEnabled = isEnabled, Settings = new Dictionary<string, SettingRecord>() };
         }
 
         /// <summary>
         /// Adds a named setting to an entry; an unknown entry is refused.
         /// </summary>
-        public bool IX1jkusFM4(string key, string settingName, uint position, uint offset, uint size, bool isRequired)
+        public bool AddSetting(string key, string settingName, uint position, uint offset, uint size, bool isRequired)
         {
             if (!entries.ContainsKey(key))
             {

@@ -41,11 +41,11 @@ namespace Ecu.Protocol
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override string GetProtocolData()
         {
-            return (string)global::ML2Mini.Properties.Resources.z8565Q6De();
+            return global::ML2Mini.Properties.Resources.z8565Q6De();
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> e, object o)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> storages, object fileName)
         {
             uint startAddress;
             uint readAddress;
@@ -58,7 +58,7 @@ namespace Ecu.Protocol
             byte[] mask;
             IExchangeStorage storage;
             IScriptableExchangeData data;
-            if (e == null)
+            if (storages == null)
             {
                 return false;
             }
@@ -79,7 +79,7 @@ namespace Ecu.Protocol
                     string.Format(MessageStrings.StringTable.qdoEGWd1ti(6124), endAddress - startAddress + 1),
                     MessageStrings.StringTable.qdoEGWd1ti(18238)});
             storage = new CoExchangeStorageClass();
-            e.Add(storage);
+            storages.Add(storage);
             if (!this.session.ProtocolIniWrite(storage, 62, new byte[0], new byte[0], true))
             {
                 return false;
@@ -170,30 +170,30 @@ namespace Ecu.Protocol
                     MessageStrings.StringTable.qdoEGWd1ti(18456),
                     string.Format(MessageStrings.StringTable.qdoEGWd1ti(6124), endAddress - startAddress + 1),
                     MessageStrings.StringTable.qdoEGWd1ti(18464),
-                    ((string)o).Replace(MessageStrings.StringTable.qdoEGWd1ti(1512), MessageStrings.StringTable.qdoEGWd1ti(1518)),
+                    ((string)fileName).Replace(MessageStrings.StringTable.qdoEGWd1ti(1512), MessageStrings.StringTable.qdoEGWd1ti(1518)),
                     MessageStrings.StringTable.qdoEGWd1ti(18474)}));
             return true;
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> e, byte[] o, object @as)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> storages, byte[] image, object fileName)
         {
             bool calibrationChanged;
             int index;
             bool calibrationOnly;
-            if (e == null)
+            if (storages == null)
             {
                 return false;
             }
             calibrationChanged = false;
             // Only a full 262144-byte image is scanned. Any byte other than 0xFF in 32768 to 65519
             // marks calibration content as present.
-            if (o.Length == 262144)
+            if (image.Length == 262144)
             {
                 index = 32768;
                 while (index < 65520)
                 {
-                    if (255 != o[index])
+                    if (255 != image[index])
                     {
                         calibrationChanged = true;
                         break;
@@ -204,12 +204,12 @@ namespace Ecu.Protocol
             calibrationOnly = false;
             // An image of 32752 to 32768 bytes (the whole calibration span) is treated as
             // calibration alone, with its data starting at index 0 instead of 32768.
-            if ((o.Length >= 32752) && (o.Length <= 32768))
+            if ((image.Length >= 32752) && (image.Length <= 32768))
             {
                 calibrationOnly = true;
             }
             // An image that matches neither case is rejected after a message box, and nothing is
-            // added to e.
+            // added to storages.
             if (!calibrationChanged && !calibrationOnly)
             {
                 MessageBox.Show(MessageStrings.StringTable.qdoEGWd1ti(18484), MessageStrings.StringTable.qdoEGWd1ti(4172));
@@ -221,43 +221,43 @@ namespace Ecu.Protocol
             {
                 if (MessageBox.Show(MessageStrings.StringTable.qdoEGWd1ti(4188), MessageStrings.StringTable.qdoEGWd1ti(4246), MessageBoxButtons.YesNo) != DialogResult.Yes)
                 {
-                    if (!this.TryAppendStorage(ref e, o, @as))
+                    if (!this.TryAppendStorage(ref storages, image, fileName))
                     {
                         return false;
                     }
                 }
             }
-            return this.TryBuildBlockSequence(ref e, o, calibrationOnly, @as);
+            return this.TryBuildBlockSequence(ref storages, image, calibrationOnly, fileName);
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool TryAppendStorage(ref List<IExchangeStorage> e, byte[] o, object @as)
+        public bool TryAppendStorage(ref List<IExchangeStorage> storages, byte[] image, object fileName)
         {
             IExchangeStorage storage;
             storage = new CoExchangeStorageClass();
-            e.Add(storage);
-            if (!this.Uj0ZMkXxsf(storage, EcuBlockId.Program, 15000d))
+            storages.Add(storage);
+            if (!this.EraseBlock(storage, EcuBlockId.Program, 15000d))
             {
                 return false;
             }
             // Source offset 65536 equals the start address, so a full image maps one to one onto
             // the unit's addresses. 196608 bytes is exactly 4096 chunks of 48.
-            return this.WriteRange(storage, EcuBlockId.Program, 65536, 262143, o, 65536, 48, false);
+            return this.WriteRange(storage, EcuBlockId.Program, 65536, 262143, image, 65536, 48, false);
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool TryBuildBlockSequence(ref List<IExchangeStorage> e, byte[] o, bool @as, object aw)
+        public bool TryBuildBlockSequence(ref List<IExchangeStorage> storages, byte[] image, bool calibrationOnly, object fileName)
         {
             IExchangeStorage storage;
             storage = new CoExchangeStorageClass();
-            e.Add(storage);
-            if (!this.Uj0ZMkXxsf(storage, EcuBlockId.Calibration, 15000d))
+            storages.Add(storage);
+            if (!this.EraseBlock(storage, EcuBlockId.Calibration, 15000d))
             {
                 return false;
             }
             // The calibration span is 32752 bytes, so the write sends 682 chunks of 48 and one
             // last chunk of 16. A calibration-only image is read from offset 0.
-            if (!this.WriteRange(storage, EcuBlockId.Calibration, 32768, 65519, o, @as ? 0u : 32768u, 48, false))
+            if (!this.WriteRange(storage, EcuBlockId.Calibration, 32768, 65519, image, calibrationOnly ? 0u : 32768u, 48, false))
             {
                 return false;
             }
@@ -397,7 +397,7 @@ namespace Ecu.Protocol
         /// timeout script event on it.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool Uj0ZMkXxsf(IExchangeStorage storage, EcuBlockId block, double timeout)
+        private bool EraseBlock(IExchangeStorage storage, EcuBlockId block, double timeout)
         {
             IScriptableExchangeData data;
             if (!this.session.ProtocolIniWrite(storage, 49, new byte[] {
