@@ -29,24 +29,24 @@ namespace ML2Mini
         /// NoInlining keeps each one a separate method frame.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object SelectNode(object e, object o)
+        internal static object SelectNode(object node, object xpath)
         {
             // SelectSingleNode returns null when the XPath matches nothing, so the result must be
             // checked before it goes to GetNodeValue.
-            return ((System.Xml.XmlNode)e).SelectSingleNode((string)o);
+            return ((System.Xml.XmlNode)node).SelectSingleNode((string)xpath);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetNodeValue(object e)
+        internal static object GetNodeValue(object node)
         {
             // Value is null for element nodes; the text of an element sits in its child text node.
-            return ((System.Xml.XmlNode)e).Value;
+            return ((System.Xml.XmlNode)node).Value;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetControlText(object e, object o)
+        internal static void SetControlText(object control, object text)
         {
-            ((System.Windows.Forms.Control)e).Text = (string)o;
+            ((System.Windows.Forms.Control)control).Text = (string)text;
         }
 
         /// <summary>
@@ -69,60 +69,60 @@ namespace ML2Mini
         /// GetComboItemCount cast back to.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetComboItems(object e)
+        internal static object GetComboItems(object comboBox)
         {
-            return ((System.Windows.Forms.ComboBox)e).Items;
+            return ((System.Windows.Forms.ComboBox)comboBox).Items;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void ClearComboItems(object e)
+        internal static void ClearComboItems(object items)
         {
-            ((System.Windows.Forms.ComboBox.ObjectCollection)e).Clear();
+            ((System.Windows.Forms.ComboBox.ObjectCollection)items).Clear();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetGroupItem(object e, bool value)
+        internal static void SetGroupItem(object item, bool value)
         {
-            ((ML2Mini.ComboBoxItem)e).GroupItem = value;
+            ((ML2Mini.ComboBoxItem)item).GroupItem = value;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static int AddComboItem(object e, object o)
+        internal static int AddComboItem(object items, object item)
         {
             // Returns the index the item landed at, which for a sorted combo box is its sorted
             // position, not the count before adding.
-            return ((System.Windows.Forms.ComboBox.ObjectCollection)e).Add(o);
+            return ((System.Windows.Forms.ComboBox.ObjectCollection)items).Add(item);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetComboItem(object e, int o)
+        internal static object GetComboItem(object items, int index)
         {
             // An index outside 0..Count-1 throws ArgumentOutOfRangeException.
-            return ((System.Windows.Forms.ComboBox.ObjectCollection)e)[o];
+            return ((System.Windows.Forms.ComboBox.ObjectCollection)items)[index];
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetItemAvailable(object e, bool value)
+        internal static void SetItemAvailable(object item, bool value)
         {
-            ((ML2Mini.ComboBoxItem)e).Available = value;
+            ((ML2Mini.ComboBoxItem)item).Available = value;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static int GetComboItemCount(object e)
+        internal static int GetComboItemCount(object items)
         {
-            return ((System.Windows.Forms.ComboBox.ObjectCollection)e).Count;
+            return ((System.Windows.Forms.ComboBox.ObjectCollection)items).Count;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetDeviceGuid(object e)
+        internal static object GetDeviceGuid(object device)
         {
-            return ((DiscoAPILib.IDevice)e).GUID;
+            return ((DiscoAPILib.IDevice)device).GUID;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void UninitDevice(object e)
+        internal static void UninitDevice(object device)
         {
-            ((DiscoAPILib.IDevice)e).Uninit();
+            ((DiscoAPILib.IDevice)device).Uninit();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -132,9 +132,9 @@ namespace ML2Mini
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static System.Windows.Forms.DialogResult ShowMessage(object e)
+        internal static System.Windows.Forms.DialogResult ShowMessage(object text)
         {
-            return MessageBox.Show((string)e);
+            return MessageBox.Show((string)text);
         }
 
         /// <summary>
@@ -143,15 +143,15 @@ namespace ML2Mini
         /// ComboBoxItem accessors.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool IsPermanentlyAvailable(object e)
+        internal static bool IsPermanentlyAvailable(object item)
         {
-            return ((ML2Mini.ComboBoxItem)e).PermanentlyAvailable;
+            return ((ML2Mini.ComboBoxItem)item).PermanentlyAvailable;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool IsGroupItem(object e)
+        internal static bool IsGroupItem(object item)
         {
-            return ((ML2Mini.ComboBoxItem)e).GroupItem;
+            return ((ML2Mini.ComboBoxItem)item).GroupItem;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -173,40 +173,40 @@ namespace ML2Mini
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetSelectedComboItem(object e)
+        internal static object GetSelectedComboItem(object comboBox)
         {
             // Null when nothing is selected.
-            return ((System.Windows.Forms.ComboBox)e).SelectedItem;
+            return ((System.Windows.Forms.ComboBox)comboBox).SelectedItem;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool IsDeviceOpened(object e)
+        internal static bool IsDeviceOpened(object carApi)
         {
-            return ((CarAPIUtilities.CarAPIUtilities)e).DeviceOpened();
+            return ((CarAPIUtilities.CarAPIUtilities)carApi).DeviceOpened();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetItemValue(object e)
+        internal static object GetItemValue(object item)
         {
-            return ((ML2Mini.ComboBoxItem)e).Value;
+            return ((ML2Mini.ComboBoxItem)item).Value;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool OpenDeviceConnection(object e, CarAPILib.DeviceType deviceType, object o, object @as)
+        internal static bool OpenDeviceConnection(object carApi, CarAPILib.DeviceType deviceType, object name, object info)
         {
-            return ((CarAPIUtilities.CarAPIUtilities)e).OpenDevice(deviceType, (string)o, (string)@as);
+            return ((CarAPIUtilities.CarAPIUtilities)carApi).OpenDevice(deviceType, (string)name, (string)info);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool LoadEcuProtocol(object e, object o)
+        internal static bool LoadEcuProtocol(object helper, object carApi)
         {
-            return ((ECUHelper)e).LoadProtocol((CarAPIUtilities.CarAPIUtilities)o);
+            return ((ECUHelper)helper).LoadProtocol((CarAPIUtilities.CarAPIUtilities)carApi);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void CloseDeviceConnection(object e)
+        internal static void CloseDeviceConnection(object carApi)
         {
-            ((CarAPIUtilities.CarAPIUtilities)e).CloseDevice();
+            ((CarAPIUtilities.CarAPIUtilities)carApi).CloseDevice();
         }
 
         /// <summary>
@@ -215,39 +215,39 @@ namespace ML2Mini
         /// expects the type the previous one returns.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetPrioritySender(object e)
+        internal static object GetPrioritySender(object protocolManager)
         {
-            return ((CarAPILib.IProtocolManager)e).PrioritySender;
+            return ((CarAPILib.IProtocolManager)protocolManager).PrioritySender;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetConnectionControl(object e)
+        internal static object GetConnectionControl(object prioritySender)
         {
-            return ((CarAPILib.IPrioritySender)e).ConnectionControl;
+            return ((CarAPILib.IPrioritySender)prioritySender).ConnectionControl;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetExchange(object e)
+        internal static object GetExchange(object connectionControl)
         {
-            return ((CarAPILib.IConnectionControl)e).Exchange;
+            return ((CarAPILib.IConnectionControl)connectionControl).Exchange;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetSequenceExecutor(object e)
+        internal static object GetSequenceExecutor(object exchange)
         {
-            return ((CarAPILib.IExchange)e).SequenceExecutor;
+            return ((CarAPILib.IExchange)exchange).SequenceExecutor;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool ConnectDevice(object e)
+        internal static bool ConnectDevice(object connectionControl)
         {
-            return ((CarAPILib.IConnectionControl)e).Connect();
+            return ((CarAPILib.IConnectionControl)connectionControl).Connect();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool DisconnectDevice(object e)
+        internal static bool DisconnectDevice(object connectionControl)
         {
-            return ((CarAPILib.IConnectionControl)e).Disconnect();
+            return ((CarAPILib.IConnectionControl)connectionControl).Disconnect();
         }
 
         /// <summary>
@@ -255,57 +255,57 @@ namespace ML2Mini
         /// delay. Negative values other than -1 throw ArgumentOutOfRangeException.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SleepMilliseconds(int e)
+        internal static void SleepMilliseconds(int milliseconds)
         {
-            Thread.Sleep(e);
+            Thread.Sleep(milliseconds);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static CarAPILib.ConnectionState GetConnectionState(object e)
+        internal static CarAPILib.ConnectionState GetConnectionState(object connectionControl)
         {
-            return ((CarAPILib.IConnectionControl)e).ConnectionState;
+            return ((CarAPILib.IConnectionControl)connectionControl).ConnectionState;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetProtocol(object e)
+        internal static object GetProtocol(object protocolManager)
         {
-            return ((CarAPILib.IProtocolManager)e).Protocol;
+            return ((CarAPILib.IProtocolManager)protocolManager).Protocol;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetProtocolParameters(object e)
+        internal static object GetProtocolParameters(object protocol)
         {
-            return ((ECUConfiguratorLib.IProtocol)e).Parameters;
+            return ((ECUConfiguratorLib.IProtocol)protocol).Parameters;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetParameterGroups(object e)
+        internal static object GetParameterGroups(object parameters)
         {
-            return ((ECUConfiguratorLib.IParameters)e).GroupsList;
+            return ((ECUConfiguratorLib.IParameters)parameters).GroupsList;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetExchangeGroupByName(object e, object o)
+        internal static object GetExchangeGroupByName(object groups, object name)
         {
-            return ((ECUConfiguratorLib.IExchangeGroupsList)e).GetGroupByName((string)o);
+            return ((ECUConfiguratorLib.IExchangeGroupsList)groups).GetGroupByName((string)name);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetGroupUnits(object e)
+        internal static object GetGroupUnits(object group)
         {
-            return ((ECUConfiguratorLib.IExchangeGroup)e).UnitsList;
+            return ((ECUConfiguratorLib.IExchangeGroup)group).UnitsList;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetUnitsListItem(object e, uint o)
+        internal static object GetUnitsListItem(object units, uint index)
         {
-            return ((ECUConfiguratorLib.IExchangeUnitsList)e).get_Items(o);
+            return ((ECUConfiguratorLib.IExchangeUnitsList)units).get_Items(index);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetUnitItem(object e, uint o)
+        internal static object GetUnitItem(object unit, uint index)
         {
-            return ((ECUConfiguratorLib.IExchangeUnit)e).get_Items(o);
+            return ((ECUConfiguratorLib.IExchangeUnit)unit).get_Items(index);
         }
 
         /// <summary>
@@ -313,21 +313,21 @@ namespace ML2Mini
         /// throws.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static int GetDictionaryCount(object e)
+        internal static int GetDictionaryCount(object dictionary)
         {
-            return ((Dictionary<int, DataEntry>)e).Count;
+            return ((Dictionary<int, DataEntry>)dictionary).Count;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetResponseTag(object e, int o)
+        internal static void SetResponseTag(object response, int tag)
         {
-            ((ECUConfiguratorLib.IResponseParameter)e).tag = o;
+            ((ECUConfiguratorLib.IResponseParameter)response).tag = tag;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static int GetResponseTag(object e)
+        internal static int GetResponseTag(object response)
         {
-            return ((ECUConfiguratorLib.IResponseParameter)e).tag;
+            return ((ECUConfiguratorLib.IResponseParameter)response).tag;
         }
 
         /// <summary>
@@ -337,55 +337,55 @@ namespace ML2Mini
         /// sequence-complete handlers.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void AddChangeValueHandler(object e, object o)
+        internal static void AddChangeValueHandler(object response, object handler)
         {
-            ((ECUConfiguratorLib._IResponseParameterEvents_Event)e).OnChangeValue += (ECUConfiguratorLib._IResponseParameterEvents_OnChangeValueEventHandler)o;
+            ((ECUConfiguratorLib._IResponseParameterEvents_Event)response).OnChangeValue += (ECUConfiguratorLib._IResponseParameterEvents_OnChangeValueEventHandler)handler;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static uint GetUnitCount(object e)
+        internal static uint GetUnitCount(object unit)
         {
-            return ((ECUConfiguratorLib.IExchangeUnit)e).count;
+            return ((ECUConfiguratorLib.IExchangeUnit)unit).count;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static uint GetUnitsListCount(object e)
+        internal static uint GetUnitsListCount(object units)
         {
-            return ((ECUConfiguratorLib.IExchangeUnitsList)e).count;
+            return ((ECUConfiguratorLib.IExchangeUnitsList)units).count;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RemoveChangeValueHandler(object e, object o)
+        internal static void RemoveChangeValueHandler(object response, object handler)
         {
-            ((ECUConfiguratorLib._IResponseParameterEvents_Event)e).OnChangeValue -= (ECUConfiguratorLib._IResponseParameterEvents_OnChangeValueEventHandler)o;
+            ((ECUConfiguratorLib._IResponseParameterEvents_Event)response).OnChangeValue -= (ECUConfiguratorLib._IResponseParameterEvents_OnChangeValueEventHandler)handler;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RemoveResponseListener(object e, object o)
+        internal static void RemoveResponseListener(object response, object listener)
         {
-            ((ECUConfiguratorLib.IResponseParameter)e).RemoveListener(o);
+            ((ECUConfiguratorLib.IResponseParameter)response).RemoveListener(listener);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void AddResponseListener(object e, object o)
+        internal static void AddResponseListener(object response, object listener)
         {
-            ((ECUConfiguratorLib.IResponseParameter)e).AddListener(o);
+            ((ECUConfiguratorLib.IResponseParameter)response).AddListener(listener);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool IsResponseListened(object e)
+        internal static bool IsResponseListened(object response)
         {
-            return ((ECUConfiguratorLib.IResponseParameter)e).Listened;
+            return ((ECUConfiguratorLib.IResponseParameter)response).Listened;
         }
 
         /// <summary>
-        /// Returns -1 when o is absent and 0 when o is empty. The comparison is culture-sensitive,
-        /// and a null argument throws ArgumentNullException.
+        /// Returns -1 when value is absent and 0 when value is empty. The comparison is
+        /// culture-sensitive, and a null argument throws ArgumentNullException.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static int FindSubstringIndex(object e, object o)
+        internal static int FindSubstringIndex(object text, object value)
         {
-            return ((string)e).IndexOf((string)o);
+            return ((string)text).IndexOf((string)value);
         }
 
         /// <summary>
@@ -393,9 +393,9 @@ namespace ML2Mini
         /// start equal to the length returns an empty string.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object SubstringFrom(object e, int o)
+        internal static object SubstringFrom(object text, int startIndex)
         {
-            return ((string)e).Substring(o);
+            return ((string)text).Substring(startIndex);
         }
 
         /// <summary>
@@ -404,30 +404,30 @@ namespace ML2Mini
         /// so ("FFFFFFFF", 16) gives -1 rather than overflowing.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static int ParseIntWithBase(object e, int o)
+        internal static int ParseIntWithBase(object text, int numberBase)
         {
-            return Convert.ToInt32((string)e, o);
+            return Convert.ToInt32((string)text, numberBase);
         }
 
         /// <summary>
         /// Null elements are treated as empty strings.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object ConcatObjects(object e)
+        internal static object ConcatObjects(object values)
         {
-            return String.Concat((object[])e);
+            return String.Concat((object[])values);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetAbbreviation(object e)
+        internal static object GetAbbreviation(object response)
         {
-            return ((ECUConfiguratorLib.IResponseParameter)e).Abbreviation;
+            return ((ECUConfiguratorLib.IResponseParameter)response).Abbreviation;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object ConcatStrings(object e)
+        internal static object ConcatStrings(object values)
         {
-            return String.Concat((string[])e);
+            return String.Concat((string[])values);
         }
 
         /// <summary>
@@ -435,51 +435,51 @@ namespace ML2Mini
         /// InvalidOperationException if the control's handle has not been created yet.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object BeginInvokeDelegate(object e, object o)
+        internal static object BeginInvokeDelegate(object control, object method)
         {
-            return ((System.Windows.Forms.Control)e).BeginInvoke((System.Delegate)o);
+            return ((System.Windows.Forms.Control)control).BeginInvoke((System.Delegate)method);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static CarAPILib.ProtocolType GetProtocolType(object e)
+        internal static CarAPILib.ProtocolType GetProtocolType(object connectionControl)
         {
-            return ((CarAPILib.IConnectionControl)e).ProtocolType;
+            return ((CarAPILib.IConnectionControl)connectionControl).ProtocolType;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void AddConnectionStateHandler(object e, object o)
+        internal static void AddConnectionStateHandler(object connectionControl, object handler)
         {
-            ((CarAPILib._IConnectionControlEvents_Event)e).OnChangeConnectionState += ( CarAPILib._IConnectionControlEvents_OnChangeConnectionStateEventHandler)o;
+            ((CarAPILib._IConnectionControlEvents_Event)connectionControl).OnChangeConnectionState += ( CarAPILib._IConnectionControlEvents_OnChangeConnectionStateEventHandler)handler;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void AddSequenceStepHandler(object e, object o)
+        internal static void AddSequenceStepHandler(object sequenceExecutor, object handler)
         {
-            ((CarAPILib._ISequenceExecutorEvents_Event)e).OnSequenceStep += ( CarAPILib._ISequenceExecutorEvents_OnSequenceStepEventHandler)o;
+            ((CarAPILib._ISequenceExecutorEvents_Event)sequenceExecutor).OnSequenceStep += ( CarAPILib._ISequenceExecutorEvents_OnSequenceStepEventHandler)handler;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void AddSequenceCompleteHandler(object e, object o)
+        internal static void AddSequenceCompleteHandler(object sequenceExecutor, object handler)
         {
-            ((CarAPILib._ISequenceExecutorEvents_Event)e).OnSequenceComplete += (CarAPILib._ISequenceExecutorEvents_OnSequenceCompleteEventHandler)o;
+            ((CarAPILib._ISequenceExecutorEvents_Event)sequenceExecutor).OnSequenceComplete += (CarAPILib._ISequenceExecutorEvents_OnSequenceCompleteEventHandler)handler;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RemoveConnectionStateHandler(object e, object o)
+        internal static void RemoveConnectionStateHandler(object connectionControl, object handler)
         {
-            ((CarAPILib._IConnectionControlEvents_Event)e).OnChangeConnectionState -= (CarAPILib._IConnectionControlEvents_OnChangeConnectionStateEventHandler)o;
+            ((CarAPILib._IConnectionControlEvents_Event)connectionControl).OnChangeConnectionState -= (CarAPILib._IConnectionControlEvents_OnChangeConnectionStateEventHandler)handler;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RemoveSequenceStepHandler(object e, object o)
+        internal static void RemoveSequenceStepHandler(object sequenceExecutor, object handler)
         {
-            ((CarAPILib._ISequenceExecutorEvents_Event)e).OnSequenceStep -= ( CarAPILib._ISequenceExecutorEvents_OnSequenceStepEventHandler)o;
+            ((CarAPILib._ISequenceExecutorEvents_Event)sequenceExecutor).OnSequenceStep -= ( CarAPILib._ISequenceExecutorEvents_OnSequenceStepEventHandler)handler;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RemoveSequenceCompleteHandler(object e, object o)
+        internal static void RemoveSequenceCompleteHandler(object sequenceExecutor, object handler)
         {
-            ((CarAPILib._ISequenceExecutorEvents_Event)e).OnSequenceComplete -= (CarAPILib._ISequenceExecutorEvents_OnSequenceCompleteEventHandler)o;
+            ((CarAPILib._ISequenceExecutorEvents_Event)sequenceExecutor).OnSequenceComplete -= (CarAPILib._ISequenceExecutorEvents_OnSequenceCompleteEventHandler)handler;
         }
 
         /// <summary>
@@ -487,27 +487,27 @@ namespace ML2Mini
         /// control. From other threads, go through BeginInvokeDelegate.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetControlEnabled(object e, bool o)
+        internal static void SetControlEnabled(object control, bool enabled)
         {
-            ((System.Windows.Forms.Control)e).Enabled = o;
+            ((System.Windows.Forms.Control)control).Enabled = enabled;
         }
 
         /// <summary>
         /// True for null or an empty string; whitespace alone counts as non-empty.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool IsStringEmpty(object e)
+        internal static bool IsStringEmpty(object text)
         {
-            return String.IsNullOrEmpty((string)e);
+            return String.IsNullOrEmpty((string)text);
         }
 
         /// <summary>
         /// A value outside the bar's Minimum..Maximum throws ArgumentOutOfRangeException.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetProgressValue(object e, int o)
+        internal static void SetProgressValue(object progressBar, int value)
         {
-            ((System.Windows.Forms.ProgressBar)e).Value = o;
+            ((System.Windows.Forms.ProgressBar)progressBar).Value = value;
         }
 
         /// <summary>
@@ -516,15 +516,15 @@ namespace ML2Mini
         /// implement the latter.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static int GetStorageListCount(object e)
+        internal static int GetStorageListCount(object storages)
         {
-            return ((List<CarExchangeStorageLib.IExchangeStorage>)e).Count;
+            return ((List<CarExchangeStorageLib.IExchangeStorage>)storages).Count;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static uint GetStorageCount(object e)
+        internal static uint GetStorageCount(object storage)
         {
-            return ((CarExchangeStorageLib.IExchangeStorage)e).count;
+            return ((CarExchangeStorageLib.IExchangeStorage)storage).count;
         }
 
         /// <summary>
@@ -532,15 +532,15 @@ namespace ML2Mini
         /// Stop alone keeps the elapsed time for the next Start.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void ResetStopwatch(object e)
+        internal static void ResetStopwatch(object stopwatch)
         {
-            ((System.Diagnostics.Stopwatch)e).Reset();
+            ((System.Diagnostics.Stopwatch)stopwatch).Reset();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void StartStopwatch(object e)
+        internal static void StartStopwatch(object stopwatch)
         {
-            ((System.Diagnostics.Stopwatch)e).Start();
+            ((System.Diagnostics.Stopwatch)stopwatch).Start();
         }
 
         /// <summary>
@@ -548,60 +548,60 @@ namespace ML2Mini
         /// directly.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetTimerEnabled(object e, bool o)
+        internal static void SetTimerEnabled(object timer, bool enabled)
         {
-            ((System.Windows.Forms.Timer)e).Enabled = o;
+            ((System.Windows.Forms.Timer)timer).Enabled = enabled;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetStorageItem(object e, uint o)
+        internal static object GetStorageItem(object storage, uint index)
         {
-            return ((CarExchangeStorageLib.IExchangeStorage)e).get_Items(o);
+            return ((CarExchangeStorageLib.IExchangeStorage)storage).get_Items(index);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static Packet_PacketType GetPacketType(object e)
+        internal static Packet_PacketType GetPacketType(object data)
         {
-            return ((IExchangeData)e).Type;
+            return ((IExchangeData)data).Type;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetExchangeData(object e)
+        internal static object GetExchangeData(object scriptableData)
         {
-            return ((IScriptableExchangeData)e).exchangeData;
+            return ((IScriptableExchangeData)scriptableData).exchangeData;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object CheckPowerSupplyStatus(object e)
+        internal static object CheckPowerSupplyStatus(object carApi)
         {
-            return ((CarAPIUtilities.CarAPIUtilities)e).CheckPowerSupply();
+            return ((CarAPIUtilities.CarAPIUtilities)carApi).CheckPowerSupply();
         }
 
         /// <summary>
         /// Ordinal comparison; two nulls are equal, and a null never equals an empty string.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool AreStringsEqual(object e, object o)
+        internal static bool AreStringsEqual(object first, object second)
         {
-            return (string)e == (string)o;
+            return (string)first == (string)second;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object ConcatThreeObjects(object e, object o, object @as)
+        internal static object ConcatThreeObjects(object first, object second, object third)
         {
-            return String.Concat(e, o, @as);
+            return String.Concat(first, second, third);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static byte GetEcuId(object e)
+        internal static byte GetEcuId(object protocol)
         {
-            return ((IKWP2000)e).ecuID;
+            return ((IKWP2000)protocol).ecuID;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static byte GetTesterId(object e)
+        internal static byte GetTesterId(object protocol)
         {
-            return ((IKWP2000)e).TesterID;
+            return ((IKWP2000)protocol).TesterID;
         }
 
         /// <summary>
@@ -609,39 +609,39 @@ namespace ML2Mini
         /// ushort ids from GetIsoEcuId and GetIsoTesterId.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool ProcessKwpSequence(object e, object o, object @as, bool aw, byte ax, byte ay)
+        internal static bool ProcessKwpSequence(object exchange, object storage, object context, bool stopOnError, byte ecuId, byte testerId)
         {
-            return ((IKWP2000Exchange)e).ProcessSequence((CarAPILib.IExchangeStorage)o, @as, aw, ax, ay);
+            return ((IKWP2000Exchange)exchange).ProcessSequence((CarAPILib.IExchangeStorage)storage, context, stopOnError, ecuId, testerId);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static ushort GetIsoEcuId(object e)
+        internal static ushort GetIsoEcuId(object protocol)
         {
-            return ((IISO15765)e).ecuID;
+            return ((IISO15765)protocol).ecuID;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static ushort GetIsoTesterId(object e)
+        internal static ushort GetIsoTesterId(object protocol)
         {
-            return ((IISO15765)e).TesterID;
+            return ((IISO15765)protocol).TesterID;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool ProcessIsotpSequence(object e, object o, object @as, bool aw, ushort ax, ushort ay)
+        internal static bool ProcessIsotpSequence(object exchange, object storage, object context, bool stopOnError, ushort ecuId, ushort testerId)
         {
-            return ((IISOTP)e).ProcessSequence((CarAPILib.IExchangeStorage)o, @as, aw, ax, ay);
+            return ((IISOTP)exchange).ProcessSequence((CarAPILib.IExchangeStorage)storage, context, stopOnError, ecuId, testerId);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool ProcessScriptSequence(object e, object o, object @as, bool aw)
+        internal static bool ProcessScriptSequence(object exchange, object storage, object context, bool stopOnError)
         {
-            return ((IScriptExchange)e).ProcessSequence((CarAPILib.IExchangeStorage)o, @as, aw);
+            return ((IScriptExchange)exchange).ProcessSequence((CarAPILib.IExchangeStorage)storage, context, stopOnError);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool AreStringsDifferent(object e, object o)
+        internal static bool AreStringsDifferent(object first, object second)
         {
-            return (string)e != (string)o;
+            return (string)first != (string)second;
         }
 
         /// <summary>
@@ -649,36 +649,36 @@ namespace ML2Mini
         /// closes it.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static DialogResult ShowMessageWithButtons(object e, object o, MessageBoxButtons @as)
+        internal static DialogResult ShowMessageWithButtons(object text, object caption, MessageBoxButtons buttons)
         {
-            return MessageBox.Show((string)e, (string)o, @as);
+            return MessageBox.Show((string)text, (string)caption, buttons);
         }
 
         /// <summary>
         /// A form shown with ShowDialog is not disposed when it closes; the caller disposes it.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static DialogResult ShowFormDialog(object e)
+        internal static DialogResult ShowFormDialog(object form)
         {
-            return ((System.Windows.Forms.Form)e).ShowDialog();
+            return ((System.Windows.Forms.Form)form).ShowDialog();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void StopStopwatch(object e)
+        internal static void StopStopwatch(object stopwatch)
         {
-            ((System.Diagnostics.Stopwatch)e).Stop();
+            ((System.Diagnostics.Stopwatch)stopwatch).Stop();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static DialogResult ShowMessageWithTitle(object e, object o)
+        internal static DialogResult ShowMessageWithTitle(object text, object caption)
         {
-            return MessageBox.Show((string)e, (string)o);
+            return MessageBox.Show((string)text, (string)caption);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetControlText(object e)
+        internal static object GetControlText(object control)
         {
-            return ((System.Windows.Forms.Control)e).Text;
+            return ((System.Windows.Forms.Control)control).Text;
         }
 
         /// <summary>
@@ -692,9 +692,9 @@ namespace ML2Mini
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object ConcatThreeStrings(object e, object o, object @as)
+        internal static object ConcatThreeStrings(object first, object second, object third)
         {
-            return String.Concat((string)e, (string)o, (string)@as);
+            return String.Concat((string)first, (string)second, (string)third);
         }
 
         /// <summary>
@@ -702,29 +702,29 @@ namespace ML2Mini
         /// dialog returns OK.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetDialogFileName(object e, object o)
+        internal static void SetDialogFileName(object dialog, object fileName)
         {
-            ((System.Windows.Forms.FileDialog)e).FileName = (string)o;
+            ((System.Windows.Forms.FileDialog)dialog).FileName = (string)fileName;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static DialogResult ShowCommonDialog(object e)
+        internal static DialogResult ShowCommonDialog(object dialog)
         {
-            return ((System.Windows.Forms.CommonDialog)e).ShowDialog();
+            return ((System.Windows.Forms.CommonDialog)dialog).ShowDialog();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetDialogFileName(object e)
+        internal static object GetDialogFileName(object dialog)
         {
-            return ((System.Windows.Forms.FileDialog)e).FileName;
+            return ((System.Windows.Forms.FileDialog)dialog).FileName;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object OpenFileForRead(object e)
+        internal static object OpenFileForRead(object path)
         {
             // The returned FileStream holds the file open until the caller disposes it. A missing
             // path throws FileNotFoundException.
-            return System.IO.File.OpenRead((string)e);
+            return System.IO.File.OpenRead((string)path);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -736,9 +736,9 @@ namespace ML2Mini
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetReaderStream(object e)
+        internal static object GetReaderStream(object reader)
         {
-            return ((System.IO.BinaryReader)e).BaseStream;
+            return ((System.IO.BinaryReader)reader).BaseStream;
         }
 
         /// <summary>
@@ -746,52 +746,52 @@ namespace ML2Mini
         /// cannot be passed without narrowing.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static long GetStreamLength(object e)
+        internal static long GetStreamLength(object stream)
         {
-            return ((System.IO.Stream)e).Length;
+            return ((System.IO.Stream)stream).Length;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object ReadBytesFromReader(object e, int o)
+        internal static object ReadBytesFromReader(object reader, int count)
         {
             // Returns fewer bytes than asked when the stream ends first, and an empty array at its
             // end.
-            return ((System.IO.BinaryReader)e).ReadBytes(o);
+            return ((System.IO.BinaryReader)reader).ReadBytes(count);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetExceptionMessage(object e)
+        internal static object GetExceptionMessage(object exception)
         {
-            return ((System.Exception)e).Message;
+            return ((System.Exception)exception).Message;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void PostLogString(object e, LogStringType o, object @as)
+        internal static void PostLogString(object logHelper, LogStringType type, object text)
         {
-            ((ILogHelper)e).PostString(o, (string)@as);
+            ((ILogHelper)logHelper).PostString(type, (string)text);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void PostLogData(object e, object o, object @as)
+        internal static void PostLogData(object logHelper, object name, object data)
         {
-            ((ILogHelper)e).PostData((string)o, @as);
+            ((ILogHelper)logHelper).PostData((string)name, data);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool LoadXmlDocument(object e, object o)
+        internal static bool LoadXmlDocument(object document, object xml)
         {
-            ((MSXML2.IXMLDOMDocument)e).resolveExternals = false;
+            ((MSXML2.IXMLDOMDocument)document).resolveExternals = false;
             // resolveExternals is set before loading so the parse does not fetch external entities
             // or DTDs. loadXML reports a parse failure by returning false rather than throwing.
-            return ((MSXML2.IXMLDOMDocument)e).loadXML((string)o);
+            return ((MSXML2.IXMLDOMDocument)document).loadXML((string)xml);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetFirstChild(object e)
+        internal static object GetFirstChild(object document)
         {
             // In an MSXML document the first child can be the XML declaration node rather than the
             // root element.
-            return ((MSXML2.IXMLDOMDocument)e).firstChild;
+            return ((MSXML2.IXMLDOMDocument)document).firstChild;
         }
     }
 }

@@ -108,25 +108,25 @@ namespace ML2Mini
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		ECUHelper CreateEcuHelper(ECUHelper.ECUType e)
+		ECUHelper CreateEcuHelper(ECUHelper.ECUType type)
 		{
-			switch (e)
+			switch (type)
 			{
 				case ECUHelper.ECUType.ME17_9_7_VAZ:
 				case ECUHelper.ECUType.ME17_9_7_UAZ_M_E3:
 				case ECUHelper.ECUType.ME17_9_7_UAZ_ME_E3:
 				case ECUHelper.ECUType.ME17_9_7_UAZ_M_ME_E4:
-					return new Ecu.WriteSequences.EcuWriteHelper(e);
+					return new Ecu.WriteSequences.EcuWriteHelper(type);
 				case ECUHelper.ECUType.M7_9_7:
-					return new EcuProtocol.VINCheckECUHelper(e);
+					return new EcuProtocol.VINCheckECUHelper(type);
 				case ECUHelper.ECUType.EMS3132:
-					return new Ecu.Protocol.EcuSequenceBuilder(e);
+					return new Ecu.Protocol.EcuSequenceBuilder(type);
 				case ECUHelper.ECUType.M7_9_8:
-					return new EcuProgramming.EcuWriteHandler(e);
+					return new EcuProgramming.EcuWriteHandler(type);
 				case ECUHelper.ECUType.ME17_9_71:
-					return new gStR1esfccpp3WUtmi.EcuDataHandler(e);
+					return new gStR1esfccpp3WUtmi.EcuDataHandler(type);
 				case ECUHelper.ECUType.M74_orCAN:
-					return new EcuProtocolScripts.ExchangeStorageProtocol(e);
+					return new EcuProtocolScripts.ExchangeStorageProtocol(type);
 				case ECUHelper.ECUType.M74_5:
 				case ECUHelper.ECUType.M74_5_CAN:
 				case ECUHelper.ECUType.M74_5_Repair:
@@ -134,17 +134,17 @@ namespace ML2Mini
 				case ECUHelper.ECUType.M75_Repair:
 				case ECUHelper.ECUType.Mikas12:
 				case ECUHelper.ECUType.Mikas12_Repair:
-					return new EcuProtocolSequences.EcuSequenceProtocol(e);
+					return new EcuProtocolSequences.EcuSequenceProtocol(type);
 				case ECUHelper.ECUType.M86_NoProtect:
-					return new CarExchange.Protocols.EcuExchangeProtocol(e);
+					return new CarExchange.Protocols.EcuExchangeProtocol(type);
 				case ECUHelper.ECUType.M86_Protect:
 				case ECUHelper.ECUType.M86_Protect_Repair:
-					return new EcuProtocolSequences.EcuSequenceProtocol(e);
+					return new EcuProtocolSequences.EcuSequenceProtocol(type);
 				case ECUHelper.ECUType.Delphi_MR140:
 				case ECUHelper.ECUType.Delphi_HV240:
 				case ECUHelper.ECUType.Delphi_MR140_Repair:
 				case ECUHelper.ECUType.Delphi_HV240_Repair:
-					return new DelphiEcus.DelphiEcu(e);
+					return new DelphiEcus.DelphiEcu(type);
 			}
 
 			// Types not listed above give null, which ConnectDevice reports as an unsupported
@@ -181,16 +181,16 @@ namespace ML2Mini
 			// writing into a collection while enumerating it directly would throw.
 			var indexArray = ecuTypesByCode.Keys.ToArray();
 
-			DataEntry o;
+			DataEntry entry;
 			foreach (var index in indexArray)
 			{
-				o = ecuTypesByCode[index];
-				RemoveResponseListener(o.Response, LocalizationStrings.ResponseValueName);
-				o.Tag = null;
+				entry = ecuTypesByCode[index];
+				RemoveResponseListener(entry.Response, LocalizationStrings.ResponseValueName);
+				entry.Tag = null;
 
 				// Written back so the change holds if DataEntry is a value type; changing the
 				// local copy alone would be lost.
-				ecuTypesByCode[index] = o;
+				ecuTypesByCode[index] = entry;
 			}
 
 			SetElementValue("");
@@ -227,17 +227,17 @@ namespace ML2Mini
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		void UpdateEntry(int indexOfButton, object eCU, double percents)
+		void UpdateEntry(int indexOfButton, object tag, double percents)
 		{
 			DataEntry value;
 
 			// This is a reference comparison. Passing the same object again skips both the update
 			// and the UI refresh.
-			if (ecuTypesByCode[indexOfButton].Tag == eCU)
+			if (ecuTypesByCode[indexOfButton].Tag == tag)
 				return;
 
 			value = ecuTypesByCode[indexOfButton];
-			value.Tag = eCU;
+			value.Tag = tag;
 			ecuTypesByCode[indexOfButton] = value;
 
 			// The refresh is marshalled to the UI thread, and this call waits until it finishes.
@@ -245,18 +245,18 @@ namespace ML2Mini
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		void ReportProgress(CarAPILib.ConnectionState enumeration, double percents)
+		void ReportProgress(CarAPILib.ConnectionState state, double percents)
 		{
 			// Invoke blocks the reporting thread until the handler has run on the UI thread.
-			Invoke(new MethodInvoker(() => OnConnectionStateChanged(enumeration, percents)));
+			Invoke(new MethodInvoker(() => OnConnectionStateChanged(state, percents)));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		void OnConnectionStateChanged(CarAPILib.ConnectionState enumeration, double percents)
+		void OnConnectionStateChanged(CarAPILib.ConnectionState state, double percents)
 		{
 			string strError;
 
-			switch (enumeration)
+			switch (state)
 			{
 				case CarAPILib.ConnectionState.CONN_STATE_NOT_INITIALIZED:
 					statusLabel.Text = LocalizationStrings.ConnectionState_NotInitialized;

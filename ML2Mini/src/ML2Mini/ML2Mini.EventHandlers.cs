@@ -23,11 +23,10 @@ namespace ML2Mini
 				MSXML2.IXMLDOMNode root = (MSXML2.IXMLDOMNode)xmlDoc.documentElement;
 				foreach (IExchangeStorage project in projects)
 				{
-					// Each project contributes one node from its own GetXML; it is cast through
-					// object to the MSXML node type before being appended under the template's
-					// root element.
+					// Each project contributes one node from its own GetXML; it is cast to the MSXML
+					// node type before being appended under the template's root element.
 					CarExchangeStorageLib.IXMLDOMNode output = (CarExchangeStorageLib.IXMLDOMNode)project.GetXML();
-					root.appendChild((MSXML2.IXMLDOMNode)(object)output);
+					root.appendChild((MSXML2.IXMLDOMNode)output);
 				}
 				xmlDoc.save(fileName);
 			}
@@ -68,35 +67,35 @@ namespace ML2Mini
 				ComboBox comboBox = (ComboBox)sender;
 				ComboBoxItem item = (ComboBoxItem)comboBox.Items[e.Index];
 				Font font = comboBox.Font;
-				Font font2;
+				Font itemFont;
 				Brush brush;
 				if (item.IsSelectable)
 				{
 					brush = SystemBrushes.ControlText;
-					font2 = new Font(font, FontStyle.Regular);
+					itemFont = new Font(font, FontStyle.Regular);
 				}
 				else if (item.GroupItem)
 				{
 					brush = SystemBrushes.ControlText;
-					font2 = new Font(font, FontStyle.Bold);
+					itemFont = new Font(font, FontStyle.Bold);
 				}
 				else
 				{
 					brush = SystemBrushes.GrayText;
-					font2 = new Font(font, FontStyle.Regular);
+					itemFont = new Font(font, FontStyle.Regular);
 				}
 				e.DrawBackground();
-				float num = 0f;
+				float indent = 0f;
 				// Indents by 15 pixels per ancestor level, so a child of a group's child is drawn
 				// 30 pixels in.
-				ComboBoxItem parent = (ComboBoxItem)item.Parent;
+				ComboBoxItem parent = item.Parent;
 				while (parent != null)
 				{
-					num += 15f;
-					parent = (ComboBoxItem)parent.Parent;
+					indent += 15f;
+					parent = parent.Parent;
 				}
-				e.Graphics.DrawString(item.ToString(), font2, brush, new RectangleF(e.Bounds.X + num, (float)e.Bounds.Y, (float)e.Bounds.Width - num, (float)e.Bounds.Height));
-				font2.Dispose();
+				e.Graphics.DrawString(item.ToString(), itemFont, brush, new RectangleF(e.Bounds.X + indent, e.Bounds.Y, e.Bounds.Width - indent, e.Bounds.Height));
+				itemFont.Dispose();
 				e.DrawFocusRectangle();
 			}
 		}
@@ -114,16 +113,16 @@ namespace ML2Mini
 					this.exportButton.Enabled = false;
 					// Browse is enabled only if the unit offers Write, and export only if it
 					// offers Read; both start disabled for each new selection.
-					ECUHelper.ECUFunctions[] array = helper.GetFunctions();
+					ECUHelper.ECUFunctions[] functions = helper.GetFunctions();
 					int i = 0;
-					while (i < array.Length)
+					while (i < functions.Length)
 					{
-						ECUHelper.ECUFunctions eCUFunctions = array[i];
-						if (eCUFunctions == ECUHelper.ECUFunctions.Write)
+						ECUHelper.ECUFunctions function = functions[i];
+						if (function == ECUHelper.ECUFunctions.Write)
 						{
 							this.browseButton.Enabled = true;
 						}
-						else if (eCUFunctions == ECUHelper.ECUFunctions.Read)
+						else if (function == ECUHelper.ECUFunctions.Read)
 						{
 							this.exportButton.Enabled = true;
 						}
@@ -172,7 +171,7 @@ namespace ML2Mini
 				}
 				this.connectButton.Focus();
 			}
-			else if (key == (char)27)
+			else if (key == (char)Keys.Escape)
 			{
 				if (carApi.IsConnected)
 				{

@@ -245,7 +245,7 @@ namespace ML2Mini
         #endregion
 
         #region Auto Form-Action Handlers
-        private void OnStartClick(object e, EventArgs o)
+        private void OnStartClick(object sender, EventArgs e)
         {
             try
             {
