@@ -191,8 +191,8 @@ namespace Tests
         public void ResourceRegistrySpansFlagsAndRefusals()
         {
             EcuCommunication.ResourceRegistry registry = new EcuCommunication.ResourceRegistry();
-            registry.CreateEntry("unit");
-            Assert.Throws<Exception>(() => registry.CreateEntry("unit"));
+            registry.CreateRegistry("unit");
+            Assert.Throws<Exception>(() => registry.CreateRegistry("unit"));
             Assert.Throws<Exception>(() => registry.ConfigureEntry("other", "cal", "cal.bin", true, true, ""));
             registry.ConfigureEntry("unit", "cal", "cal.bin", true, true, "Calibration");
             registry.ConfigureEntry("unit", "prog", "sub/prog.bin", false, false, "");
@@ -215,9 +215,9 @@ namespace Tests
             Assert.Throws<Exception>(() => registry.SetFieldFlags(false, true));
             Assert.Throws<Exception>(() => registry.SetFlagForName("missing", true, false));
             Assert.Throws<Exception>(() => registry.SetRangeValue("cal", "missing", 1));
-            Assert.Throws<Exception>(() => registry.RemoveUnlisted(new[] { "prog" }));
+            Assert.Throws<Exception>(() => registry.EnableListed(new[] { "prog" }));
             registry.SetFlagForName("prog", true, false);
-            registry.RemoveUnlisted(new[] { "cal" });
+            registry.EnableListed(new[] { "cal" });
             registry.SetRangeValue("cal", "head", 7);
 
             registry.GetFields("unit", "/data/image.bin", out FileIndexModel.SegmentTable segments, out List<ExchangeModel.ScriptRegistry.EntryRecord> entries);

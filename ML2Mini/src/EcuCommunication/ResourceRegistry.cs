@@ -15,7 +15,7 @@ namespace EcuCommunication
         /// <summary>
         /// Registry names are unique. Creating one a second time throws instead of replacing it.
         /// </summary>
-        public void CreateEntry(string registryName)
+        public void CreateRegistry(string registryName)
         {
             if (registries.Keys.Contains(registryName))
             {
@@ -24,7 +24,7 @@ namespace EcuCommunication
             registries[registryName] = new ExchangeModel.ScriptRegistry();
         }
 
-        public bool HasEntry(string registryName)
+        public bool HasRegistry(string registryName)
         {
             return registries.ContainsKey(registryName);
         }
@@ -203,7 +203,7 @@ namespace EcuCommunication
         public void SetFieldFlags(bool isHidden, bool isEnabled)
         {
             // IsEnabled is only allowed together with IsHidden. The same rule is checked in
-            // SetFlagForName and RemoveUnlisted.
+            // SetFlagForName and EnableListed.
             if (!isHidden && isEnabled)
             {
                 throw new Exception();
@@ -321,7 +321,7 @@ namespace EcuCommunication
         /// Marks an entry enabled exactly when its key is in keys. Entries not listed are disabled
         /// rather than removed.
         /// </summary>
-        public void RemoveUnlisted(string[] keys)
+        public void EnableListed(string[] keys)
         {
             foreach (ExchangeModel.ScriptRegistry registry in registries.Values)
             {
@@ -350,7 +350,7 @@ namespace EcuCommunication
         /// <summary>
         /// An unknown registry name yields an empty table and an empty list instead of throwing.
         /// </summary>
-        public void GetFields(string registryName, string key, out FileIndexModel.SegmentTable segments, out List<ExchangeModel.ScriptRegistry.EntryRecord> entries)
+        public void GetFields(string registryName, string file, out FileIndexModel.SegmentTable segments, out List<ExchangeModel.ScriptRegistry.EntryRecord> entries)
         {
             if (!registries.Keys.Contains(registryName))
             {
@@ -359,7 +359,7 @@ namespace EcuCommunication
                 return;
             }
 
-            registries[registryName].ResolveEntry(key, out segments, out entries);
+            registries[registryName].ResolveEntry(file, out segments, out entries);
         }
     }
 }

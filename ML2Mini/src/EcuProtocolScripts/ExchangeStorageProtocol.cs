@@ -31,7 +31,7 @@ namespace EcuProtocolScripts
             return (string)GetProtocolResource();
         }
 
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> storages, object context)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> storages, object fileName)
         {
             // A null list is rejected before any command reaches the registry.
             if (storages == null)
@@ -39,17 +39,17 @@ namespace EcuProtocolScripts
                 return false;
             }
 
-            SendCommand(registry, MessageStrings.StringTable.qdoEGWd1ti(64), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
-            SendCommand(registry, MessageStrings.StringTable.qdoEGWd1ti(116), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
-            SendCommand(registry, MessageStrings.StringTable.qdoEGWd1ti(4662), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
-            if (HasFeature(registry, MessageStrings.StringTable.qdoEGWd1ti(4730)))
+            SetRangeValue(registry, MessageStrings.StringTable.qdoEGWd1ti(64), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
+            SetRangeValue(registry, MessageStrings.StringTable.qdoEGWd1ti(116), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
+            SetRangeValue(registry, MessageStrings.StringTable.qdoEGWd1ti(4662), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
+            if (HasRegistry(registry, MessageStrings.StringTable.qdoEGWd1ti(4730)))
             {
-                SendCommand(registry, MessageStrings.StringTable.qdoEGWd1ti(4748), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
+                SetRangeValue(registry, MessageStrings.StringTable.qdoEGWd1ti(4748), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
             }
             // These settings are applied after the commands above and before CollectNames, so the
             // names offered to the user reflect them.
-            SetDeviceMode(registry, true, true);
-            SetOption(registry, MessageStrings.StringTable.qdoEGWd1ti(4662), true, false);
+            SetFieldFlags(registry, true, true);
+            SetFlagForName(registry, MessageStrings.StringTable.qdoEGWd1ti(4662), true, false);
 
             bool hasDetails = false;
             uint[] values = null;
@@ -80,15 +80,15 @@ namespace EcuProtocolScripts
             // Only the names the user ticked stay in the registry. This must run before
             // AddReadSequence, because GetFields reads from the registry as it stands after this
             // call.
-            AddLines(registry, SplitString(selection, new char[] { '|' }));
+            EnableListed(registry, SplitString(selection, new char[] { '|' }));
 
             // Both areas write into the same list, each with its own block size (4096, then 256).
             // If the first area fails, the second one is never read.
-            if (!AddReadSequence(ref storages, (ResourceRegistry)registry, (string)context, MessageStrings.StringTable.qdoEGWd1ti(64), 4096u))
+            if (!AddReadSequence(ref storages, (ResourceRegistry)registry, (string)fileName, MessageStrings.StringTable.qdoEGWd1ti(64), 4096u))
             {
                 return false;
             }
-            return AddReadSequence(ref storages, (ResourceRegistry)registry, (string)context, MessageStrings.StringTable.qdoEGWd1ti(4730), 256u);
+            return AddReadSequence(ref storages, (ResourceRegistry)registry, (string)fileName, MessageStrings.StringTable.qdoEGWd1ti(4730), 256u);
         }
 
         /// <summary>
@@ -96,31 +96,31 @@ namespace EcuProtocolScripts
         /// block of every segment, then one line per entry, then a closing line. It returns false
         /// as soon as the importer rejects a line.
         /// </summary>
-        private bool AddReadSequence(ref List<IExchangeStorage> storages, ResourceRegistry source, string context, string name, uint blockSize)
+        private bool AddReadSequence(ref List<IExchangeStorage> storages, ResourceRegistry source, string fileName, string name, uint blockSize)
         {
             SegmentTable table = null;
             List<ScriptRegistry.EntryRecord> entries = null;
-            source.GetFields(name, context, out table, out entries);
+            source.GetFields(name, fileName, out table, out entries);
 
             // When the named area has neither segments nor entries, no storage is created and this
             // counts as success, so one area can be empty without stopping the other.
-            if (GetSectionCount(table.Segments) <= 0 && GetBlockCount(entries) <= 0)
+            if (GetSegmentCount(table.Segments) <= 0 && GetEntryCount(entries) <= 0)
             {
                 return true;
             }
 
             IExchangeStorage storage = new CoExchangeStorageClass();
             // The storage is added to the list before any line is registered, so when a later
-            // ValidateEntry fails, the caller's list still holds this partly filled storage.
+            // TryRegisterExchange fails, the caller's list still holds this partly filled storage.
             storages.Add(storage);
-            if (!ValidateEntry(importer, storage, MessageStrings.StringTable.qdoEGWd1ti(354)))
+            if (!TryRegisterExchange(importer, storage, MessageStrings.StringTable.qdoEGWd1ti(354)))
             {
                 return false;
             }
 
-            if (GetSectionCount(table.Segments) > 0)
+            if (GetSegmentCount(table.Segments) > 0)
             {
-                if (!ValidateEntry(importer, storage, ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(414), name, MessageStrings.StringTable.qdoEGWd1ti(450))))
+                if (!TryRegisterExchange(importer, storage, ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(414), name, MessageStrings.StringTable.qdoEGWd1ti(450))))
                 {
                     return false;
                 }
@@ -148,7 +148,7 @@ namespace EcuProtocolScripts
                             length = segment.Length - offset;
                         }
 
-                        if (!ValidateEntry(importer, storage, FormatString(ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(476), name, MessageStrings.StringTable.qdoEGWd1ti(508)), address, length)))
+                        if (!TryRegisterExchange(importer, storage, FormatString(ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(476), name, MessageStrings.StringTable.qdoEGWd1ti(508)), address, length)))
                         {
                             return false;
                         }
@@ -159,7 +159,7 @@ namespace EcuProtocolScripts
                 }
             }
 
-            if (GetBlockCount(entries) > 0)
+            if (GetEntryCount(entries) > 0)
             {
                 foreach (ScriptRegistry.EntryRecord entry in entries)
                 {
@@ -173,7 +173,7 @@ namespace EcuProtocolScripts
                         index++;
                     }
 
-                    if (!ValidateEntry(importer, storage, ConcatFour(settings, FormatArgs(ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(414), name, MessageStrings.StringTable.qdoEGWd1ti(1182)), new object[0]), ReplaceText(entry.ResolvedPath, MessageStrings.StringTable.qdoEGWd1ti(1512), MessageStrings.StringTable.qdoEGWd1ti(1518)), MessageStrings.StringTable.qdoEGWd1ti(1526))))
+                    if (!TryRegisterExchange(importer, storage, ConcatFour(settings, FormatArgs(ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(414), name, MessageStrings.StringTable.qdoEGWd1ti(1182)), new object[0]), ReplaceText(entry.ResolvedPath, MessageStrings.StringTable.qdoEGWd1ti(1512), MessageStrings.StringTable.qdoEGWd1ti(1518)), MessageStrings.StringTable.qdoEGWd1ti(1526))))
                     {
                         return false;
                     }
@@ -182,7 +182,7 @@ namespace EcuProtocolScripts
 
             // The closing line is registered only after every segment block and entry has been
             // registered. Any earlier failure returns before this line.
-            return ValidateEntry(importer, storage, MessageStrings.StringTable.qdoEGWd1ti(1580));
+            return TryRegisterExchange(importer, storage, MessageStrings.StringTable.qdoEGWd1ti(1580));
         }
 
         internal static void RaiseError(object helper, object args)
@@ -250,39 +250,39 @@ namespace EcuProtocolScripts
             return System.Convert.ToUInt32((string)text, numberBase);
         }
 
-        internal static void SetTargetName(object target, object name)
+        internal static void CreateRegistry(object target, object registryName)
         {
-            ((ResourceRegistry)target).CreateEntry((string)name);
+            ((ResourceRegistry)target).CreateRegistry((string)registryName);
         }
 
-        internal static void ConfigureSession(object target, object first, object second, object third, bool firstFlag, bool secondFlag, object fourth)
+        internal static void ConfigureEntry(object target, object registryName, object key, object value, bool isHidden, bool isEnabled, object label)
         {
-            ((ResourceRegistry)target).ConfigureEntry((string)first, (string)second, (string)third, firstFlag, secondFlag, (string)fourth);
+            ((ResourceRegistry)target).ConfigureEntry((string)registryName, (string)key, (string)value, isHidden, isEnabled, (string)label);
         }
 
-        internal static void WriteBlock(object target, object first, object second, object third, uint start, uint end, uint size)
+        internal static void ReserveExclusiveRange(object target, object registryName, object key, object settingName, uint position, uint offset, uint size)
         {
-            ((ResourceRegistry)target).ReserveExclusiveRange((string)first, (string)second, (string)third, start, end, size);
+            ((ResourceRegistry)target).ReserveExclusiveRange((string)registryName, (string)key, (string)settingName, position, offset, size);
         }
 
-        internal static void SendCommand(object target, object name, object range, uint value)
+        internal static void SetRangeValue(object target, object key, object settingName, uint position)
         {
-            ((ResourceRegistry)target).SetRangeValue((string)name, (string)range, value);
+            ((ResourceRegistry)target).SetRangeValue((string)key, (string)settingName, position);
         }
 
-        internal static bool HasFeature(object target, object name)
+        internal static bool HasRegistry(object target, object registryName)
         {
-            return ((ResourceRegistry)target).HasEntry((string)name);
+            return ((ResourceRegistry)target).HasRegistry((string)registryName);
         }
 
-        internal static void SetDeviceMode(object target, bool first, bool second)
+        internal static void SetFieldFlags(object target, bool isHidden, bool isEnabled)
         {
-            ((ResourceRegistry)target).SetFieldFlags(first, second);
+            ((ResourceRegistry)target).SetFieldFlags(isHidden, isEnabled);
         }
 
-        internal static void SetOption(object target, object name, bool first, bool second)
+        internal static void SetFlagForName(object target, object key, bool isHidden, bool isEnabled)
         {
-            ((ResourceRegistry)target).SetFlagForName((string)name, first, second);
+            ((ResourceRegistry)target).SetFlagForName((string)key, isHidden, isEnabled);
         }
 
         internal static object ShowSelectionDialog(object utilities, object title, object caption, object widths, object names, object values, bool multiSelect, object columns)
@@ -306,17 +306,17 @@ namespace EcuProtocolScripts
             return ((string)text).Split((char[])separators);
         }
 
-        internal static void AddLines(object target, object lines)
+        internal static void EnableListed(object target, object keys)
         {
-            ((ResourceRegistry)target).RemoveUnlisted((string[])lines);
+            ((ResourceRegistry)target).EnableListed((string[])keys);
         }
 
-        internal static int GetSectionCount(object segments)
+        internal static int GetSegmentCount(object segments)
         {
             return ((List<SegmentTable.Segment>)segments).Count;
         }
 
-        internal static int GetBlockCount(object entries)
+        internal static int GetEntryCount(object entries)
         {
             return ((List<ScriptRegistry.EntryRecord>)entries).Count;
         }
@@ -325,7 +325,7 @@ namespace EcuProtocolScripts
         /// The importer decides acceptance. A false result makes every caller in this class stop
         /// and return false.
         /// </summary>
-        internal static bool ValidateEntry(object target, object storage, object line)
+        internal static bool TryRegisterExchange(object target, object storage, object line)
         {
             return ((ExchangeImporter)target).TryRegisterExchange((IExchangeStorage)storage, (string)line);
         }

@@ -111,7 +111,7 @@ namespace EcuProtocolSequences
             string selection = (string)scriptUtilities.ShowCheckList(StringTable.qdoEGWd1ti(222), StringTable.qdoEGWd1ti(268), columnWidths, names, sizes, true, StringTable.qdoEGWd1ti(348));
             // The checklist returns the chosen names joined by '|'. Every name not in that list is
             // removed from the registry before storages are built.
-            registry.RemoveUnlisted(selection.Split(new char[1] { '|' }));
+            registry.EnableListed(selection.Split(new char[1] { '|' }));
 
             return AppendReadStorage(ref exchangeStorages, registry, (string)inputFileName, StringTable.qdoEGWd1ti(64), 4096u);
         }
@@ -288,7 +288,7 @@ namespace EcuProtocolSequences
 
             IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
             string selection = (string)scriptUtilities.ShowCheckList(StringTable.qdoEGWd1ti(1832), StringTable.qdoEGWd1ti(1878), columnWidths, names, sizes, true, StringTable.qdoEGWd1ti(348));
-            registry.RemoveUnlisted(selection.Split(new char[1] { '|' }));
+            registry.EnableListed(selection.Split(new char[1] { '|' }));
 
             // Write uses 32768-byte parts and 4096-byte blocks. Read uses 4096-byte blocks only.
             return AppendWriteStorage(ref exchangeStorages, registry, (string)inputFileName, StringTable.qdoEGWd1ti(64), 32768u, 4096u);

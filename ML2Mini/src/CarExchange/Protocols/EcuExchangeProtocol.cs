@@ -103,7 +103,7 @@ namespace CarExchange.Protocols
                 return true;
             }
 
-            ((ResourceRegistry)registry).RemoveUnlisted(sCmdUnit.Split(new char[] { '|' }));
+            ((ResourceRegistry)registry).EnableListed(sCmdUnit.Split(new char[] { '|' }));
 
             // Reads use 0x1000-byte chunks.
             return ReadDownloadQueue(ref cmdQueue, (ResourceRegistry)registry, (string)strOutputFile, MessageStrings.StringTable.qdoEGWd1ti(64), 0x1000);
@@ -273,7 +273,7 @@ namespace CarExchange.Protocols
                 return true;
             }
 
-            ((ResourceRegistry)registry).RemoveUnlisted(sCmdUnit.Split(new char[] { '|' }));
+            ((ResourceRegistry)registry).EnableListed(sCmdUnit.Split(new char[] { '|' }));
 
             // Erase in 0x8000-byte chunks and write in 0x1000-byte chunks. Each erase chunk
             // therefore covers eight write chunks.
