@@ -77,7 +77,7 @@ namespace EcuProtocolScripts
                 return true;
             }
 
-            // Only the names the user ticked stay in the registry. This must run before
+            // Only the names the user ticked stay enabled in the registry. This must run before
             // AddReadSequence, because GetFields reads from the registry as it stands after this
             // call.
             EnableListed(registry, SplitString(selection, new char[] { '|' }));

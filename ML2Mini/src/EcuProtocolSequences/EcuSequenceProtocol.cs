@@ -31,7 +31,7 @@ namespace EcuProtocolSequences
         private uint calibrationSize;
 
         /// <summary>
-        /// The registry layout and the image sizes live in the protocol data, so the registry
+        /// The registry layout and the image enabledIndices live in the protocol data, so the registry
         /// starts empty.
         /// </summary>
         public EcuSequenceProtocol(ECUType type) : base(type)
@@ -45,9 +45,9 @@ namespace EcuProtocolSequences
         {
             get
             {
-                ECUFunctions[] array = new ECUFunctions[2];
-                array[1] = ECUFunctions.Write;
-                return array;
+                ECUFunctions[] functions = new ECUFunctions[2];
+                functions[1] = ECUFunctions.Write;
+                return functions;
             }
         }
 
@@ -79,7 +79,7 @@ namespace EcuProtocolSequences
         /// <summary>
         /// A null list is refused before any registry state changes.
         /// </summary>
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> exchangeStorages, object inputFileName)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> exchangeStorages, object outputFileName)
         {
             if (exchangeStorages == null)
             {
@@ -93,14 +93,14 @@ namespace EcuProtocolSequences
             registry.SetFieldFlags(true, true);
             registry.SetFlagForName(StringTable.qdoEGWd1ti(4662), true, false);
 
-            bool hasSizes = false;
-            uint[] sizes = null;
-            string[] names = registry.CollectNames(ref hasSizes, ref sizes);
+            bool hasLabels = false;
+            uint[] enabledIndices = null;
+            string[] names = registry.CollectNames(ref hasLabels, ref enabledIndices);
             uint[] columnWidths = new uint[1];
             columnWidths[0] = 100u;
-            // Sizes in the checklist get a second column, so the widths split 70/30 instead of one
+            // Labels in the checklist get a second column, so the widths split 70/30 instead of one
             // 100-wide column.
-            if (hasSizes)
+            if (hasLabels)
             {
                 columnWidths = new uint[2];
                 columnWidths[0] = 70u;
@@ -108,19 +108,19 @@ namespace EcuProtocolSequences
             }
 
             IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string selection = (string)scriptUtilities.ShowCheckList(StringTable.qdoEGWd1ti(222), StringTable.qdoEGWd1ti(268), columnWidths, names, sizes, true, StringTable.qdoEGWd1ti(348));
+            string selection = (string)scriptUtilities.ShowCheckList(StringTable.qdoEGWd1ti(222), StringTable.qdoEGWd1ti(268), columnWidths, names, enabledIndices, true, StringTable.qdoEGWd1ti(348));
             // The checklist returns the chosen names joined by '|'. Every name not in that list is
-            // removed from the registry before storages are built.
+            // disabled in the registry before storages are built.
             registry.EnableListed(selection.Split(new char[1] { '|' }));
 
-            return AppendReadStorage(ref exchangeStorages, registry, (string)inputFileName, StringTable.qdoEGWd1ti(64), 4096u);
+            return AppendReadStorage(ref exchangeStorages, registry, (string)outputFileName, StringTable.qdoEGWd1ti(64), 4096u);
         }
 
-        private bool AppendReadStorage(ref List<IExchangeStorage> exchangeStorages, ResourceRegistry resourceRegistry, string inputFileName, string ecuName, uint blockSize)
+        private bool AppendReadStorage(ref List<IExchangeStorage> exchangeStorages, ResourceRegistry resourceRegistry, string outputFileName, string ecuName, uint blockSize)
         {
             SegmentTable segmentTable = null;
             List<ScriptRegistry.EntryRecord> entries = null;
-            resourceRegistry.GetFields(ecuName, inputFileName, out segmentTable, out entries);
+            resourceRegistry.GetFields(ecuName, outputFileName, out segmentTable, out entries);
             // When the selection leaves no segments and no entries, no storage is added and the
             // result is still true. An empty choice therefore counts as success, not failure.
             if (segmentTable.Segments.Count <= 0 && entries.Count <= 0)
@@ -246,7 +246,7 @@ namespace EcuProtocolSequences
             // Field flags are cleared first, so only the branch below decides what is preselected.
             registry.SetFieldFlags(false, false);
             uint partLength = registry.GetSpanLength(StringTable.qdoEGWd1ti(64));
-            // Order matters here. A full image is tested before the part length, so if both sizes
+            // Order matters here. A full image is tested before the part length, so if both enabledIndices
             // ever match, the first branch wins. Any size matching none of the three is rejected
             // with a message.
             if (fileLength == fullImageSize)
@@ -269,17 +269,17 @@ namespace EcuProtocolSequences
             }
             else
             {
-                // The message lists all three accepted sizes, and nothing is generated.
+                // The message lists all three accepted enabledIndices, and nothing is generated.
                 MessageBox.Show(string.Format(StringTable.qdoEGWd1ti(9746), fullImageSize, partLength, calibrationSize));
                 return false;
             }
 
-            bool hasSizes = false;
-            uint[] sizes = null;
-            string[] names = registry.CollectNames(ref hasSizes, ref sizes);
+            bool hasLabels = false;
+            uint[] enabledIndices = null;
+            string[] names = registry.CollectNames(ref hasLabels, ref enabledIndices);
             uint[] columnWidths = new uint[1];
             columnWidths[0] = 100u;
-            if (hasSizes)
+            if (hasLabels)
             {
                 columnWidths = new uint[2];
                 columnWidths[0] = 70u;
@@ -287,7 +287,7 @@ namespace EcuProtocolSequences
             }
 
             IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string selection = (string)scriptUtilities.ShowCheckList(StringTable.qdoEGWd1ti(1832), StringTable.qdoEGWd1ti(1878), columnWidths, names, sizes, true, StringTable.qdoEGWd1ti(348));
+            string selection = (string)scriptUtilities.ShowCheckList(StringTable.qdoEGWd1ti(1832), StringTable.qdoEGWd1ti(1878), columnWidths, names, enabledIndices, true, StringTable.qdoEGWd1ti(348));
             registry.EnableListed(selection.Split(new char[1] { '|' }));
 
             // Write uses 32768-byte parts and 4096-byte blocks. Read uses 4096-byte blocks only.

@@ -50,7 +50,7 @@ namespace CarExchange.Protocols
         /// <returns>A string holding the protocol data</returns>
         public override string GetProtocolData()
         {
-            return (string)Resources.BwwaF6gU8();
+            return Resources.BwwaF6gU8();
         }
 
         /// <summary>
@@ -61,11 +61,11 @@ namespace CarExchange.Protocols
         /// <returns>True on success, false on fail</returns>
         public override bool GenerateReadSequence(ref List<IExchangeStorage> cmdQueue, object strOutputFile)
         {
-            bool mbNoPatchSeq;
-            uint[] aPrimaryAlgoConfiguration, aSecondaryAlgoConfiguration, aCmdFlagsDwn, aSelectedFlags;
-            string sCmdUnit;
-            string[] sFlashFiles;
-            ScriptAPILib.CoScriptUtilities ScriptUtilities;
+            bool hasLabels;
+            uint[] enabledIndices, singleWidth, doubleWidth, widths;
+            string selection;
+            string[] names;
+            ScriptAPILib.CoScriptUtilities scriptUtilities;
 
             // A null queue is refused before any registry state is changed.
             if (cmdQueue == null)
@@ -78,32 +78,32 @@ namespace CarExchange.Protocols
             ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.qdoEGWd1ti(4662), true, false);
 
             /* Get file list. */
-            mbNoPatchSeq = false;
-            aPrimaryAlgoConfiguration = null;
-            // CollectNames fills mbNoPatchSeq and aPrimaryAlgoConfiguration, so both must be reset
-            // before each call.
-            sFlashFiles = ((ResourceRegistry)registry).CollectNames(ref mbNoPatchSeq, ref aPrimaryAlgoConfiguration);
+            hasLabels = false;
+            enabledIndices = null;
+            // CollectNames fills hasLabels and enabledIndices, so both must be reset before each
+            // call.
+            names = ((ResourceRegistry)registry).CollectNames(ref hasLabels, ref enabledIndices);
 
-            aSecondaryAlgoConfiguration = new uint[] { 100 };
-            aSelectedFlags = aSecondaryAlgoConfiguration;
-            if (mbNoPatchSeq)
+            singleWidth = new uint[] { 100 };
+            widths = singleWidth;
+            if (hasLabels)
             {
-                // When no patch sequence is reported, the checklist gets a two-column 70/30 layout
-                // instead of the single 100 column.
-                aCmdFlagsDwn = new uint[] { 70, 30 };
-                aSelectedFlags = aCmdFlagsDwn;
+                // When an entry has a label, the checklist gets a two-column 70/30 layout instead
+                // of the single 100 column.
+                doubleWidth = new uint[] { 70, 30 };
+                widths = doubleWidth;
             }
 
-            ScriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            sCmdUnit = (string)ScriptUtilities.ShowCheckList(MessageStrings.StringTable.qdoEGWd1ti(222), MessageStrings.StringTable.qdoEGWd1ti(268), aSelectedFlags, sFlashFiles, aPrimaryAlgoConfiguration, true, MessageStrings.StringTable.qdoEGWd1ti(348));
+            scriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
+            selection = (string)scriptUtilities.ShowCheckList(MessageStrings.StringTable.qdoEGWd1ti(222), MessageStrings.StringTable.qdoEGWd1ti(268), widths, names, enabledIndices, true, MessageStrings.StringTable.qdoEGWd1ti(348));
             // A cancelled or empty checklist is treated as success with nothing queued. Callers
             // cannot tell it apart from a completed sequence by the return value.
-            if (string.IsNullOrEmpty(sCmdUnit))
+            if (string.IsNullOrEmpty(selection))
             {
                 return true;
             }
 
-            ((ResourceRegistry)registry).EnableListed(sCmdUnit.Split(new char[] { '|' }));
+            ((ResourceRegistry)registry).EnableListed(selection.Split(new char[] { '|' }));
 
             // Reads use 0x1000-byte chunks.
             return ReadDownloadQueue(ref cmdQueue, (ResourceRegistry)registry, (string)strOutputFile, MessageStrings.StringTable.qdoEGWd1ti(64), 0x1000);
@@ -210,11 +210,11 @@ namespace CarExchange.Protocols
         /// <returns>True on success, false on fail</returns>
         public override bool GenerateWriteSequence(ref List<IExchangeStorage> cmdQueue, byte[] bufferWrite, object strInputFile)
         {
-            bool mbNoPatchSeq;
-            uint[] aPrimaryAlgoConfiguration, aSecondaryAlgoConfiguration, aCmdFlagsDwn, aSelectedFlags;
-            string sCmdUnit;
-            string[] sFlashFiles;
-            ScriptAPILib.CoScriptUtilities ScriptUtilities;
+            bool hasLabels;
+            uint[] enabledIndices, singleWidth, doubleWidth, widths;
+            string selection;
+            string[] names;
+            ScriptAPILib.CoScriptUtilities scriptUtilities;
             long fileLength;
 
             // A null queue is refused before the file is opened or any flags are changed.
@@ -230,13 +230,13 @@ namespace CarExchange.Protocols
             // The image must match one of two exact lengths. A full image marks the unit name and
             // the range item selected and sets the range to the calibration span. A
             // calibration-only image selects just the range item and sets its range to zero.
-            if (fileLength == (long)fullImageSize)
+            if (fileLength == fullImageSize)
             {
                 ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.qdoEGWd1ti(64), true, true);
                 ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.qdoEGWd1ti(116), true, false);
                 ((ResourceRegistry)registry).SetRangeValue(MessageStrings.StringTable.qdoEGWd1ti(116), MessageStrings.StringTable.qdoEGWd1ti(104), calibrationEnd - calibrationStart);
             }
-            else if (fileLength == (long)calibrationImageSize)
+            else if (fileLength == calibrationImageSize)
             {
                 ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.qdoEGWd1ti(116), true, true);
                 ((ResourceRegistry)registry).SetRangeValue(MessageStrings.StringTable.qdoEGWd1ti(116), MessageStrings.StringTable.qdoEGWd1ti(104), 0);
@@ -251,29 +251,29 @@ namespace CarExchange.Protocols
             }
 
             /* Get file list. */
-            mbNoPatchSeq = false;
-            aPrimaryAlgoConfiguration = null;
+            hasLabels = false;
+            enabledIndices = null;
             // Both out values are reset first because CollectNames writes through the refs.
-            sFlashFiles = ((ResourceRegistry)registry).CollectNames(ref mbNoPatchSeq, ref aPrimaryAlgoConfiguration);
+            names = ((ResourceRegistry)registry).CollectNames(ref hasLabels, ref enabledIndices);
 
-            aSecondaryAlgoConfiguration = new uint[] { 100 };
-            aSelectedFlags = aSecondaryAlgoConfiguration;
-            if (mbNoPatchSeq)
+            singleWidth = new uint[] { 100 };
+            widths = singleWidth;
+            if (hasLabels)
             {
                 // Same layout choice as in the read sequence.
-                aCmdFlagsDwn = new uint[] { 70, 30 };
-                aSelectedFlags = aCmdFlagsDwn;
+                doubleWidth = new uint[] { 70, 30 };
+                widths = doubleWidth;
             }
 
-            ScriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            sCmdUnit = (string)ScriptUtilities.ShowCheckList(MessageStrings.StringTable.qdoEGWd1ti(1832), MessageStrings.StringTable.qdoEGWd1ti(1878), aSelectedFlags, sFlashFiles, aPrimaryAlgoConfiguration, true, MessageStrings.StringTable.qdoEGWd1ti(348));
+            scriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
+            selection = (string)scriptUtilities.ShowCheckList(MessageStrings.StringTable.qdoEGWd1ti(1832), MessageStrings.StringTable.qdoEGWd1ti(1878), widths, names, enabledIndices, true, MessageStrings.StringTable.qdoEGWd1ti(348));
             // A cancelled or empty checklist returns success with no commands added.
-            if (string.IsNullOrEmpty(sCmdUnit))
+            if (string.IsNullOrEmpty(selection))
             {
                 return true;
             }
 
-            ((ResourceRegistry)registry).EnableListed(sCmdUnit.Split(new char[] { '|' }));
+            ((ResourceRegistry)registry).EnableListed(selection.Split(new char[] { '|' }));
 
             // Erase in 0x8000-byte chunks and write in 0x1000-byte chunks. Each erase chunk
             // therefore covers eight write chunks.
