@@ -17,7 +17,7 @@ namespace XMLMerge
             logic.onSendInfo += form.AddNode;
             logic.onSetBarSettings += form.ProgressBarSetSettings;
             logic.onStep += form.ProgressPerformStep;
-            logic.onSendStatus += form.SetStetus;
+            logic.onSendStatus += form.SetStatus;
             logic.onGetContainer += form.GetMergeList;
             logic.onCloseProgram += form.CloseAndExit;
 
@@ -36,7 +36,7 @@ namespace XMLMerge
             logic.onSendInfo -= form.AddNode;
             logic.onSetBarSettings -= form.ProgressBarSetSettings;
             logic.onStep -= form.ProgressPerformStep;
-            logic.onSendStatus -= form.SetStetus;
+            logic.onSendStatus -= form.SetStatus;
             logic.onGetContainer -= form.GetMergeList;
             logic.onCloseProgram -= form.CloseAndExit;
 

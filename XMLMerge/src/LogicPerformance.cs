@@ -175,30 +175,29 @@ namespace XMLMerge
             if (onGetContainer != null)
                 containers = onGetContainer();
 
-            bool f = false;
+            bool added = false;
             try
             {
-                foreach (XElement oldEl in newSetListDoc.Root.Elements())
+                foreach (XElement newEl in newSetListDoc.Root.Elements())
                 {
-                    f = false;
+                    added = false;
                     foreach (XElement el in mergedList)
                     {
                         // Matching relies on mergedList Types having been converted to the new
                         // format by GetMergeList.
                         if (containers.Exists(x=>String.Equals(x.Name,el.Attribute("Type").Value) && x.Change == true) 
-                            && String.Equals(oldEl.Attribute("Type").Value, el.Attribute("Type").Value))
+                            && String.Equals(newEl.Attribute("Type").Value, el.Attribute("Type").Value))
                         {
                             var userDefEl = el.Element("SetList").Elements("Set").Where(x => string.Equals(x.Attribute("Type").Value, "UserDefined")).ToList();
                             if (userDefEl.Count > 0)
                             {
-                                // This is the same element as oldEl, not a copy, so clearing its
-                                // SetList changes newSetListDoc too.
-                                var newEl = oldEl;
+                                // newEl is not a copy, so clearing its SetList changes
+                                // newSetListDoc too.
                                 newEl.Element("SetList").RemoveNodes();
                                 foreach (XElement elem in userDefEl)
                                     newEl.Element("SetList").Add(elem);
                                 mergedDoc.Root.Add(newEl);
-                                f = true;
+                                added = true;
                             }
                             
                             
@@ -206,8 +205,8 @@ namespace XMLMerge
                     }
                     // Entries not chosen, or chosen without UserDefined sets, are copied unchanged
                     // from the new file.
-                    if (f != true)
-                        mergedDoc.Root.Add(oldEl);
+                    if (added != true)
+                        mergedDoc.Root.Add(newEl);
                 }
             }
             catch

@@ -86,7 +86,7 @@ namespace XMLMerge
             progressBar.PerformStep();
         }
 
-        public void SetStetus(string str)
+        public void SetStatus(string str)
         {
             statusLabel.Text = str;
         }

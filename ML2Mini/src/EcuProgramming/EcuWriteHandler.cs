@@ -32,11 +32,9 @@ namespace EcuProgramming
         /// Only the M7_9_8 unit type is handled; any other type, or a null list, returns false with
         /// nothing added.
         /// </summary>
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> storages, byte[] data, object options)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> storages, byte[] data, object inputFileName)
         {
-            bool result = false;
-            ECUType type = ecuType;
-            if (type != ECUType.M7_9_8)
+            if (ecuType != ECUType.M7_9_8)
             {
                 return false;
             }
@@ -44,8 +42,7 @@ namespace EcuProgramming
             {
                 return false;
             }
-            result = WriteFlash(ref storages, data);
-            return result;
+            return WriteFlash(ref storages, data);
         }
 
         /// <summary>
@@ -87,7 +84,7 @@ namespace EcuProgramming
                 }
             }
             // The commands go into the storage appended here.
-            storages.Add((IExchangeStorage)new CoExchangeStorageClass());
+            storages.Add(new CoExchangeStorageClass());
             IExchangeStorage storage = storages[storages.Count - 1];
             if (fullWrite)
             {
@@ -144,13 +141,10 @@ namespace EcuProgramming
             {
                 return false;
             }
-            object target = transport;
-            IExchangeStorage commandStorage = storage;
-            int command = 49;
             // The block id goes high byte first, and the high byte alone is the expected response.
-            byte[] request = new byte[] { GetByte(blockId, (byte)1), GetByte(blockId, (byte)0) };
+            byte[] request = new byte[] { GetByte(blockId, 1), GetByte(blockId, 0) };
             // Erase is the only command sent with slowResponse set.
-            if (SendCommand(target, commandStorage, (byte)command, request, new byte[] { GetByte(blockId, (byte)1) }, true))
+            if (SendCommand(transport, storage, (byte)49, request, new byte[] { GetByte(blockId, 1) }, true))
             {
                 // The script event is attached to the last item in the storage, taken to be the
                 // one SendCommand just added for this erase.
@@ -184,16 +178,13 @@ namespace EcuProgramming
             // The start address goes into bytes 0–2 and the length into bytes 4–6, high byte
             // first; byte 3 stays zero.
             byte[] request = new byte[7];
-            request[0] = GetByte(start, (byte)2);
-            request[1] = GetByte(start, (byte)1);
-            request[2] = GetByte(start, (byte)0);
-            request[4] = GetByte(length, (byte)2);
-            request[5] = GetByte(length, (byte)1);
-            request[6] = GetByte(length, (byte)0);
-            object target = transport;
-            IExchangeStorage commandStorage = storage;
-            int command = 52;
-            if (!SendCommand(target, commandStorage, (byte)command, request, new byte[] { 254 }, false))
+            request[0] = GetByte(start, 2);
+            request[1] = GetByte(start, 1);
+            request[2] = GetByte(start, 0);
+            request[4] = GetByte(length, 2);
+            request[5] = GetByte(length, 1);
+            request[6] = GetByte(length, 0);
+            if (!SendCommand(transport, storage, (byte)52, request, new byte[] { 254 }, false))
             {
                 return false;
             }
@@ -205,7 +196,7 @@ namespace EcuProgramming
                 {
                     chunkSize = maxChunk;
                 }
-                byte[] chunk = new byte[(long)chunkSize];
+                byte[] chunk = new byte[chunkSize];
                 // offset equals start in every call, so each chunk is copied from the same
                 // absolute position in the image as it is written to.
                 CopyArray(data, position + offset, chunk, 0L, chunkSize);

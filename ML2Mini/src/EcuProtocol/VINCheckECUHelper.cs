@@ -42,7 +42,7 @@ namespace EcuProtocol
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override bool GenerateWriteSequence(ref
             List<CarExchangeStorageLib.IExchangeStorage> ExchangeStorages,
-            byte[] RawData, object Limit)
+            byte[] RawData, object FileName)
         {
             CarExchangeStorageLib.IExchangeStorage tmpStorage = null;
 
@@ -254,7 +254,7 @@ namespace EcuProtocol
 
             unchecked
             {
-                uint[] lhs = new uint[256];
+                uint[] table = new uint[256];
                 uint i, j = 0;
                 uint value = 0;
 
@@ -276,7 +276,7 @@ namespace EcuProtocol
                         }
                         i--;
                     }
-                    lhs[j] = value;
+                    table[j] = value;
                     j++;
                 }
 
@@ -285,7 +285,7 @@ namespace EcuProtocol
                 chkSum = 0xffffffff;
                 for (i = 0; i < size; i++)
                 {
-                    chkSum = lhs[data[offset + i] ^ (chkSum & 0xff)] ^ (chkSum >> 0x8);
+                    chkSum = table[data[offset + i] ^ (chkSum & 0xff)] ^ (chkSum >> 0x8);
                 }
             }
 

@@ -31,19 +31,17 @@ namespace Ecu.WriteSequences
         }
 
         /// <summary>
-        /// Returns false for a null list or an unlisted unit type. The helpers below use fixed
-        /// indexes from 0, so they expect the list to arrive empty.
+        /// Returns false for a null list or an unlisted unit type. The helpers below write into the
+        /// storages they add to the list.
         /// </summary>
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchangeStorages, byte[] flashData, object options)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchangeStorages, byte[] flashData, object inputFileName)
         {
             bool flag = false;
             if (exchangeStorages == null)
             {
                 return false;
             }
-            flag = false;
-            ECUType ecuType2 = ecuType;
-            switch (ecuType2)
+            switch (ecuType)
             {
                 case ECUType.ME17_9_7_VAZ:
                     flag = GenerateWriteSequence_ME1797_VAZ(ref exchangeStorages, flashData);
