@@ -39,17 +39,17 @@ namespace EcuProtocolScripts
                 return false;
             }
 
-            SetRangeValue(registry, MessageStrings.StringTable.qdoEGWd1ti(64), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
-            SetRangeValue(registry, MessageStrings.StringTable.qdoEGWd1ti(116), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
-            SetRangeValue(registry, MessageStrings.StringTable.qdoEGWd1ti(4662), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
-            if (HasRegistry(registry, MessageStrings.StringTable.qdoEGWd1ti(4730)))
+            SetRangeValue(registry, MessageStrings.StringTable.GetString(64), MessageStrings.StringTable.GetString(104), 0u);
+            SetRangeValue(registry, MessageStrings.StringTable.GetString(116), MessageStrings.StringTable.GetString(104), 0u);
+            SetRangeValue(registry, MessageStrings.StringTable.GetString(4662), MessageStrings.StringTable.GetString(104), 0u);
+            if (HasRegistry(registry, MessageStrings.StringTable.GetString(4730)))
             {
-                SetRangeValue(registry, MessageStrings.StringTable.qdoEGWd1ti(4748), MessageStrings.StringTable.qdoEGWd1ti(104), 0u);
+                SetRangeValue(registry, MessageStrings.StringTable.GetString(4748), MessageStrings.StringTable.GetString(104), 0u);
             }
             // These settings are applied after the commands above and before CollectNames, so the
             // names offered to the user reflect them.
             SetFieldFlags(registry, true, true);
-            SetFlagForName(registry, MessageStrings.StringTable.qdoEGWd1ti(4662), true, false);
+            SetFlagForName(registry, MessageStrings.StringTable.GetString(4662), true, false);
 
             bool hasDetails = false;
             uint[] values = null;
@@ -69,7 +69,7 @@ namespace EcuProtocolScripts
             }
 
             ScriptAPILib.CoScriptUtilities utilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            string selection = (string)ShowSelectionDialog(utilities, MessageStrings.StringTable.qdoEGWd1ti(222), MessageStrings.StringTable.qdoEGWd1ti(268), widths, names, values, true, MessageStrings.StringTable.qdoEGWd1ti(348));
+            string selection = (string)ShowSelectionDialog(utilities, MessageStrings.StringTable.GetString(222), MessageStrings.StringTable.GetString(268), widths, names, values, true, MessageStrings.StringTable.GetString(348));
             // A null or empty result, such as when nothing was chosen, ends the sequence as a
             // success with no storages added.
             if (IsEmptyString(selection))
@@ -84,11 +84,11 @@ namespace EcuProtocolScripts
 
             // Both areas write into the same list, each with its own block size (4096, then 256).
             // If the first area fails, the second one is never read.
-            if (!AddReadSequence(ref storages, (ResourceRegistry)registry, (string)fileName, MessageStrings.StringTable.qdoEGWd1ti(64), 4096u))
+            if (!AddReadSequence(ref storages, (ResourceRegistry)registry, (string)fileName, MessageStrings.StringTable.GetString(64), 4096u))
             {
                 return false;
             }
-            return AddReadSequence(ref storages, (ResourceRegistry)registry, (string)fileName, MessageStrings.StringTable.qdoEGWd1ti(4730), 256u);
+            return AddReadSequence(ref storages, (ResourceRegistry)registry, (string)fileName, MessageStrings.StringTable.GetString(4730), 256u);
         }
 
         /// <summary>
@@ -113,14 +113,14 @@ namespace EcuProtocolScripts
             // The storage is added to the list before any line is registered, so when a later
             // TryRegisterExchange fails, the caller's list still holds this partly filled storage.
             storages.Add(storage);
-            if (!TryRegisterExchange(importer, storage, MessageStrings.StringTable.qdoEGWd1ti(354)))
+            if (!TryRegisterExchange(importer, storage, MessageStrings.StringTable.GetString(354)))
             {
                 return false;
             }
 
             if (GetSegmentCount(table.Segments) > 0)
             {
-                if (!TryRegisterExchange(importer, storage, ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(414), name, MessageStrings.StringTable.qdoEGWd1ti(450))))
+                if (!TryRegisterExchange(importer, storage, ConcatStrings(MessageStrings.StringTable.GetString(414), name, MessageStrings.StringTable.GetString(450))))
                 {
                     return false;
                 }
@@ -148,7 +148,7 @@ namespace EcuProtocolScripts
                             length = segment.Length - offset;
                         }
 
-                        if (!TryRegisterExchange(importer, storage, FormatString(ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(476), name, MessageStrings.StringTable.qdoEGWd1ti(508)), address, length)))
+                        if (!TryRegisterExchange(importer, storage, FormatString(ConcatStrings(MessageStrings.StringTable.GetString(476), name, MessageStrings.StringTable.GetString(508)), address, length)))
                         {
                             return false;
                         }
@@ -165,15 +165,15 @@ namespace EcuProtocolScripts
                 {
                     // index numbers the settings of each entry from 0 in the order
                     // entry.Settings.Values enumerates them. It restarts for every entry.
-                    string settings = MessageStrings.StringTable.qdoEGWd1ti(598);
+                    string settings = MessageStrings.StringTable.GetString(598);
                     int index = 0;
                     foreach (ScriptRegistry.SettingRecord setting in entry.Settings.Values)
                     {
-                        settings = (string)ConcatPair(settings, FormatArgs(MessageStrings.StringTable.qdoEGWd1ti(4806), new object[] { index, setting.Offset, setting.Size, setting.Position }));
+                        settings = (string)ConcatPair(settings, FormatArgs(MessageStrings.StringTable.GetString(4806), new object[] { index, setting.Offset, setting.Size, setting.Position }));
                         index++;
                     }
 
-                    if (!TryRegisterExchange(importer, storage, ConcatFour(settings, FormatArgs(ConcatStrings(MessageStrings.StringTable.qdoEGWd1ti(414), name, MessageStrings.StringTable.qdoEGWd1ti(1182)), new object[0]), ReplaceText(entry.ResolvedPath, MessageStrings.StringTable.qdoEGWd1ti(1512), MessageStrings.StringTable.qdoEGWd1ti(1518)), MessageStrings.StringTable.qdoEGWd1ti(1526))))
+                    if (!TryRegisterExchange(importer, storage, ConcatFour(settings, FormatArgs(ConcatStrings(MessageStrings.StringTable.GetString(414), name, MessageStrings.StringTable.GetString(1182)), new object[0]), ReplaceText(entry.ResolvedPath, MessageStrings.StringTable.GetString(1512), MessageStrings.StringTable.GetString(1518)), MessageStrings.StringTable.GetString(1526))))
                     {
                         return false;
                     }
@@ -182,7 +182,7 @@ namespace EcuProtocolScripts
 
             // The closing line is registered only after every segment block and entry has been
             // registered. Any earlier failure returns before this line.
-            return TryRegisterExchange(importer, storage, MessageStrings.StringTable.qdoEGWd1ti(1580));
+            return TryRegisterExchange(importer, storage, MessageStrings.StringTable.GetString(1580));
         }
 
         internal static void RaiseError(object helper, object args)

@@ -87,11 +87,11 @@ namespace EcuProtocolSequences
             }
             // Read marks the range flags true for both names and resets the range value to 0. This
             // state is shared with the write path, which overwrites it.
-            registry.SetRangeFlag(StringTable.qdoEGWd1ti(64), StringTable.qdoEGWd1ti(9594), true);
-            registry.SetRangeFlag(StringTable.qdoEGWd1ti(4662), StringTable.qdoEGWd1ti(9594), true);
-            registry.SetRangeValue(StringTable.qdoEGWd1ti(116), StringTable.qdoEGWd1ti(104), 0u);
+            registry.SetRangeFlag(StringTable.GetString(64), StringTable.GetString(9594), true);
+            registry.SetRangeFlag(StringTable.GetString(4662), StringTable.GetString(9594), true);
+            registry.SetRangeValue(StringTable.GetString(116), StringTable.GetString(104), 0u);
             registry.SetFieldFlags(true, true);
-            registry.SetFlagForName(StringTable.qdoEGWd1ti(4662), true, false);
+            registry.SetFlagForName(StringTable.GetString(4662), true, false);
 
             bool hasLabels = false;
             uint[] enabledIndices = null;
@@ -108,12 +108,12 @@ namespace EcuProtocolSequences
             }
 
             IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string selection = (string)scriptUtilities.ShowCheckList(StringTable.qdoEGWd1ti(222), StringTable.qdoEGWd1ti(268), columnWidths, names, enabledIndices, true, StringTable.qdoEGWd1ti(348));
+            string selection = (string)scriptUtilities.ShowCheckList(StringTable.GetString(222), StringTable.GetString(268), columnWidths, names, enabledIndices, true, StringTable.GetString(348));
             // The checklist returns the chosen names joined by '|'. Every name not in that list is
             // disabled in the registry before storages are built.
             registry.EnableListed(selection.Split(new char[1] { '|' }));
 
-            return AppendReadStorage(ref exchangeStorages, registry, (string)outputFileName, StringTable.qdoEGWd1ti(64), 4096u);
+            return AppendReadStorage(ref exchangeStorages, registry, (string)outputFileName, StringTable.GetString(64), 4096u);
         }
 
         private bool AppendReadStorage(ref List<IExchangeStorage> exchangeStorages, ResourceRegistry resourceRegistry, string outputFileName, string ecuName, uint blockSize)
@@ -133,14 +133,14 @@ namespace EcuProtocolSequences
             // later registration fails, a partly filled storage stays in the list while the method
             // returns false.
             exchangeStorages.Add(exchangeStorage);
-            if (!exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.qdoEGWd1ti(354)))
+            if (!exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.GetString(354)))
             {
                 return false;
             }
 
             if (segmentTable.Segments.Count > 0)
             {
-                if (!exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.qdoEGWd1ti(414) + ecuName + StringTable.qdoEGWd1ti(450)))
+                if (!exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.GetString(414) + ecuName + StringTable.GetString(450)))
                 {
                     return false;
                 }
@@ -154,7 +154,7 @@ namespace EcuProtocolSequences
                         // For example, a 10000-byte segment at blockSize 4096 gives chunks of
                         // 4096, 4096 and 1808 bytes, at offsets 0, 4096 and 8192.
                         uint length = segment.Length - offset >= blockSize ? blockSize : segment.Length - offset;
-                        if (!exchangeImporter.TryRegisterExchange(exchangeStorage, string.Format(StringTable.qdoEGWd1ti(476) + ecuName + StringTable.qdoEGWd1ti(508), address, length)))
+                        if (!exchangeImporter.TryRegisterExchange(exchangeStorage, string.Format(StringTable.GetString(476) + ecuName + StringTable.GetString(508), address, length)))
                         {
                             return false;
                         }
@@ -169,16 +169,16 @@ namespace EcuProtocolSequences
                 {
                     // The settings text restarts for each entry, and index numbers settings in the
                     // dictionary's enumeration order.
-                    string settingsText = StringTable.qdoEGWd1ti(598);
+                    string settingsText = StringTable.GetString(598);
                     int index = 0;
                     foreach (ScriptRegistry.SettingRecord setting in entry.Settings.Values)
                     {
-                        settingsText = settingsText + string.Format(StringTable.qdoEGWd1ti(4806), index, setting.Offset, setting.Size, setting.Position);
+                        settingsText = settingsText + string.Format(StringTable.GetString(4806), index, setting.Offset, setting.Size, setting.Position);
                         index++;
                     }
                     // Each entry is one registration holding all of its settings plus its resolved
                     // path.
-                    if (!exchangeImporter.TryRegisterExchange(exchangeStorage, settingsText + string.Format(StringTable.qdoEGWd1ti(414) + ecuName + StringTable.qdoEGWd1ti(1182), new object[0]) + entry.ResolvedPath.Replace(StringTable.qdoEGWd1ti(1512), StringTable.qdoEGWd1ti(1518)) + StringTable.qdoEGWd1ti(1526)))
+                    if (!exchangeImporter.TryRegisterExchange(exchangeStorage, settingsText + string.Format(StringTable.GetString(414) + ecuName + StringTable.GetString(1182), new object[0]) + entry.ResolvedPath.Replace(StringTable.GetString(1512), StringTable.GetString(1518)) + StringTable.GetString(1526)))
                     {
                         return false;
                     }
@@ -186,7 +186,7 @@ namespace EcuProtocolSequences
             }
 
             // A closing registration ends the storage only when every earlier step succeeded.
-            return exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.qdoEGWd1ti(1580));
+            return exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.GetString(1580));
         }
 
         public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchangeStorages, byte[] inputData, object inputFileName)
@@ -205,15 +205,15 @@ namespace EcuProtocolSequences
                 case ECUType.M75:
                 case ECUType.Mikas12:
                 case ECUType.M86_Protect:
-                    registry.SetRangeFlag(StringTable.qdoEGWd1ti(64), StringTable.qdoEGWd1ti(9594), false);
-                    registry.SetRangeFlag(StringTable.qdoEGWd1ti(4662), StringTable.qdoEGWd1ti(9594), false);
+                    registry.SetRangeFlag(StringTable.GetString(64), StringTable.GetString(9594), false);
+                    registry.SetRangeFlag(StringTable.GetString(4662), StringTable.GetString(9594), false);
                     break;
                 case ECUType.M74_5_Repair:
                 case ECUType.M75_Repair:
                 case ECUType.Mikas12_Repair:
                 case ECUType.M86_Protect_Repair:
-                    registry.SetRangeFlag(StringTable.qdoEGWd1ti(64), StringTable.qdoEGWd1ti(9594), true);
-                    registry.SetRangeFlag(StringTable.qdoEGWd1ti(4662), StringTable.qdoEGWd1ti(9594), true);
+                    registry.SetRangeFlag(StringTable.GetString(64), StringTable.GetString(9594), true);
+                    registry.SetRangeFlag(StringTable.GetString(4662), StringTable.GetString(9594), true);
                     break;
                 default:
                     return false;
@@ -231,13 +231,13 @@ namespace EcuProtocolSequences
                     // only, so the trailer bytes are dropped.
                     if (fileLength > fullImageSize)
                     {
-                        MessageBox.Show(string.Format(StringTable.qdoEGWd1ti(9652), fileLength, fullImageSize));
+                        MessageBox.Show(string.Format(StringTable.GetString(9652), fileLength, fullImageSize));
                         fileLength = fullImageSize;
                     }
                     // This check runs after the clamp, so it sees the possibly clamped length.
                     if (fileLength == calibrationSize + trailerSize)
                     {
-                        MessageBox.Show(string.Format(StringTable.qdoEGWd1ti(9652), fileLength, calibrationSize));
+                        MessageBox.Show(string.Format(StringTable.GetString(9652), fileLength, calibrationSize));
                         fileLength = calibrationSize;
                     }
                     break;
@@ -245,32 +245,32 @@ namespace EcuProtocolSequences
 
             // Field flags are cleared first, so only the branch below decides what is preselected.
             registry.SetFieldFlags(false, false);
-            uint partLength = registry.GetSpanLength(StringTable.qdoEGWd1ti(64));
+            uint partLength = registry.GetSpanLength(StringTable.GetString(64));
             // Order matters here. A full image is tested before the part length, so if both enabledIndices
             // ever match, the first branch wins. Any size matching none of the three is rejected
             // with a message.
             if (fileLength == fullImageSize)
             {
-                registry.SetFlagForName(StringTable.qdoEGWd1ti(64), true, true);
-                registry.SetFlagForName(StringTable.qdoEGWd1ti(116), true, false);
+                registry.SetFlagForName(StringTable.GetString(64), true, true);
+                registry.SetFlagForName(StringTable.GetString(116), true, false);
                 // For a full image, the calibration range value is set to the distance from
                 // calibrationStart to calibrationEnd. Part-only and calibration-only files instead
                 // keep or reset it to 0.
-                registry.SetRangeValue(StringTable.qdoEGWd1ti(116), StringTable.qdoEGWd1ti(104), calibrationEnd - calibrationStart);
+                registry.SetRangeValue(StringTable.GetString(116), StringTable.GetString(104), calibrationEnd - calibrationStart);
             }
             else if (fileLength == partLength)
             {
-                registry.SetFlagForName(StringTable.qdoEGWd1ti(64), true, true);
+                registry.SetFlagForName(StringTable.GetString(64), true, true);
             }
             else if (fileLength == calibrationSize)
             {
-                registry.SetFlagForName(StringTable.qdoEGWd1ti(116), true, true);
-                registry.SetRangeValue(StringTable.qdoEGWd1ti(116), StringTable.qdoEGWd1ti(104), 0u);
+                registry.SetFlagForName(StringTable.GetString(116), true, true);
+                registry.SetRangeValue(StringTable.GetString(116), StringTable.GetString(104), 0u);
             }
             else
             {
                 // The message lists all three accepted enabledIndices, and nothing is generated.
-                MessageBox.Show(string.Format(StringTable.qdoEGWd1ti(9746), fullImageSize, partLength, calibrationSize));
+                MessageBox.Show(string.Format(StringTable.GetString(9746), fullImageSize, partLength, calibrationSize));
                 return false;
             }
 
@@ -287,11 +287,11 @@ namespace EcuProtocolSequences
             }
 
             IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string selection = (string)scriptUtilities.ShowCheckList(StringTable.qdoEGWd1ti(1832), StringTable.qdoEGWd1ti(1878), columnWidths, names, enabledIndices, true, StringTable.qdoEGWd1ti(348));
+            string selection = (string)scriptUtilities.ShowCheckList(StringTable.GetString(1832), StringTable.GetString(1878), columnWidths, names, enabledIndices, true, StringTable.GetString(348));
             registry.EnableListed(selection.Split(new char[1] { '|' }));
 
             // Write uses 32768-byte parts and 4096-byte blocks. Read uses 4096-byte blocks only.
-            return AppendWriteStorage(ref exchangeStorages, registry, (string)inputFileName, StringTable.qdoEGWd1ti(64), 32768u, 4096u);
+            return AppendWriteStorage(ref exchangeStorages, registry, (string)inputFileName, StringTable.GetString(64), 32768u, 4096u);
         }
 
         private bool AppendWriteStorage(ref List<IExchangeStorage> exchangeStorages, ResourceRegistry resourceRegistry, string inputFileName, string ecuName, uint partSize, uint blockSize)
@@ -306,7 +306,7 @@ namespace EcuProtocolSequences
 
             IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
             exchangeStorages.Add(exchangeStorage);
-            if (!exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.qdoEGWd1ti(354)))
+            if (!exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.GetString(354)))
             {
                 return false;
             }
@@ -315,7 +315,7 @@ namespace EcuProtocolSequences
             // order.
             if (entries.Count > 0)
             {
-                if (!exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.qdoEGWd1ti(414) + ecuName + StringTable.qdoEGWd1ti(450)))
+                if (!exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.GetString(414) + ecuName + StringTable.GetString(450)))
                 {
                     return false;
                 }
@@ -325,7 +325,7 @@ namespace EcuProtocolSequences
                     {
                         // Each setting is registered separately, using the entry's unresolved
                         // Path, unlike the read side which uses ResolvedPath.
-                        if (!exchangeImporter.TryRegisterExchange(exchangeStorage, string.Format(StringTable.qdoEGWd1ti(414) + ecuName + StringTable.qdoEGWd1ti(1960), entry.Path.Replace(StringTable.qdoEGWd1ti(1512), StringTable.qdoEGWd1ti(1518)), setting.Position, setting.Size, setting.Offset)))
+                        if (!exchangeImporter.TryRegisterExchange(exchangeStorage, string.Format(StringTable.GetString(414) + ecuName + StringTable.GetString(1960), entry.Path.Replace(StringTable.GetString(1512), StringTable.GetString(1518)), setting.Position, setting.Size, setting.Offset)))
                         {
                             return false;
                         }
@@ -337,7 +337,7 @@ namespace EcuProtocolSequences
             {
                 // This fixed address and length are registered once, before any segment, whatever
                 // segments were picked.
-                if (!exchangeImporter.TryRegisterExchange(exchangeStorage, string.Format(StringTable.qdoEGWd1ti(2300) + ecuName + StringTable.qdoEGWd1ti(508), 12586752, 128)))
+                if (!exchangeImporter.TryRegisterExchange(exchangeStorage, string.Format(StringTable.GetString(2300) + ecuName + StringTable.GetString(508), 12586752, 128)))
                 {
                     return false;
                 }
@@ -354,7 +354,7 @@ namespace EcuProtocolSequences
                         {
                             uint partAddress = segment.Start + partOffset;
                             uint partLength = segment.Length - partOffset >= partSize ? partSize : segment.Length - partOffset;
-                            if (!exchangeImporter.TryRegisterExchange(exchangeStorage, string.Format(StringTable.qdoEGWd1ti(2300) + ecuName + StringTable.qdoEGWd1ti(508), partAddress, partLength)))
+                            if (!exchangeImporter.TryRegisterExchange(exchangeStorage, string.Format(StringTable.GetString(2300) + ecuName + StringTable.GetString(508), partAddress, partLength)))
                             {
                                 return false;
                             }
@@ -367,7 +367,7 @@ namespace EcuProtocolSequences
                     {
                         uint blockAddress = segment.Start + blockOffset;
                         uint blockLength = segment.Length - blockOffset >= blockSize ? blockSize : segment.Length - blockOffset;
-                        if (!exchangeImporter.TryRegisterExchange(exchangeStorage, string.Format(StringTable.qdoEGWd1ti(2334) + ecuName + StringTable.qdoEGWd1ti(508), blockAddress, blockLength)))
+                        if (!exchangeImporter.TryRegisterExchange(exchangeStorage, string.Format(StringTable.GetString(2334) + ecuName + StringTable.GetString(508), blockAddress, blockLength)))
                         {
                             return false;
                         }
@@ -376,7 +376,7 @@ namespace EcuProtocolSequences
                 }
             }
 
-            return exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.qdoEGWd1ti(1580));
+            return exchangeImporter.TryRegisterExchange(exchangeStorage, StringTable.GetString(1580));
         }
     }
 }

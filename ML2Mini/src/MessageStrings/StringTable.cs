@@ -8,10 +8,5 @@ namespace MessageStrings
         {
             return "#" + id;
         }
-
-        public static string qdoEGWd1ti(int id)
-        {
-            return "#" + id;
-        }
     }
 }

@@ -73,9 +73,9 @@ namespace CarExchange.Protocols
                 return false;
             }
 
-            ((ResourceRegistry)registry).SetRangeValue(MessageStrings.StringTable.qdoEGWd1ti(116), MessageStrings.StringTable.qdoEGWd1ti(104), 0);
+            ((ResourceRegistry)registry).SetRangeValue(MessageStrings.StringTable.GetString(116), MessageStrings.StringTable.GetString(104), 0);
             ((ResourceRegistry)registry).SetFieldFlags(true, true);
-            ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.qdoEGWd1ti(4662), true, false);
+            ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.GetString(4662), true, false);
 
             /* Get file list. */
             hasLabels = false;
@@ -95,7 +95,7 @@ namespace CarExchange.Protocols
             }
 
             scriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            selection = (string)scriptUtilities.ShowCheckList(MessageStrings.StringTable.qdoEGWd1ti(222), MessageStrings.StringTable.qdoEGWd1ti(268), widths, names, enabledIndices, true, MessageStrings.StringTable.qdoEGWd1ti(348));
+            selection = (string)scriptUtilities.ShowCheckList(MessageStrings.StringTable.GetString(222), MessageStrings.StringTable.GetString(268), widths, names, enabledIndices, true, MessageStrings.StringTable.GetString(348));
             // A cancelled or empty checklist is treated as success with nothing queued. Callers
             // cannot tell it apart from a completed sequence by the return value.
             if (string.IsNullOrEmpty(selection))
@@ -106,7 +106,7 @@ namespace CarExchange.Protocols
             ((ResourceRegistry)registry).EnableListed(selection.Split(new char[] { '|' }));
 
             // Reads use 0x1000-byte chunks.
-            return ReadDownloadQueue(ref cmdQueue, (ResourceRegistry)registry, (string)strOutputFile, MessageStrings.StringTable.qdoEGWd1ti(64), 0x1000);
+            return ReadDownloadQueue(ref cmdQueue, (ResourceRegistry)registry, (string)strOutputFile, MessageStrings.StringTable.GetString(64), 0x1000);
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace CarExchange.Protocols
             // returns false with the partly filled storage still in the queue.
             cmdQueue.Add(storage);
 
-            if (false == exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.qdoEGWd1ti(354)))
+            if (false == exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.GetString(354)))
             {
                 return false;
             }
@@ -142,7 +142,7 @@ namespace CarExchange.Protocols
             // order.
             if (segmentTable.Segments.Count > 0)
             {
-                if (false == exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.qdoEGWd1ti(414) + unitName + MessageStrings.StringTable.qdoEGWd1ti(450)))
+                if (false == exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.GetString(414) + unitName + MessageStrings.StringTable.GetString(450)))
                 {
                     return false;
                 }
@@ -160,7 +160,7 @@ namespace CarExchange.Protocols
                         uint size = (segment.Length - offset >= chunkSize) ? chunkSize : segment.Length - offset;
                         // The formatted command takes the address as argument 0 and the size as
                         // argument 1.
-                        if (false == exchangeImporter.TryRegisterExchange(storage, string.Format(MessageStrings.StringTable.qdoEGWd1ti(476) + unitName + MessageStrings.StringTable.qdoEGWd1ti(508), address, size)))
+                        if (false == exchangeImporter.TryRegisterExchange(storage, string.Format(MessageStrings.StringTable.GetString(476) + unitName + MessageStrings.StringTable.GetString(508), address, size)))
                         {
                             return false;
                         }
@@ -175,22 +175,22 @@ namespace CarExchange.Protocols
                 {
                     // A fresh settings prefix is built for each entry. Each setting adds one
                     // indexed clause numbered from 0 in dictionary enumeration order.
-                    string settingsCommand = MessageStrings.StringTable.qdoEGWd1ti(598);
+                    string settingsCommand = MessageStrings.StringTable.GetString(598);
                     int ix = 0;
                     foreach (ScriptRegistry.SettingRecord setting in entry.Settings.Values)
                     {
                         // Passed as an object array so the four values fill format arguments 0
                         // through 3.
-                        settingsCommand += string.Format(MessageStrings.StringTable.qdoEGWd1ti(4806), new object[] { ix, setting.Offset, setting.Size, setting.Position });
+                        settingsCommand += string.Format(MessageStrings.StringTable.GetString(4806), new object[] { ix, setting.Offset, setting.Size, setting.Position });
                         ix++;
                     }
 
                     // One command per entry: its setting clauses, the unit prefix, the resolved
                     // path with the separator replaced, then the closing text.
                     if (false == exchangeImporter.TryRegisterExchange(storage, settingsCommand
-                        + string.Format(MessageStrings.StringTable.qdoEGWd1ti(414) + unitName + MessageStrings.StringTable.qdoEGWd1ti(1182), new object[0])
-                        + entry.ResolvedPath.Replace(MessageStrings.StringTable.qdoEGWd1ti(1512), MessageStrings.StringTable.qdoEGWd1ti(1518))
-                        + MessageStrings.StringTable.qdoEGWd1ti(1526)))
+                        + string.Format(MessageStrings.StringTable.GetString(414) + unitName + MessageStrings.StringTable.GetString(1182), new object[0])
+                        + entry.ResolvedPath.Replace(MessageStrings.StringTable.GetString(1512), MessageStrings.StringTable.GetString(1518))
+                        + MessageStrings.StringTable.GetString(1526)))
                     {
                         return false;
                     }
@@ -198,7 +198,7 @@ namespace CarExchange.Protocols
             }
 
             /* All done! */
-            return exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.qdoEGWd1ti(1580));
+            return exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.GetString(1580));
         }
 
         /// <summary>
@@ -232,19 +232,19 @@ namespace CarExchange.Protocols
             // calibration-only image selects just the range item and sets its range to zero.
             if (fileLength == fullImageSize)
             {
-                ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.qdoEGWd1ti(64), true, true);
-                ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.qdoEGWd1ti(116), true, false);
-                ((ResourceRegistry)registry).SetRangeValue(MessageStrings.StringTable.qdoEGWd1ti(116), MessageStrings.StringTable.qdoEGWd1ti(104), calibrationEnd - calibrationStart);
+                ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.GetString(64), true, true);
+                ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.GetString(116), true, false);
+                ((ResourceRegistry)registry).SetRangeValue(MessageStrings.StringTable.GetString(116), MessageStrings.StringTable.GetString(104), calibrationEnd - calibrationStart);
             }
             else if (fileLength == calibrationImageSize)
             {
-                ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.qdoEGWd1ti(116), true, true);
-                ((ResourceRegistry)registry).SetRangeValue(MessageStrings.StringTable.qdoEGWd1ti(116), MessageStrings.StringTable.qdoEGWd1ti(104), 0);
+                ((ResourceRegistry)registry).SetFlagForName(MessageStrings.StringTable.GetString(116), true, true);
+                ((ResourceRegistry)registry).SetRangeValue(MessageStrings.StringTable.GetString(116), MessageStrings.StringTable.GetString(104), 0);
             }
             else
             {
                 /* Reject rom files with a different size. */
-                MessageBox.Show(string.Format(MessageStrings.StringTable.qdoEGWd1ti(17722), fullImageSize, calibrationImageSize, fullImageSize));
+                MessageBox.Show(string.Format(MessageStrings.StringTable.GetString(17722), fullImageSize, calibrationImageSize, fullImageSize));
                 // Any other length is refused before the checklist is shown, so nothing is queued
                 // for a wrong-sized file.
                 return false;
@@ -266,7 +266,7 @@ namespace CarExchange.Protocols
             }
 
             scriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            selection = (string)scriptUtilities.ShowCheckList(MessageStrings.StringTable.qdoEGWd1ti(1832), MessageStrings.StringTable.qdoEGWd1ti(1878), widths, names, enabledIndices, true, MessageStrings.StringTable.qdoEGWd1ti(348));
+            selection = (string)scriptUtilities.ShowCheckList(MessageStrings.StringTable.GetString(1832), MessageStrings.StringTable.GetString(1878), widths, names, enabledIndices, true, MessageStrings.StringTable.GetString(348));
             // A cancelled or empty checklist returns success with no commands added.
             if (string.IsNullOrEmpty(selection))
             {
@@ -277,7 +277,7 @@ namespace CarExchange.Protocols
 
             // Erase in 0x8000-byte chunks and write in 0x1000-byte chunks. Each erase chunk
             // therefore covers eight write chunks.
-            return ProgramDownloadQueue(ref cmdQueue, (ResourceRegistry)registry, (string)strInputFile, MessageStrings.StringTable.qdoEGWd1ti(64), 0x8000, 0x1000);
+            return ProgramDownloadQueue(ref cmdQueue, (ResourceRegistry)registry, (string)strInputFile, MessageStrings.StringTable.GetString(64), 0x8000, 0x1000);
         }
 
         /// <summary>
@@ -301,14 +301,14 @@ namespace CarExchange.Protocols
             IExchangeStorage storage = new CoExchangeStorageClass();
             cmdQueue.Add(storage);
 
-            if (false == exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.qdoEGWd1ti(354)))
+            if (false == exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.GetString(354)))
             {
                 return false;
             }
 
             if (entries.Count > 0)
             {
-                if (false == exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.qdoEGWd1ti(414) + unitName + MessageStrings.StringTable.qdoEGWd1ti(450)))
+                if (false == exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.GetString(414) + unitName + MessageStrings.StringTable.GetString(450)))
                 {
                     return false;
                 }
@@ -319,8 +319,8 @@ namespace CarExchange.Protocols
                     {
                         // One command per setting, each carrying the entry's own path rather than
                         // the resolved path used when reading.
-                        if (false == exchangeImporter.TryRegisterExchange(storage, string.Format(MessageStrings.StringTable.qdoEGWd1ti(414) + unitName + MessageStrings.StringTable.qdoEGWd1ti(1960), new object[] {
-                            entry.Path.Replace(MessageStrings.StringTable.qdoEGWd1ti(1512), MessageStrings.StringTable.qdoEGWd1ti(1518)),
+                        if (false == exchangeImporter.TryRegisterExchange(storage, string.Format(MessageStrings.StringTable.GetString(414) + unitName + MessageStrings.StringTable.GetString(1960), new object[] {
+                            entry.Path.Replace(MessageStrings.StringTable.GetString(1512), MessageStrings.StringTable.GetString(1518)),
                             setting.Position,
                             setting.Size,
                             setting.Offset })))
@@ -333,7 +333,7 @@ namespace CarExchange.Protocols
 
             // This command always sits between the entry settings and the segment commands. It is
             // queued even when there are no entries.
-            if (false == exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.qdoEGWd1ti(17946)))
+            if (false == exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.GetString(17946)))
             {
                 return false;
             }
@@ -356,7 +356,7 @@ namespace CarExchange.Protocols
                             // Full chunks until the tail. For example, Length 0x12000 with 0x8000
                             // chunks gives erases of 0x8000, 0x8000 and 0x2000.
                             uint size = (segment.Length - offset >= eraseChunkSize) ? eraseChunkSize : segment.Length - offset;
-                            if (false == exchangeImporter.TryRegisterExchange(storage, string.Format(MessageStrings.StringTable.qdoEGWd1ti(2300) + unitName + MessageStrings.StringTable.qdoEGWd1ti(508), address, size)))
+                            if (false == exchangeImporter.TryRegisterExchange(storage, string.Format(MessageStrings.StringTable.GetString(2300) + unitName + MessageStrings.StringTable.GetString(508), address, size)))
                             {
                                 return false;
                             }
@@ -372,7 +372,7 @@ namespace CarExchange.Protocols
                         // example, Length 0x2500 with 0x1000 chunks gives 0x1000, 0x1000 and
                         // 0x500.
                         uint size = (segment.Length - offset < writeChunkSize) ? segment.Length - offset : writeChunkSize;
-                        if (false == exchangeImporter.TryRegisterExchange(storage, string.Format(MessageStrings.StringTable.qdoEGWd1ti(2334) + unitName + MessageStrings.StringTable.qdoEGWd1ti(508), address, size)))
+                        if (false == exchangeImporter.TryRegisterExchange(storage, string.Format(MessageStrings.StringTable.GetString(2334) + unitName + MessageStrings.StringTable.GetString(508), address, size)))
                         {
                             return false;
                         }
@@ -382,7 +382,7 @@ namespace CarExchange.Protocols
             }
 
             /* All done! */
-            return exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.qdoEGWd1ti(1580));
+            return exchangeImporter.TryRegisterExchange(storage, MessageStrings.StringTable.GetString(1580));
         }
 
         #endregion

@@ -67,17 +67,17 @@ namespace Ecu.Protocol
             endAddress = 262143;
             // Answering Yes narrows the summary and the loop end to the calibration area, 32768 to
             // 65519.
-            if (MessageBox.Show(MessageStrings.StringTable.qdoEGWd1ti(18022), MessageStrings.StringTable.qdoEGWd1ti(18082), MessageBoxButtons.YesNo) == DialogResult.Yes)
+            if (MessageBox.Show(MessageStrings.StringTable.GetString(18022), MessageStrings.StringTable.GetString(18082), MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
                 startAddress = 32768;
                 endAddress = 65519;
             }
             description = string.Concat(new string[] {
-                    MessageStrings.StringTable.qdoEGWd1ti(18106),
-                    string.Format(MessageStrings.StringTable.qdoEGWd1ti(6124), startAddress),
-                    MessageStrings.StringTable.qdoEGWd1ti(18176),
-                    string.Format(MessageStrings.StringTable.qdoEGWd1ti(6124), endAddress - startAddress + 1),
-                    MessageStrings.StringTable.qdoEGWd1ti(18238)});
+                    MessageStrings.StringTable.GetString(18106),
+                    string.Format(MessageStrings.StringTable.GetString(6124), startAddress),
+                    MessageStrings.StringTable.GetString(18176),
+                    string.Format(MessageStrings.StringTable.GetString(6124), endAddress - startAddress + 1),
+                    MessageStrings.StringTable.GetString(18238)});
             storage = new CoExchangeStorageClass();
             storages.Add(storage);
             if (!this.session.ProtocolIniWrite(storage, 62, new byte[0], new byte[0], true))
@@ -86,7 +86,7 @@ namespace Ecu.Protocol
             }
             // The script event is bound to the item that the preceding call appended to storage.
             data = ((IScriptableExchangeData) (storage.get_Items(storage.count - 1)));
-            data.SetScriptEventByName(MessageStrings.StringTable.qdoEGWd1ti(4270), MessageStrings.StringTable.qdoEGWd1ti(18266) + description + MessageStrings.StringTable.qdoEGWd1ti(18292));
+            data.SetScriptEventByName(MessageStrings.StringTable.GetString(4270), MessageStrings.StringTable.GetString(18266) + description + MessageStrings.StringTable.GetString(18292));
             address = readAddress;
             // Reading always begins at readAddress. startAddress and endAddress also feed the
             // progress and summary texts.
@@ -151,12 +151,12 @@ namespace Ecu.Protocol
                     return false;
                 }
                 data = ((IScriptableExchangeData) (storage.get_Items(storage.count - 1)));
-                data.SetScriptEventByName(MessageStrings.StringTable.qdoEGWd1ti(6060), string.Concat(new string[] {
-                        MessageStrings.StringTable.qdoEGWd1ti(18300),
-                        string.Format(MessageStrings.StringTable.qdoEGWd1ti(6124), address),
-                        MessageStrings.StringTable.qdoEGWd1ti(18338),
-                        string.Format(MessageStrings.StringTable.qdoEGWd1ti(6124), blockSize),
-                        MessageStrings.StringTable.qdoEGWd1ti(18408)}));
+                data.SetScriptEventByName(MessageStrings.StringTable.GetString(6060), string.Concat(new string[] {
+                        MessageStrings.StringTable.GetString(18300),
+                        string.Format(MessageStrings.StringTable.GetString(6124), address),
+                        MessageStrings.StringTable.GetString(18338),
+                        string.Format(MessageStrings.StringTable.GetString(6124), blockSize),
+                        MessageStrings.StringTable.GetString(18408)}));
                 address += blockSize;
             }
             if (!this.session.ProtocolIniWrite(storage, 62, new byte[0], new byte[0], true))
@@ -164,14 +164,14 @@ namespace Ecu.Protocol
                 return false;
             }
             data = ((IScriptableExchangeData) (storage.get_Items(storage.count - 1)));
-            data.SetScriptEventByName(MessageStrings.StringTable.qdoEGWd1ti(4270), string.Concat(new string[] {
-                    MessageStrings.StringTable.qdoEGWd1ti(18416),
-                    string.Format(MessageStrings.StringTable.qdoEGWd1ti(6124), startAddress),
-                    MessageStrings.StringTable.qdoEGWd1ti(18456),
-                    string.Format(MessageStrings.StringTable.qdoEGWd1ti(6124), endAddress - startAddress + 1),
-                    MessageStrings.StringTable.qdoEGWd1ti(18464),
-                    ((string)fileName).Replace(MessageStrings.StringTable.qdoEGWd1ti(1512), MessageStrings.StringTable.qdoEGWd1ti(1518)),
-                    MessageStrings.StringTable.qdoEGWd1ti(18474)}));
+            data.SetScriptEventByName(MessageStrings.StringTable.GetString(4270), string.Concat(new string[] {
+                    MessageStrings.StringTable.GetString(18416),
+                    string.Format(MessageStrings.StringTable.GetString(6124), startAddress),
+                    MessageStrings.StringTable.GetString(18456),
+                    string.Format(MessageStrings.StringTable.GetString(6124), endAddress - startAddress + 1),
+                    MessageStrings.StringTable.GetString(18464),
+                    ((string)fileName).Replace(MessageStrings.StringTable.GetString(1512), MessageStrings.StringTable.GetString(1518)),
+                    MessageStrings.StringTable.GetString(18474)}));
             return true;
         }
         
@@ -212,14 +212,14 @@ namespace Ecu.Protocol
             // added to storages.
             if (!calibrationChanged && !calibrationOnly)
             {
-                MessageBox.Show(MessageStrings.StringTable.qdoEGWd1ti(18484), MessageStrings.StringTable.qdoEGWd1ti(4172));
+                MessageBox.Show(MessageStrings.StringTable.GetString(18484), MessageStrings.StringTable.GetString(4172));
                 return false;
             }
             // The program area is written only when the prompt is answered with something other
             // than Yes. The calibration sequence follows in either case.
             if (calibrationChanged)
             {
-                if (MessageBox.Show(MessageStrings.StringTable.qdoEGWd1ti(4188), MessageStrings.StringTable.qdoEGWd1ti(4246), MessageBoxButtons.YesNo) != DialogResult.Yes)
+                if (MessageBox.Show(MessageStrings.StringTable.GetString(4188), MessageStrings.StringTable.GetString(4246), MessageBoxButtons.YesNo) != DialogResult.Yes)
                 {
                     if (!this.TryAppendStorage(ref storages, image, fileName))
                     {
@@ -367,7 +367,7 @@ namespace Ecu.Protocol
                 return false;
             }
             data = ((IScriptableExchangeData) (storage.get_Items(storage.count - 1)));
-            data.SetScriptEventByName(MessageStrings.StringTable.qdoEGWd1ti(6060), MessageStrings.StringTable.qdoEGWd1ti(18790));
+            data.SetScriptEventByName(MessageStrings.StringTable.GetString(6060), MessageStrings.StringTable.GetString(18790));
             return true;
         }
         
@@ -386,9 +386,9 @@ namespace Ecu.Protocol
             // The script events attach to the last queued item, which is the EEPROM frame just
             // added.
             data = ((IScriptableExchangeData) (storage.get_Items(storage.count - 1)));
-            data.SetScriptEventByName(MessageStrings.StringTable.qdoEGWd1ti(4270), MessageStrings.StringTable.qdoEGWd1ti(18840));
-            data.SetScriptEventByName(MessageStrings.StringTable.qdoEGWd1ti(6060), MessageStrings.StringTable.qdoEGWd1ti(18896));
-            data.SetScriptEventByName(MessageStrings.StringTable.qdoEGWd1ti(4398), MessageStrings.StringTable.qdoEGWd1ti(18896));
+            data.SetScriptEventByName(MessageStrings.StringTable.GetString(4270), MessageStrings.StringTable.GetString(18840));
+            data.SetScriptEventByName(MessageStrings.StringTable.GetString(6060), MessageStrings.StringTable.GetString(18896));
+            data.SetScriptEventByName(MessageStrings.StringTable.GetString(4398), MessageStrings.StringTable.GetString(18896));
             return true;
         }
         
@@ -407,7 +407,7 @@ namespace Ecu.Protocol
                 return false;
             }
             data = ((IScriptableExchangeData) (storage.get_Items(storage.count - 1)));
-            data.SetScriptEventByName(MessageStrings.StringTable.qdoEGWd1ti(4270), MessageStrings.StringTable.qdoEGWd1ti(4298) + timeout + MessageStrings.StringTable.qdoEGWd1ti(4392));
+            data.SetScriptEventByName(MessageStrings.StringTable.GetString(4270), MessageStrings.StringTable.GetString(4298) + timeout + MessageStrings.StringTable.GetString(4392));
             return true;
         }
 
@@ -432,7 +432,7 @@ namespace Ecu.Protocol
             {
                 return true;
             }
-            Trace.WriteLine(MessageStrings.StringTable.qdoEGWd1ti(4502));
+            Trace.WriteLine(MessageStrings.StringTable.GetString(4502));
             return false;
         }
         
@@ -445,7 +445,7 @@ namespace Ecu.Protocol
             // A length greater than the array throws instead of returning a value.
             if (data.Length < length)
             {
-                throw new Exception(MessageStrings.StringTable.qdoEGWd1ti(18944));
+                throw new Exception(MessageStrings.StringTable.GetString(18944));
             }
             crc = initial;
             index = 0;
