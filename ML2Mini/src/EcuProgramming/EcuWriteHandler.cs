@@ -144,7 +144,7 @@ namespace EcuProgramming
             // The block id goes high byte first, and the high byte alone is the expected response.
             byte[] request = new byte[] { GetByte(blockId, 1), GetByte(blockId, 0) };
             // Erase is the only command sent with slowResponse set.
-            if (SendCommand(transport, storage, (byte)49, request, new byte[] { GetByte(blockId, 1) }, true))
+            if (SendCommand(transport, storage, 49, request, new byte[] { GetByte(blockId, 1) }, true))
             {
                 // The script event is attached to the last item in the storage, taken to be the
                 // one SendCommand just added for this erase.
@@ -184,7 +184,7 @@ namespace EcuProgramming
             request[4] = GetByte(length, 2);
             request[5] = GetByte(length, 1);
             request[6] = GetByte(length, 0);
-            if (!SendCommand(transport, storage, (byte)52, request, new byte[] { 254 }, false))
+            if (!SendCommand(transport, storage, 52, request, new byte[] { 254 }, false))
             {
                 return false;
             }
@@ -200,14 +200,14 @@ namespace EcuProgramming
                 // offset equals start in every call, so each chunk is copied from the same
                 // absolute position in the image as it is written to.
                 CopyArray(data, position + offset, chunk, 0L, chunkSize);
-                if (!SendCommand(transport, storage, (byte)54, chunk, new byte[0], false))
+                if (!SendCommand(transport, storage, 54, chunk, new byte[0], false))
                 {
                     return false;
                 }
                 position += (int)chunkSize;
             }
             // Command 55 follows the last chunk and expects an empty response.
-            if (SendCommand(transport, storage, (byte)55, new byte[0], new byte[0], false))
+            if (SendCommand(transport, storage, 55, new byte[0], new byte[0], false))
             {
                 return true;
             }
@@ -216,7 +216,7 @@ namespace EcuProgramming
 
         private bool ResetEcu(IExchangeStorage storage)
         {
-            if (!SendCommand(transport, storage, (byte)17, new byte[] { 1 }, new byte[0], false))
+            if (!SendCommand(transport, storage, 17, new byte[] { 1 }, new byte[0], false))
             {
                 return false;
             }
