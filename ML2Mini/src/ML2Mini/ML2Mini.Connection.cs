@@ -179,18 +179,18 @@ namespace ML2Mini
 		{
 			// The keys are copied first because the loop writes back into the collection, and
 			// writing into a collection while enumerating it directly would throw.
-			var indexArray = ecuTypesByCode.Keys.ToArray();
+			var indexArray = responseEntries.Keys.ToArray();
 
 			DataEntry entry;
 			foreach (var index in indexArray)
 			{
-				entry = ecuTypesByCode[index];
+				entry = responseEntries[index];
 				RemoveResponseListener(entry.Response, LocalizationStrings.ResponseValueName);
 				entry.Tag = null;
 
 				// Written back so the change holds if DataEntry is a value type; changing the
 				// local copy alone would be lost.
-				ecuTypesByCode[index] = entry;
+				responseEntries[index] = entry;
 			}
 
 			SetElementValue("");
@@ -202,7 +202,7 @@ namespace ML2Mini
 			string error = default(string);
 			string value;
 			DataEntry item ;
-			var values = ecuTypesByCode.Values.ToArray();
+			var values = responseEntries.Values.ToArray();
 
 			error += LocalizationStrings.Error_Start;
 			for (int i = 0; i < values.Length; i++)
@@ -233,12 +233,12 @@ namespace ML2Mini
 
 			// This is a reference comparison. Passing the same object again skips both the update
 			// and the UI refresh.
-			if (ecuTypesByCode[indexOfButton].Tag == tag)
+			if (responseEntries[indexOfButton].Tag == tag)
 				return;
 
-			value = ecuTypesByCode[indexOfButton];
+			value = responseEntries[indexOfButton];
 			value.Tag = tag;
-			ecuTypesByCode[indexOfButton] = value;
+			responseEntries[indexOfButton] = value;
 
 			// The refresh is marshalled to the UI thread, and this call waits until it finishes.
 			Invoke(new MethodInvoker(ExportEntries));

@@ -15,14 +15,14 @@ namespace ML2Mini
         #region Private Members
 
         static bool isReady = false;
-        private string statusMessage = MessageStrings.StringTable.GetString(9970);
+        private string windowTitle = MessageStrings.StringTable.GetString(9970);
         private ServiceAPILib.CoLogHelper logHelper = new ServiceAPILib.CoLogHelperClass();
         private Stopwatch stopwatch = new Stopwatch();
         private ECUHelper ecuHelper;
         static CarAPIUtilities.CarAPIUtilities carApi = new CarAPIUtilities.CarAPIUtilities();
         static IConnectionControl connectionControl;
         static CoSequenceExecutor sequenceExecutor;
-        private Dictionary<int, DataEntry> ecuTypesByCode = new Dictionary<int, DataEntry>();
+        private Dictionary<int, DataEntry> responseEntries = new Dictionary<int, DataEntry>();
         private List<CarExchangeStorageLib.IExchangeStorage> exchangeStorages;
         private int currentIndex;
         private bool isBusy;
@@ -63,14 +63,14 @@ namespace ML2Mini
             try
             {
                 document.Load(settingsPath);
-                this.statusMessage = string.Concat(MessageStrings.StringTable.GetString(10112),
+                this.windowTitle = string.Concat(MessageStrings.StringTable.GetString(10112),
                     document.SelectSingleNode(MessageStrings.StringTable.GetString(10150)).InnerText);
             }
             catch (Exception)
             {
-                this.statusMessage = MessageStrings.StringTable.GetString(9970);
+                this.windowTitle = MessageStrings.StringTable.GetString(9970);
             }
-            this.Text = this.statusMessage;
+            this.Text = this.windowTitle;
 
             // Order matters. InitializeDevice walks the combo items, so the list must be filled
             // first, and SelectMatchingItem runs once enabled states are known.
