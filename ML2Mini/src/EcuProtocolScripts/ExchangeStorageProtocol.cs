@@ -55,17 +55,15 @@ namespace EcuProtocolScripts
             uint[] values = null;
             string[] names = ((ResourceRegistry)registry).CollectNames(ref hasDetails, ref values);
 
-            uint[] singleWidth = new uint[1];
-            singleWidth[0] = 100u;
-            uint[] widths = singleWidth;
+            uint[] widths = new uint[1];
+            widths[0] = 100u;
             // With details present, the check list gets two columns of widths 70 and 30 instead of
             // one column of 100, so the total stays 100.
             if (hasDetails)
             {
-                uint[] doubleWidth = new uint[2];
-                doubleWidth[0] = 70u;
-                doubleWidth[1] = 30u;
-                widths = doubleWidth;
+                widths = new uint[2];
+                widths[0] = 70u;
+                widths[1] = 30u;
             }
 
             ScriptAPILib.CoScriptUtilities utilities = new ScriptAPILib.CoScriptUtilitiesClass();

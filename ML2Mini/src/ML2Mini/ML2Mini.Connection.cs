@@ -227,18 +227,18 @@ namespace ML2Mini
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		void UpdateEntry(int indexOfButton, object tag, double percents)
+		void UpdateEntry(int index, object tag, double percents)
 		{
 			DataEntry value;
 
 			// This is a reference comparison. Passing the same object again skips both the update
 			// and the UI refresh.
-			if (responseEntries[indexOfButton].Tag == tag)
+			if (responseEntries[index].Tag == tag)
 				return;
 
-			value = responseEntries[indexOfButton];
+			value = responseEntries[index];
 			value.Tag = tag;
-			responseEntries[indexOfButton] = value;
+			responseEntries[index] = value;
 
 			// The refresh is marshalled to the UI thread, and this call waits until it finishes.
 			Invoke(new MethodInvoker(ExportEntries));

@@ -62,7 +62,7 @@ namespace CarExchange.Protocols
         public override bool GenerateReadSequence(ref List<IExchangeStorage> cmdQueue, object strOutputFile)
         {
             bool hasLabels;
-            uint[] enabledIndices, singleWidth, doubleWidth, widths;
+            uint[] enabledIndices, widths;
             string selection;
             string[] names;
             ScriptAPILib.CoScriptUtilities scriptUtilities;
@@ -84,14 +84,12 @@ namespace CarExchange.Protocols
             // call.
             names = ((ResourceRegistry)registry).CollectNames(ref hasLabels, ref enabledIndices);
 
-            singleWidth = new uint[] { 100 };
-            widths = singleWidth;
+            widths = new uint[] { 100 };
             if (hasLabels)
             {
                 // When an entry has a label, the checklist gets a two-column 70/30 layout instead
                 // of the single 100 column.
-                doubleWidth = new uint[] { 70, 30 };
-                widths = doubleWidth;
+                widths = new uint[] { 70, 30 };
             }
 
             scriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
@@ -211,7 +209,7 @@ namespace CarExchange.Protocols
         public override bool GenerateWriteSequence(ref List<IExchangeStorage> cmdQueue, byte[] bufferWrite, object strInputFile)
         {
             bool hasLabels;
-            uint[] enabledIndices, singleWidth, doubleWidth, widths;
+            uint[] enabledIndices, widths;
             string selection;
             string[] names;
             ScriptAPILib.CoScriptUtilities scriptUtilities;
@@ -256,13 +254,11 @@ namespace CarExchange.Protocols
             // Both out values are reset first because CollectNames writes through the refs.
             names = ((ResourceRegistry)registry).CollectNames(ref hasLabels, ref enabledIndices);
 
-            singleWidth = new uint[] { 100 };
-            widths = singleWidth;
+            widths = new uint[] { 100 };
             if (hasLabels)
             {
                 // Same layout choice as in the read sequence.
-                doubleWidth = new uint[] { 70, 30 };
-                widths = doubleWidth;
+                widths = new uint[] { 70, 30 };
             }
 
             scriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
